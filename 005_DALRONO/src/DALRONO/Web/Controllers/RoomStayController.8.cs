@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace DALRONO.Web.Controllers
+{
+    public partial class RoomStayController : Controller
+    {
+    }
+}
