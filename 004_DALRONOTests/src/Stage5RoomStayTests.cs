@@ -246,7 +246,7 @@ namespace DALRONO.Tests
                 {
                     FullName = "Test Guest Beta",
                     MobileNumber = "9000000020",
-                    IdType = IdProofType.VoterID,
+                    IdType = IdProofType.VoterId,
                     IdNumber = "DL-14-2020-0099",
                     PermanentAddress = "Sector 14",
                     City = "Gurugram",

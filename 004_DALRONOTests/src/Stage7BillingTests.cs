@@ -95,15 +95,15 @@ namespace DALRONO.Tests
                 };
 
                 var receipt = await billingService.IssueReceiptAsync(
-                    honoree: "Sample Recycling Traders",
-                    contact: "9000000001",
-                    address: "Example Market Road, Block 9",
-                    headType: BillingHeadType.ScrapMerchantSales,
+                    payerName: "Sample Recycling Traders",
+                    payerMobile: "9000000001",
+                    payerAddress: "Example Market Road, Block 9",
+                    primaryHeadType: BillingHeadType.GarbageScrapSale,
                     paymentMode: PaymentMode.Cash,
-                    chequeOrOnlineRef: null,
+                    transactionRef: null,
                     lineItems: lineItems,
-                    collectingOperatorId: 1,
-                    remarks: "Quarterly scrap auction clearance");
+                    issuedByUserId: 1,
+                    narration: "Quarterly scrap auction clearance");
 
                 Assert.NotNull(receipt);
                 // The running number is 1 only because the database is new and this is the first
@@ -112,7 +112,7 @@ namespace DALRONO.Tests
                 Assert.Contains("DALRONO-RCT-", receipt.ReceiptNumberFormatted);
                 Assert.Equal(1550m, receipt.TotalAmount); // 1200 + 350
                 Assert.Equal(2, receipt.LineItems.Count);
-                Assert.Equal(BillingHeadType.ScrapMerchantSales, receipt.PrimaryHeadType);
+                Assert.Equal(BillingHeadType.GarbageScrapSale, receipt.PrimaryHeadType);
             }
             finally
             {
@@ -165,13 +165,13 @@ namespace DALRONO.Tests
                 var receipt1 = await billingService.CollectShopRentPaymentAsync(
                     invoiceId: invoice.Id,
                     amountPaid: 3000m,
-                    paymentMode: PaymentMode.UPI,
+                    paymentMode: PaymentMode.UPI_QR,
                     chequeOrOnlineRef: "UPI/2026/889900",
                     collectingOperatorId: 1);
 
                 Assert.NotNull(receipt1);
                 Assert.Equal(3000m, receipt1.TotalAmount);
-                Assert.Equal(BillingHeadType.RentScrapSheds, receipt1.PrimaryHeadType);
+                Assert.Equal(BillingHeadType.ShopRent, receipt1.PrimaryHeadType);
 
                 // Verify partial payment state
                 var partialInvoice = await billingService.GetShopInvoiceByIdAsync(invoice.Id);
@@ -286,10 +286,10 @@ namespace DALRONO.Tests
                 Assert.True(heads.Count >= 10);
                 
                 // Assert presence of core government/dharmshala billing categories
-                Assert.Contains(heads, h => h.HeadType == BillingHeadType.ScrapMerchantSales);
-                Assert.Contains(heads, h => h.HeadType == BillingHeadType.RentScrapSheds);
-                Assert.Contains(heads, h => h.HeadType == BillingHeadType.DamageChargesRecovery);
-                Assert.Contains(heads, h => h.HeadType == BillingHeadType.RoomRentDharamshala);
+                Assert.Contains(heads, h => h.HeadType == BillingHeadType.GarbageScrapSale);
+                Assert.Contains(heads, h => h.HeadType == BillingHeadType.ShopRent);
+                Assert.Contains(heads, h => h.HeadType == BillingHeadType.DamagePenalty);
+                Assert.Contains(heads, h => h.HeadType == BillingHeadType.RoomRentSettlement);
             }
             finally
             {

@@ -472,7 +472,7 @@ namespace DALRONO.Services.BillingManagement
                 payerName: invoice.Shop?.TenantName ?? "Shop Tenant",
                 payerMobile: invoice.Shop?.TenantMobile,
                 payerAddress: invoice.Shop?.Location,
-                primaryHeadType: BillingHeadType.Rent,
+                primaryHeadType: BillingHeadType.ShopRent,
                 paymentMode: paymentMode,
                 transactionRef: transactionRef,
                 lineItems: lineItems,
@@ -531,14 +531,14 @@ namespace DALRONO.Services.BillingManagement
                         };
 
                         await _accountingService.CreateDoubleEntryVoucherAsync(
-                            voucherType: VoucherType.Receipt,
+                            type: VoucherType.Receipt,
                             partyOrParticulars: $"{invoice.Shop?.TenantName ?? "Shop Tenant"} (Shop {invoice.Shop?.ShopNumber})",
                             voucherDate: effectiveDate,
-                            reference: receipt.ReceiptNumberFormatted,
-                            chequeTransId: null,
+                            refDocNo: receipt.ReceiptNumberFormatted,
+                            scannedDocPath: null,
                             narration: $"Shop rent payment for {invoice.Shop?.ShopNumber} - {invoice.Shop?.ShopName} ({invoice.BillingMonthYear}) against bill {invoice.InvoiceNumberFormatted}",
                             lines: voucherLines,
-                            enteredByUserId: collectedByUserId,
+                            createdByUserId: collectedByUserId,
                             shiftId: shiftId);
                     }
                 }
@@ -611,7 +611,7 @@ namespace DALRONO.Services.BillingManagement
             // whose narration mentions a shop invoice. Line items are removed first so their
             // parent receipts can go.
             var shopReceipts = await _dbContext.Receipts
-                .Where(r => r.ShopId != null || r.PrimaryHeadType == BillingHeadType.Rent || (r.Narration != null && r.Narration.Contains("DALRONO-SHOP-INV-")))
+                .Where(r => r.ShopId != null || r.PrimaryHeadType == BillingHeadType.ShopRent || (r.Narration != null && r.Narration.Contains("DALRONO-SHOP-INV-")))
                 .ToListAsync();
 
             var receiptIds = shopReceipts.Select(r => r.Id).ToList();

@@ -294,7 +294,7 @@ namespace DALRONO.Services.GuestManagement
                 return (false, "Invalid ID Number", "ID number format too short.");
             }
 
-            if (idType == IdProofType.Aadhaar)
+            if (idType == IdProofType.AadhaarCard)
             {
                 var cleaned = idNumber.Replace("-", "").Replace(" ", "").Trim();
                 if (cleaned.Length == 12 && cleaned.All(char.IsDigit))

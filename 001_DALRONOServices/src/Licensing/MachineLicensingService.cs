@@ -57,7 +57,7 @@ namespace DALRONO.Services.Licensing
             // Verify hardware matching (Anti-Cloning / Anti-Piracy Seal)
             if (!_fingerprintService.VerifyFingerprint(license.MachineFingerprint))
             {
-                license.Status = LicenseStatus.Revoked;
+                license.Status = LicenseStatus.HardwareMismatch;
                 return (false, "Anti-Piracy Security Alert: Database copy detected on unauthorized hardware. Please contact software administrator.", license);
             }
 

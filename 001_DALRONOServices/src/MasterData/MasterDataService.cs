@@ -224,7 +224,7 @@ public class MasterDataService : IMasterDataService
         if (room == null || room.Status == RoomStatus.Occupied) return false;
 
         // Check if room has active check-ins (blocking condition)
-        var hasActiveStay = await _dbContext.RoomStays.AnyAsync(s => s.RoomId == id && s.Status == StayStatus.Active);
+        var hasActiveStay = await _dbContext.RoomStays.AnyAsync(s => s.RoomId == id && s.Status == StayBillingStatus.Active);
         if (hasActiveStay) return false;
 
         // Check if room has ANY historical allocations (check-ins, reservations)
@@ -279,7 +279,7 @@ public class MasterDataService : IMasterDataService
         {
             // A room is skipped if either its status says Occupied or it has an Active stay. The
             // two are checked separately because they can disagree.
-            if (room.Status == RoomStatus.Occupied || await _dbContext.RoomStays.AnyAsync(s => s.RoomId == room.Id && s.Status == StayStatus.Active))
+            if (room.Status == RoomStatus.Occupied || await _dbContext.RoomStays.AnyAsync(s => s.RoomId == room.Id && s.Status == StayBillingStatus.Active))
             {
                 skippedOccupied++;
                 errors.Add($"Room {room.RoomNumber} is currently occupied and was skipped.");

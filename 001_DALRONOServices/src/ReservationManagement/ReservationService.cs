@@ -228,7 +228,7 @@ namespace DALRONO.Services.ReservationManagement
                 .Include(s => s.GuestRegistration)
                 .ThenInclude(r => r.GuestProfile)
                 .Where(s => hallRoomIds.Contains(s.RoomId) && 
-                            s.Status == StayStatus.CheckedIn &&
+                            s.Status == StayBillingStatus.CheckedIn &&
                             s.ActualCheckInTime < toDate && s.ExpectedCheckOutTime > fromDate)
                 .ToListAsync();
 

@@ -27,9 +27,9 @@ public class RoomStayService : IRoomStayService
         if (string.IsNullOrWhiteSpace(modeStr)) return PaymentMode.Cash;
         // Checks run in this order, so a mode containing both UPI and Card maps to UPI. Any card,
         // credit or debit, maps to DebitCard, and unrecognised text maps to Cash.
-        if (modeStr.Contains("UPI", StringComparison.OrdinalIgnoreCase) || modeStr.Contains("QR", StringComparison.OrdinalIgnoreCase)) return PaymentMode.UPI;
-        if (modeStr.Contains("Card", StringComparison.OrdinalIgnoreCase)) return PaymentMode.DebitCard;
-        if (modeStr.Contains("Bank", StringComparison.OrdinalIgnoreCase) || modeStr.Contains("NEFT", StringComparison.OrdinalIgnoreCase)) return PaymentMode.BankTransfer;
+        if (modeStr.Contains("UPI", StringComparison.OrdinalIgnoreCase) || modeStr.Contains("QR", StringComparison.OrdinalIgnoreCase)) return PaymentMode.UPI_QR;
+        if (modeStr.Contains("Card", StringComparison.OrdinalIgnoreCase)) return PaymentMode.Card;
+        if (modeStr.Contains("Bank", StringComparison.OrdinalIgnoreCase) || modeStr.Contains("NEFT", StringComparison.OrdinalIgnoreCase)) return PaymentMode.BankTransfer_NEFT;
         if (modeStr.Contains("Cheque", StringComparison.OrdinalIgnoreCase)) return PaymentMode.Cheque;
         return PaymentMode.Cash;
     }
@@ -272,17 +272,17 @@ public class RoomStayService : IRoomStayService
                     // One receipt covers both deposits. Its primary head is RoomAdvance when there
                     // is any advance, otherwise SecurityDeposit.
                     var depositReceipt = await _billingService.IssueReceiptAsync(
-                        guestName: guestName,
-                        guestMobile: guestMobile,
-                        guestCity: guestCity,
+                        payerName: guestName,
+                        payerMobile: guestMobile,
+                        payerAddress: guestCity,
                         primaryHeadType: advanceDeposit > 0m ? BillingHeadType.RoomAdvance : BillingHeadType.SecurityDeposit,
                         paymentMode: receiptMode,
-                        paymentRefNo: string.IsNullOrWhiteSpace(transactionReference) ? $"ROOM-{room.RoomNumber}-ADV" : transactionReference,
+                        transactionRef: string.IsNullOrWhiteSpace(transactionReference) ? $"ROOM-{room.RoomNumber}-ADV" : transactionReference,
                         lineItems: receiptLines,
                         issuedByUserId: checkInUserId,
                         shiftId: shiftId,
-                        stayId: stay.Id,
-                        notes: $"Advance & Security deposit collected at check-in for Room {room.RoomNumber} (Guest: {guestName}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionReference) ? "" : $", Ref: {transactionReference}") + ")"
+                        roomStayId: stay.Id,
+                        narration: $"Advance & Security deposit collected at check-in for Room {room.RoomNumber} (Guest: {guestName}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionReference) ? "" : $", Ref: {transactionReference}") + ")"
                     );
 
                     // A single debit for the combined amount is balanced by a separate credit to
@@ -319,13 +319,13 @@ public class RoomStayService : IRoomStayService
                     }
 
                     await _accountingService.CreateDoubleEntryVoucherAsync(
-                        voucherType: VoucherType.Receipt,
-                        partyName: guestName,
+                        type: VoucherType.Receipt,
+                        partyOrParticulars: guestName,
                         voucherDate: DateTime.Now,
-                        referenceDocumentNo: depositReceipt.ReceiptNumberFormatted,
-                        taxRegisterRef: null,
+                        refDocNo: depositReceipt.ReceiptNumberFormatted,
+                        scannedDocPath: null,
                         narration: $"Room check-in advance & security deposit for Room {room.RoomNumber} (Stay #{stay.Id}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionReference) ? "" : $", Ref: {transactionReference}") + $", Receipt: {depositReceipt.ReceiptNumberFormatted})",
-                        entryLines: depositVoucherEntries,
+                        lines: depositVoucherEntries,
                         createdByUserId: checkInUserId,
                         shiftId: shiftId
                     );
@@ -739,17 +739,17 @@ public class RoomStayService : IRoomStayService
                     }
 
                     settlementReceipt = await _billingService.IssueReceiptAsync(
-                        guestName: guestName,
-                        guestMobile: guestMobile,
-                        guestCity: guestCity,
-                        primaryHeadType: BillingHeadType.CheckoutSettlement,
+                        payerName: guestName,
+                        payerMobile: guestMobile,
+                        payerAddress: guestCity,
+                        primaryHeadType: BillingHeadType.RoomRentSettlement,
                         paymentMode: paymentModeEnum,
-                        paymentRefNo: $"ROOM-{roomNumber}-SETTLE",
+                        transactionRef: $"ROOM-{roomNumber}-SETTLE",
                         lineItems: receiptLines,
                         issuedByUserId: checkOutUserId,
                         shiftId: shiftId,
-                        stayId: stay.Id,
-                        notes: $"Checkout settlement balance collected for Room {roomNumber} (Stay #{stay.Id}, Guest: {guestName})"
+                        roomStayId: stay.Id,
+                        narration: $"Checkout settlement balance collected for Room {roomNumber} (Stay #{stay.Id}, Guest: {guestName})"
                     );
                 }
 
@@ -812,7 +812,7 @@ public class RoomStayService : IRoomStayService
                             splitMap,
                             totalGrossCharges,
                             isDebit: false,
-                            narration: $"Room rent income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"));
+                            lineNarration: $"Room rent income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"));
                     }
                     if (totalExtraHashulCharges > 0m)
                     {
@@ -874,13 +874,13 @@ public class RoomStayService : IRoomStayService
                             : $"Checkout settlement & deposit adjustment for Room {roomNumber} (Stay #{stay.Id})");
 
                     await _accountingService.CreateDoubleEntryVoucherAsync(
-                        voucherType: voucherType,
-                        partyName: guestName,
+                        type: voucherType,
+                        partyOrParticulars: guestName,
                         voucherDate: checkOutDateTime,
-                        referenceDocumentNo: settleRef,
-                        taxRegisterRef: null,
+                        refDocNo: settleRef,
+                        scannedDocPath: null,
                         narration: settleFontNarration,
-                        entryLines: voucherEntries,
+                        lines: voucherEntries,
                         createdByUserId: checkOutUserId,
                         shiftId: shiftId
                     );
@@ -1143,17 +1143,17 @@ public class RoomStayService : IRoomStayService
                 }
 
                 depositReceipt = await _billingService.IssueReceiptAsync(
-                    guestName: guestName,
-                    guestMobile: guestMobile,
-                    guestCity: guestCity,
+                    payerName: guestName,
+                    payerMobile: guestMobile,
+                    payerAddress: guestCity,
                     primaryHeadType: advanceDeposit > 0m ? BillingHeadType.RoomAdvance : BillingHeadType.SecurityDeposit,
                     paymentMode: receiptMode,
-                    paymentRefNo: string.IsNullOrWhiteSpace(transactionRef) ? $"ROOM-{roomNumber}-DEP" : transactionRef,
+                    transactionRef: string.IsNullOrWhiteSpace(transactionRef) ? $"ROOM-{roomNumber}-DEP" : transactionRef,
                     lineItems: receiptLines,
                     issuedByUserId: userId,
                     shiftId: shiftId,
-                    stayId: stay.Id,
-                    notes: $"In-house deposit collected for Room {roomNumber} (Guest: {guestName}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionRef) ? "" : $", Ref: {transactionRef}") + ")"
+                    roomStayId: stay.Id,
+                    narration: $"In-house deposit collected for Room {roomNumber} (Guest: {guestName}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionRef) ? "" : $", Ref: {transactionRef}") + ")"
                 );
 
                 var depositVoucherEntries = new List<VoucherEntryLine>();
@@ -1187,13 +1187,13 @@ public class RoomStayService : IRoomStayService
                 }
 
                 await _accountingService.CreateDoubleEntryVoucherAsync(
-                    voucherType: VoucherType.Receipt,
-                    partyName: guestName,
+                    type: VoucherType.Receipt,
+                    partyOrParticulars: guestName,
                     voucherDate: DateTime.Now,
-                    referenceDocumentNo: depositReceipt.ReceiptNumberFormatted,
-                    taxRegisterRef: null,
+                    refDocNo: depositReceipt.ReceiptNumberFormatted,
+                    scannedDocPath: null,
                     narration: $"In-house guest deposit for Room {roomNumber} (Stay #{stay.Id}, Mode: {paymentMode}" + (string.IsNullOrWhiteSpace(transactionRef) ? "" : $", Ref: {transactionRef}") + $", Receipt: {depositReceipt.ReceiptNumberFormatted})",
-                    entryLines: depositVoucherEntries,
+                    lines: depositVoucherEntries,
                     createdByUserId: userId,
                     shiftId: shiftId
                 );
@@ -1251,7 +1251,7 @@ public class RoomStayService : IRoomStayService
 
         // 1. Cancel settlement receipts and vouchers
         var receipts = await _dbContext.Receipts
-            .Where(r => r.RoomStayId == stay.Id && r.PrimaryHeadType == BillingHeadType.CheckoutSettlement && !r.IsCancelled)
+            .Where(r => r.RoomStayId == stay.Id && r.PrimaryHeadType == BillingHeadType.RoomRentSettlement && !r.IsCancelled)
             .ToListAsync();
 
         // Receipt numbers are collected before cancelling so that vouchers referencing them can be

@@ -20,7 +20,20 @@ namespace DALRONO.Core.Entities
         CurrentAsset = 5,          // e.g. Cash In Hand, SBI Savings Bank Account, Security Deposits Receivable
         FixedAsset = 6,            // e.g. Building & Land Infrastructure, Furniture, Fixtures & Equipment
         CurrentLiability = 7,      // e.g. Room Advance Deposits (Liability), Security Deposits (Returnable), Tax Payable
-        CapitalCorpusFund = 8      // e.g. Trust Corpus Fund, General Reserve & Surplus
+        CapitalCorpusFund = 8,     // e.g. Trust Corpus Fund, General Reserve & Surplus
+
+        // Tally-style names the seed file and services use for the same groups.
+        Income = IndirectIncome,
+        Direct_Expenses = DirectExpense,
+        Expense = DirectExpense,
+        Indirect_Expenses = IndirectExpense,
+        Asset = CurrentAsset,
+        Assets = CurrentAsset,
+        BankAccounts = CurrentAsset,
+        CurrentLiabilities = CurrentLiability,
+        Liability = CurrentLiability,
+        Liabilities = CurrentLiability,
+        Capital = CapitalCorpusFund
     }
 
     /// <summary>
@@ -42,6 +55,7 @@ namespace DALRONO.Core.Entities
         Contra = 4
     }
 
+#if ACCOUNTING_MODELS_COPY // the entity copies in AccountGroup.cs, AccountLedger.cs and AccountingVoucher.cs are built
     /// <summary>
     /// Tiered chart of accounts structure definition. Represents static structural parent groupings
     /// strictly matching standard Tally Group hierarchies for clean balance computation and diagnostics.
@@ -188,4 +202,5 @@ namespace DALRONO.Core.Entities
         // Memorialized ledger name at the time of posting for historic reporting resilience
         public string LedgerName { get; set; } = string.Empty;
     }
+#endif
 }

@@ -28,7 +28,18 @@ namespace DALRONO.Core.Entities
         /// </summary>
         AdvanceRoom = 1,
         FunctionHall = 2,
-        GovtProtocol = 3
+        GovtProtocol = 3,
+
+        // Other names the services, pages and tests use for the same categories.
+        Guest = AdvanceRoom,
+        Advance = AdvanceRoom,
+        AdvanceBooking = AdvanceRoom,
+        AdvanceRoomBooking = AdvanceRoom,
+        HallBooking = FunctionHall,
+        FunctionHallBooking = FunctionHall,
+        GovernmentBooking = GovtProtocol,
+        GovtProtocolBooking = GovtProtocol,
+        GovernmentProtocol = GovtProtocol
     }
 
     public enum ChargeBillingCycle
@@ -37,7 +48,10 @@ namespace DALRONO.Core.Entities
         PerStay = 2,
         PerUnit = 3,
         PerVehicle = 4,
-        PerMonth = 5
+        PerMonth = 5,
+        Daily = PerDay,
+        Day = PerDay,
+        DailyCycle = PerDay
     }
 
     public enum IdProofType
@@ -58,7 +72,14 @@ namespace DALRONO.Core.Entities
         GracePeriod = 3,
         Expired = 4,
         HardwareMismatch = 5,
-        Revoked = 6
+        Revoked = 6,
+        PendingActivation = 7,
+        TamperedHardware = 8,
+        Unknown = 0,
+        Active = Licensed,
+        BlockedHardwareMismatch = HardwareMismatch,
+        Tampered = TamperedHardware,
+        RevokedRemote = Revoked
     }
 
     public enum PaymentMode
@@ -83,7 +104,9 @@ namespace DALRONO.Core.Entities
         Waitlisted = 2,
         CheckedIn = 3,
         Completed = 4,
-        Cancelled = 5
+        Cancelled = 5,
+        Ongoing = Confirmed,
+        Pending = Waitlisted
     }
 
     public enum RoomStatus
@@ -92,21 +115,38 @@ namespace DALRONO.Core.Entities
         Occupied = 2,
         Reserved = 3,
         Cleaning = 4,
-        Maintenance = 5
+        Maintenance = 5,
+        Available = Vacant,
+        Booked = Reserved,
+        DirtyCleaning = Cleaning,
+        UnderCleaning = Cleaning,
+        OutOfService = Maintenance
     }
 
     public enum ShiftStatus
     {
         Open = 1,
         Closed = 2,
-        HandedOver = 3
+        HandedOver = 3,
+        Abandoned = 4,
+        Active = Open
     }
 
     public enum StayBillingStatus
     {
         Active = 1,
         CheckedOut = 2,
-        Cancelled = 3
+        Cancelled = 3,
+
+        // Other names the services, pages and tests use for an in-house and a settled stay.
+        CheckedIn = Active,
+        Ongoing = Active,
+        InHouse = Active,
+        Due = Active,
+        ExtendedOverstay = Active,
+        Settled = CheckedOut,
+        RefundPending = CheckedOut,
+        RefundCompleted = CheckedOut
     }
 
     public enum StockItemCategory
@@ -125,6 +165,11 @@ namespace DALRONO.Core.Entities
         IssueToRoomOrFloor = 2,
         DamageOrLossWriteOff = 3,
         ReturnToStore = 4,
-        StockAuditAdjustment = 5
+        StockAuditAdjustment = 5,
+        Inward = PurchaseReceipt,
+        Purchase = PurchaseReceipt,
+        Outward = IssueToRoomOrFloor,
+        Issue = IssueToRoomOrFloor,
+        WriteOff = DamageOrLossWriteOff
     }
 }

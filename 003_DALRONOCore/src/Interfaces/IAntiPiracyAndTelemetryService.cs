@@ -12,7 +12,7 @@ namespace DALRONO.Core.Interfaces
         /// Generates hardware fingerprint and validates against crypto license registrations.
         /// Returns Tuple: (IsLicenseValid, StatusMessage, EnrolledLicenseRecord).
         /// </summary>
-        Task<(bool IsValid, string StatusMessage, MachineLicense Record)> ValidateMachineSecurityAsync();
+        Task<(bool IsAuthorized, string Message, MachineLicense? License)> ValidateMachineSecurityAsync();
 
         /// <summary>
         /// Anti-Piracy Shield: Verifies local PC date/time against remote central time server and database activation trail to prevent clock rollback attacks.

@@ -43,6 +43,6 @@ namespace DALRONO.Core.Interfaces
         /// <summary>
         /// Address is null in the tuple when verification gives none back.
         /// </summary>
-        Task<(bool Success, string Message, string? Address)> VerifyAadhaarOrIdAsync(string idNumber, IdProofType idType);
+        Task<(bool IsVerified, string Provider, string Message)> VerifyAadhaarOrIdAsync(string idNumber, IdProofType idType);
     }
 }

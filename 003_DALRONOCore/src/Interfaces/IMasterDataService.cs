@@ -24,8 +24,8 @@ namespace DALRONO.Core.Interfaces
         /// Returns the deleted and active counts, plus the numbers of the deleted rooms for
         /// display.
         /// </summary>
-        Task<(int DeletedCount, int ActiveCount, List<string> DeletedNumbers)> DeleteSelectedRoomsAsync(IEnumerable<int> roomIds);
-        Task<(int DeletedCount, int ActiveCount, List<string> DeletedNumbers)> DeleteAllRoomsAsync();
+        Task<(int DeletedCount, int SkippedOccupied, List<string> Errors)> DeleteSelectedRoomsAsync(IEnumerable<int> roomIds);
+        Task<(int DeletedCount, int SkippedOccupied, List<string> Errors)> DeleteAllRoomsAsync();
         /// <summary>
         /// The int is the number of revisions applied.
         /// </summary>
@@ -38,7 +38,7 @@ namespace DALRONO.Core.Interfaces
         /// The import reports added, updated and skipped counts, with error messages, instead of
         /// stopping on a bad row.
         /// </summary>
-        Task<(int AddedCount, int UpdatedCount, int SkippedCount, List<string> ErrorMessages)> ImportRoomsFromExcelAsync(Stream fileStream);
+        Task<(int TotalProcessed, int NewCount, int UpdatedCount, List<string> Errors)> ImportRoomsFromExcelAsync(Stream fileStream);
 
         Task<List<AdditionalChargeMaster>> GetChargesAsync();
         Task<AdditionalChargeMaster?> GetChargeByIdAsync(int id);

@@ -52,13 +52,13 @@ public class BillingController : Controller
     }
 
     [HttpGet]
-    public IActionResult CreateReceipt(BillingHeadType headType = BillingHeadType.SaleOfDryWasteScrapPaperEmptyBoxes)
+    public IActionResult CreateReceipt(BillingHeadType headType = BillingHeadType.GarbageScrapSale)
     {
         var label = headType switch
         {
-            BillingHeadType.SaleOfDryWasteScrapPaperEmptyBoxes => "Sale of Dry Waste / Scrap Paper / Empty Boxes",
-            BillingHeadType.DevoteeSahyogDharmadaDonation => "Devotee Sahyog / Dharmada Donation",
-            BillingHeadType.ElectricityWaterConsumptionCharges => "Electricity & Water Consumption Charges",
+            BillingHeadType.GarbageScrapSale => "Sale of Dry Waste / Scrap Paper / Empty Boxes",
+            BillingHeadType.DonationPrasad => "Devotee Sahyog / Dharmada Donation",
+            BillingHeadType.ElectricityWaterReimbursement => "Electricity & Water Consumption Charges",
             _ => "General Miscellaneous Receipt"
         };
 
@@ -111,7 +111,7 @@ public class BillingController : Controller
                 paymentMode: model.PaymentMode,
                 transactionRef: model.TransactionRef,
                 lineItems: validLineItems,
-                collectedByUserId: userId,
+                issuedByUserId: userId,
                 shiftId: shiftId,
                 narration: model.Narration);
 

@@ -133,7 +133,7 @@ namespace DALRONO.Web.Controllers
             if (maxRate.HasValue) allRooms = allRooms.Where(r => r.CurrentRatePerDay <= maxRate.Value).ToList();
 
             var activeStays = (await _db.RoomStays.Include(rs => rs.Room).Include(rs => rs.GuestRegistration).ThenInclude(gr => gr.GuestProfile)
-                                            .Where(rs => rs.Status == StayStatus.Active && occupiedRoomIds.Contains(rs.RoomId)).ToListAsync())
+                                            .Where(rs => rs.Status == StayBillingStatus.Active && occupiedRoomIds.Contains(rs.RoomId)).ToListAsync())
                                             .GroupBy(s => s.RoomId).ToDictionary(g => g.Key, g => g.First());
 
             // These are occupied rooms that have a current registration but no active stay. The
@@ -148,7 +148,7 @@ namespace DALRONO.Web.Controllers
             // Fetch today's checked-out rooms (RoomStays checked out today in targetDate's calendar date)
             var todayCheckOuts = await _db.RoomStays.Include(rs => rs.Room).ThenInclude(r => r.RoomType)
                                             .Include(rs => rs.GuestRegistration).ThenInclude(gr => gr.GuestProfile)
-                                            .Where(rs => rs.Status == StayStatus.CheckedOut &&
+                                            .Where(rs => rs.Status == StayBillingStatus.CheckedOut &&
                                                          rs.ActualCheckOutTime.HasValue &&
                                                          rs.ActualCheckOutTime.Value.Date == targetDate.Date)
                                             .OrderBy(rs => rs.ActualCheckOutTime)

@@ -30,7 +30,7 @@ public partial class RoomStayController : Controller
             .Include(s => s.GuestRegistration)
                 .ThenInclude(gr => gr.AccompanyingMembers)
             .Include(s => s.ExtraCharges)
-            .FirstOrDefaultAsync(s => s.RoomId == roomId && s.Status == RoomStayStatus.Active);
+            .FirstOrDefaultAsync(s => s.RoomId == roomId && s.Status == StayBillingStatus.Active);
 
         // If no active stay was found, fetch the latest stay of the room's current registration
         if (activeStay == null && room.CurrentRegistrationId.HasValue)

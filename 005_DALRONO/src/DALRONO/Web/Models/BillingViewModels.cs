@@ -31,7 +31,7 @@ public class CreateReceiptViewModel
     public string? PayerAddress { get; set; }
 
     [Required]
-    public BillingHeadType PrimaryHeadType { get; set; } = BillingHeadType.Other;
+    public BillingHeadType PrimaryHeadType { get; set; } = BillingHeadType.MiscellaneousIncome;
 
     [Required]
     public PaymentMode PaymentMode { get; set; } = PaymentMode.Cash;
