@@ -18,7 +18,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.Razor.TagHelpers;
 #line default
 #line 4 "C:\Projects\DALRONO\DALRONO.Web\Views\_ViewImports.cshtml"
-using DALRONO.Core.Extensions;
 
 #line default
 #line 3 "C:\Projects\DALRONO\DALRONO.Web\Views\_ViewImports.cshtml"

@@ -713,13 +713,13 @@ namespace DALRONO.Web.Controllers
             {
                 int userId = HttpContext.Session.GetInt32("UserId") ?? 1;
                 var result = await _accountingService.CancelVoucherWithReverseEntryAsync(id, cancellationReason.Trim(), userId);
-                if (result.success)
+                if (result.Success)
                 {
-                    TempData["SuccessMessage"] = result.message;
+                    TempData["SuccessMessage"] = result.Message;
                 }
                 else
                 {
-                    TempData["ErrorMessage"] = result.message;
+                    TempData["ErrorMessage"] = result.Message;
                 }
             }
 

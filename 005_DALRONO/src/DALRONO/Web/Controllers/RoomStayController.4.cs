@@ -8,8 +8,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using DALRONO.Core.Entities;
 using DALRONO.Infrastructure.Data;
-using DALRONO.Services.Interfaces;
-using DALRONO.Services.Implementations;
 using DALRONO.Web.Helpers;
 using DALRONO.Web.Models;
 

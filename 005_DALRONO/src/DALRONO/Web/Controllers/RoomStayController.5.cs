@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using DALRONO.Services.Data;
-using DALRONO.Services.Services;
 using DALRONO.Web.Models;
 using DALRONO.Core.Entities;
 using DALRONO.Core.Interfaces;

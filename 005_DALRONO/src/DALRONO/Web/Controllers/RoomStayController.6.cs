@@ -1,12 +1,8 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using DALRONO.Core.Entities;
-using DALRONO.Web.Data;
-using DALRONO.Services.Interfaces;
-using DALRONO.Services.Implementations;
 using DALRONO.Web.Models;
 using DALRONO.Web.Services;
-using DALRONO.Services.Models;
 
 namespace DALRONO.Web.Controllers;
 

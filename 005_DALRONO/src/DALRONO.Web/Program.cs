@@ -1,0 +1,71 @@
+using DALRONO.Core.Interfaces;
+using DALRONO.Infrastructure.Data;
+using DALRONO.Infrastructure.Logging;
+using DALRONO.Infrastructure.Security;
+using DALRONO.Services.BackupAndRestore;
+using DALRONO.Services.BillingManagement;
+using DALRONO.Services.GuestManagement;
+using DALRONO.Services.Licensing;
+using DALRONO.Services.Localization;
+using DALRONO.Services.MasterData;
+using DALRONO.Services.ReservationManagement;
+using DALRONO.Services.RoomStayManagement;
+using DALRONO.Services.ShiftManagement;
+using DALRONO.Services.StockAndAuditManagement;
+using DALRONO.Services.TelemetryAndSecurity;
+using DALRONO.Services.UserManagement;
+using DALRONO.Web.Helpers;
+using DALRONO.Web.Middleware;
+using DALRONO.Web.Services;
+using Microsoft.EntityFrameworkCore;
+
+SQLitePCL.Batteries_V2.Init();
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddControllersWithViews();
+builder.Services.AddDistributedMemoryCache();
+builder.Services.AddSession(o => o.Cookie.IsEssential = true);
+builder.Services.AddDbContext<DALRONODbContext>(o => o.UseSqlite(DatabaseConfig.GetConnectionString()));
+
+builder.Services.AddSingleton<IAppLifecycleManager, AppLifecycleManager>();
+// One language for the whole program: Home/SetLanguage switches every page.
+builder.Services.AddSingleton<ILocalizationService, LocalizationService>();
+builder.Services.AddSingleton<IScannerService, WiaScannerService>();
+builder.Services.AddScoped<IMachineFingerprintService, HardwareFingerprintService>();
+builder.Services.AddScoped<ISystemErrorLogger, SystemErrorLogger>();
+builder.Services.AddScoped<IMachineLicensingService, MachineLicensingService>();
+builder.Services.AddScoped<IOnlineActivationService, OnlineActivationService>();
+builder.Services.AddScoped<IAntiPiracyAndTelemetryService, AntiPiracyAndTelemetryService>();
+builder.Services.AddScoped<IBackupRestoreService, BackupRestoreService>();
+builder.Services.AddScoped<IMasterDataService, MasterDataService>();
+builder.Services.AddScoped<IShiftService, ShiftService>();
+builder.Services.AddScoped<IUserService, UserService>();
+builder.Services.AddScoped<IGuestService, GuestService>();
+builder.Services.AddScoped<IReservationService, ReservationService>();
+builder.Services.AddScoped<IBillingService, BillingService>();
+builder.Services.AddScoped<IRoomStayService, RoomStayService>();
+builder.Services.AddScoped<IStockAndAuditService, StockAndAuditService>();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    var sp = scope.ServiceProvider;
+    await DbInitializer.InitializeAsync(sp.GetRequiredService<DALRONODbContext>(), sp.GetRequiredService<IMachineFingerprintService>());
+}
+// The watchdog starts with the program, so a host that no page ever reaches stops by itself.
+app.Services.GetRequiredService<IAppLifecycleManager>();
+
+app.UseExceptionHandler("/Home/Error");
+app.UseStaticFiles();
+app.UseRouting();
+app.UseSession();
+app.UseMiddleware<GlobalExceptionMiddleware>();
+app.UseMiddleware<LicenseActivationMiddleware>();
+app.MapControllers();
+app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+
+await app.RunAsync();
+
+public partial class Program { }
