@@ -77,8 +77,8 @@ public class DatabaseService : IDatabaseService
                 context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS Locations");
                 context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS Persons");
                 
-                // Re-create via EF
-                context.Database.EnsureCreated();
+                // Re-create via EF's script: EnsureCreated does nothing while Guests or settings tables remain
+                context.Database.ExecuteSqlRaw(context.Database.GenerateCreateScript().Replace("CREATE TABLE", "CREATE TABLE IF NOT EXISTS").Replace("CREATE INDEX", "CREATE INDEX IF NOT EXISTS").Replace("INSERT INTO", "INSERT OR IGNORE INTO"));
                 Console.WriteLine("[MIGRATION] Schema updated successfully to Universal Location Architecture.");
             }
             catch (Exception ex) {
@@ -170,9 +170,9 @@ public class DatabaseService : IDatabaseService
 
         // SEED ADMIN PERSONA
         string saltKey = "YOUR_SALT_KEY_HERE";
-        // Hash input is saltKey, then the PIN, then staticSalt, hashed with SHA-256 over UTF-8 and
-        // Base64 encoded (44 characters).
-        string seedRaw = saltKey + "1234"; // PIN "1234"
+        // Hash input is the PIN, then saltKey, then staticSalt, as SecurityService.HashPinWithSalt
+        // builds it, hashed with SHA-256 over UTF-8 and Base64 encoded (44 characters).
+        string seedRaw = "1234" + saltKey; // PIN "1234"
         string staticSalt = "1a2b3c4d"; // Fixed deterministic salt for seed
         string fullHash = seedRaw + staticSalt;
         byte[] hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(fullHash));
