@@ -241,11 +241,11 @@ namespace DALRONO.Tests
                 // A null filterId applies the change to every room. Worked number: 350 × 1.10 =
                 // 385.
                 var historyPercentage = await masterService.ApplyGlobalRateUpdateAsync(
-                    applyTo: "Rooms",
-                    changeType: "Percentage",
-                    value: 10m,
-                    filterId: null,
-                    performedBy: "SuperAdminTest");
+                    targetType: "Rooms",
+                    adjustmentType: "Percentage",
+                    adjustmentValue: 10m,
+                    specificTypeId: null,
+                    appliedBy: "SuperAdminTest");
 
                 Assert.True(historyPercentage.RecordsAffected > 0);
 
@@ -260,11 +260,11 @@ namespace DALRONO.Tests
                 // The filterId limits this change to rooms of one type. It assumes room 101 is of
                 // type "Standard Non-AC"; otherwise 101 would stay at 385.
                 var historyFixed = await masterService.ApplyGlobalRateUpdateAsync(
-                    applyTo: "Rooms",
-                    changeType: "FixedAmount",
-                    value: 50m,
-                    filterId: nonAcType.Id,
-                    performedBy: "SuperAdminTest");
+                    targetType: "Rooms",
+                    adjustmentType: "FixedAmount",
+                    adjustmentValue: 50m,
+                    specificTypeId: nonAcType.Id,
+                    appliedBy: "SuperAdminTest");
 
                 var roomNonAc101 = await masterService.GetRoomByNumberAsync("101");
                 Assert.NotNull(roomNonAc101);
@@ -277,11 +277,11 @@ namespace DALRONO.Tests
 
                 // Rent update: 4,500 × 1.15 = 5,175, an exact result with decimal and no rounding.
                 var shopRentUpdate = await masterService.ApplyGlobalRateUpdateAsync(
-                    applyTo: "Shops",
-                    changeType: "Percentage",
-                    value: 15m,
-                    filterId: null,
-                    performedBy: "SuperAdminTest");
+                    targetType: "Shops",
+                    adjustmentType: "Percentage",
+                    adjustmentValue: 15m,
+                    specificTypeId: null,
+                    appliedBy: "SuperAdminTest");
 
                 var updatedShop1 = await masterService.GetShopByIdAsync(shop1.Id);
                 Assert.NotNull(updatedShop1);

@@ -142,9 +142,9 @@ namespace DALRONO.Tests
                     roomId: room101.Id,
                     guestRegistrationId: reg.Id,
                     agreedDailyRate: 500.00m,
-                    advancePaid: 1000.00m,
-                    adults: 2,
-                    children: 1);
+                    advanceDeposit: 1000.00m,
+                    estimatedDays: 2,
+                    checkInUserId: 1, shiftId: null);
 
                 Assert.NotNull(stay);
                 Assert.Equal(StayBillingStatus.Ongoing, stay.Status);
@@ -209,7 +209,7 @@ namespace DALRONO.Tests
                 var room = await context.Rooms.FirstAsync(r => r.RoomNumber == "102");
 
                 // Check-in first guest (success)
-                await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 500.00m, 500.00m, 1, 1);
+                await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 500.00m, 500.00m, 1, 1, null);
 
                 // Check-in again (should throw InvalidOperationException)
                 await Assert.ThrowsAsync<InvalidOperationException>(async () =>
@@ -217,7 +217,7 @@ namespace DALRONO.Tests
                     // The same registration is checked in again. Only the exception type is
                     // asserted, so the test does not show whether the rejection comes from the
                     // room being Occupied or from the registration already having a stay.
-                    await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 500.00m, 500.00m, 1, 1);
+                    await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 500.00m, 500.00m, 1, 1, null);
                 });
             }
             finally
@@ -268,7 +268,7 @@ namespace DALRONO.Tests
                 var room = await context.Rooms.FirstAsync(r => r.RoomNumber == "103");
 
                 // Check in guest for 1 day at 600.00/day (Advance: 500.00)
-                var stay = await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 600.00m, 500.00m, 1, 1);
+                var stay = await roomStayService.CheckInGuestAsync(room.Id, reg.Id, 600.00m, 500.00m, 1, 1, null);
 
                 // Add an additional charge (AC Usage of 200.00)
                 await roomStayService.AddExtraChargeAsync(stay.Id, "AC", "Air Conditioning Usage", 200.00m, 1);
@@ -291,7 +291,7 @@ namespace DALRONO.Tests
                 // Damage penalty = 350.00
                 // Net Total = 600 + 200 + 350 = 1150.00
                 // Balance Due = 1150 - 500 (advance) = 650.00
-                var settledStay = await roomStayService.CheckOutAndSettleAsync(stay.Id, damageItems, "Bathroom tap replaced", 1);
+                var settledStay = await roomStayService.CheckOutAndSettleAsync(stay.Id, damageItems, "Bathroom tap replaced", 1, null);
 
                 Assert.Equal(StayBillingStatus.CheckedOut, settledStay.Status);
                 Assert.Equal(600.00m, settledStay.RoomChargesTotal);

@@ -102,7 +102,7 @@ namespace DALRONO.Tests
                     paymentMode: PaymentMode.Cash,
                     transactionRef: null,
                     lineItems: lineItems,
-                    issuedByUserId: 1,
+                    issuedByUserId: 1, shiftId: null,
                     narration: "Quarterly scrap auction clearance");
 
                 Assert.NotNull(receipt);
@@ -140,11 +140,11 @@ namespace DALRONO.Tests
                 // Operator issues monthly rent invoice for April 2026
                 var invoice = await billingService.GenerateMonthlyShopInvoiceAsync(
                     shopId: shop.Id,
-                    forMonth: "April 2026",
-                    additionalPeriodUnits: 450m,
-                    energyElectricityAmount: 100m, // power bills
+                    billingMonthYear: "April 2026",
+                    maintenanceCharges: 450m,
+                    electricityCharges: 100m, // power bills
                     waterCharges: 200m, // common water billing
-                    energyParticulars: "Units 45 @ Rs 10");
+                    remarks: "Units 45 @ Rs 10");
 
                 Assert.NotNull(invoice);
                 Assert.Equal(initialRent, invoice.MonthlyRentAmount);
@@ -166,8 +166,8 @@ namespace DALRONO.Tests
                     invoiceId: invoice.Id,
                     amountPaid: 3000m,
                     paymentMode: PaymentMode.UPI_QR,
-                    chequeOrOnlineRef: "UPI/2026/889900",
-                    collectingOperatorId: 1);
+                    transactionRef: "UPI/2026/889900",
+                    collectedByUserId: 1, shiftId: null);
 
                 Assert.NotNull(receipt1);
                 Assert.Equal(3000m, receipt1.TotalAmount);
@@ -186,8 +186,8 @@ namespace DALRONO.Tests
                     invoiceId: invoice.Id,
                     amountPaid: 2250m,
                     paymentMode: PaymentMode.Cash,
-                    chequeOrOnlineRef: null,
-                    collectingOperatorId: 1);
+                    transactionRef: null,
+                    collectedByUserId: 1, shiftId: null);
 
                 var fullyPaidInvoice = await billingService.GetShopInvoiceByIdAsync(invoice.Id);
                 Assert.NotNull(fullyPaidInvoice);
@@ -219,15 +219,15 @@ namespace DALRONO.Tests
 
                 // Operator assesses damage charges: assessed 1800, recovered 1000 immediately
                 var entry = await billingService.RecordDamageAssessmentAsync(
-                    sourceModuleTag: "RoomCheckout",
-                    sourceRecordVoucherNumber: "Room 205",
-                    customerName: "Test Guest Person",
-                    customerMobile: "9000000002",
-                    damageParticulars: "Broken Window Glass & Curtain Rod",
-                    assessedPenaltyAmount: 1800m,
+                    sourceType: "RoomCheckout",
+                    roomOrHallNumber: "Room 205",
+                    responsiblePersonName: "Test Guest Person",
+                    contactNumber: "9000000002",
+                    itemDamagedDescription: "Broken Window Glass & Curtain Rod",
+                    penaltyAmount: 1800m,
                     amountRecovered: 1000m,
-                    collectingOperatorId: 1,
-                    recoveryReceiptNumber: "DALRONO-RCT-2026-27-0001",
+                    recordedByUserId: 1,
+                    recoveryReceiptNo: "DALRONO-RCT-2026-27-0001",
                     remarks: "Guest agreed to pay remaining 800 tomorrow");
 
                 Assert.NotNull(entry);
@@ -238,15 +238,15 @@ namespace DALRONO.Tests
                 Assert.False(entry.IsFullyRecovered);
 
                 // Verify ledger entry is recorded in database
-                var unpaidLedgers = await billingService.GetDamageLedgerEntriesAsync(pendingOnlyMode: true);
+                var unpaidLedgers = await billingService.GetDamageLedgerEntriesAsync(outstandingOnly: true);
                 // The entry still owes 800, so the pending-only listing has to include it.
                 Assert.Contains(unpaidLedgers, x => x.Id == entry.Id);
 
                 // Operator settles remaining 800
                 var settlementSuccess = await billingService.SettleOutstandingDamageAsync(
-                    ledgerEntryId: entry.Id,
-                    amountSettled: 800m,
-                    recoveryReceiptNumber: "DALRONO-RCT-2026-27-0005");
+                    entryId: entry.Id,
+                    recoveryAmount: 800m,
+                    receiptNumber: "DALRONO-RCT-2026-27-0005");
 
                 Assert.True(settlementSuccess);
 

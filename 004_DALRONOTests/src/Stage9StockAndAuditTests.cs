@@ -103,10 +103,10 @@ namespace DALRONO.Tests
                     stockItemId: blanketItem.Id,
                     quantity: 50,
                     unitPrice: 450.00m,
-                    referenceFrom: "Sunrise Handloom",
-                    referenceNumber: "BILL-9901",
+                    vendorName: "Sunrise Handloom",
+                    refInvoiceNo: "BILL-9901",
                     remarks: "Winter season batch",
-                    staffId: 1
+                    handledByUserId: 1
                 );
 
                 Assert.NotNull(inwardTx);
@@ -121,10 +121,10 @@ namespace DALRONO.Tests
                 var outwardTx = await stockService.RecordStockOutwardAsync(
                     stockItemId: blanketItem.Id,
                     quantity: 20,
-                    destinationOrRoom: "Rooms 101-110",
-                    issuedTo: "Suresh (Housekeeper)",
+                    targetRoomOrDept: "Rooms 101-110",
+                    receiverName: "Suresh (Housekeeper)",
                     remarks: "Extra cold night supply",
-                    staffId: 1
+                    handledByUserId: 1
                 );
 
                 Assert.NotNull(outwardTx);
@@ -143,10 +143,10 @@ namespace DALRONO.Tests
                     await stockService.RecordStockOutwardAsync(
                         stockItemId: blanketItem.Id,
                         quantity: 1000,
-                        destinationOrRoom: "All Rooms",
-                        issuedTo: "Staff",
+                        targetRoomOrDept: "All Rooms",
+                        receiverName: "Staff",
                         remarks: "Excess request",
-                        staffId: 1
+                        handledByUserId: 1
                     );
                 });
             }
@@ -175,7 +175,7 @@ namespace DALRONO.Tests
                 Assert.True(bulbItem.IsLowStock);
 
                 // Get only low-stock items
-                var lowStockItems = await stockService.GetStockItemsAsync(isLowStockOnly: true);
+                var lowStockItems = await stockService.GetStockItemsAsync(lowStockOnly: true);
                 Assert.Contains(lowStockItems, i => i.ItemCode == "STK_BULB_09W");
 
                 // Verify summary reports low stock alerts
