@@ -20,6 +20,8 @@ using DALRONO.Web.Helpers;
 using DALRONO.Web.Middleware;
 using DALRONO.Web.Services;
 using Microsoft.EntityFrameworkCore;
+using System.Diagnostics;
+using DALRONO.Web;
 
 SQLitePCL.Batteries_V2.Init();
 
@@ -69,6 +71,18 @@ app.UseMiddleware<GlobalExceptionMiddleware>();
 app.UseMiddleware<LicenseActivationMiddleware>();
 app.MapControllers();
 app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+
+// The program's window (MainAppForm, run by Mono off Windows) shows the local URL; without it, the
+// system browser does. Tests and tries start with OpenWindow=false.
+if (app.Configuration.GetValue("OpenWindow", true))
+    app.Lifetime.ApplicationStarted.Register(() =>
+    {
+        var url = app.Urls.First();
+        var window = Path.Combine(app.Environment.ContentRootPath, "../DALRONO.Desktop/bin/Debug/net48/DALRONO.Desktop.exe");
+        if (!File.Exists(window)) { DesktopLauncher.OpenBrowser(url); return; }
+        var args = $"\"{url}\" \"{app.Environment.WebRootPath}\"";
+        Process.Start(OperatingSystem.IsWindows() ? window : "mono", OperatingSystem.IsWindows() ? args : $"\"{window}\" {args}");
+    });
 
 await app.RunAsync();
 
