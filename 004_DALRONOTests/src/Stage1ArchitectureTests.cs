@@ -297,6 +297,46 @@ namespace DALRONO.Tests
         }
 
         [Fact]
+        public async Task Test_Developer_Resets_Clear_Operations_And_Restore_Masters()
+        {
+            var (context, dbPath, _) = CreateTestEncryptedDbContext();
+            try
+            {
+                await DbInitializer.InitializeAsync(context, new HardwareFingerprintService());
+                var devService = new DeveloperConfigService(context);
+                var fyService = new DALRONO.Services.FinancialYearManagement.FinancialYearService(context);
+                var guestService = new DALRONO.Services.GuestManagement.GuestService(context, fyService, devService);
+                var reg = await guestService.RegisterGuestAsync(new GuestRegistration { MaleCount = 1 },
+                    new GuestProfile { FullName = "Reset Guest", MobileNumber = "9000000077", IdNumber = "RST-1" });
+                var room = await context.Rooms.FirstAsync(r => r.RoomNumber == "101");
+                context.RoomStays.Add(new RoomStay { RoomId = room.Id, GuestRegistrationId = reg.Id });
+                room.Status = RoomStatus.Occupied;
+                room.CurrentRatePerDay = 999m;
+                await context.SaveChangesAsync();
+
+                Assert.False((await devService.ResetOperationalDataAsync("WrongPassword")).Success);
+                Assert.Equal(1, (await devService.GetOperationalDataSummaryAsync()).TotalStays);
+
+                // Transactions go, masters stay as edited, rooms are Vacant and numbering restarts.
+                Assert.True((await devService.ResetOperationalDataAsync("Dev@DALRONO#2026")).Success);
+                Assert.False(await context.GuestProfiles.AnyAsync() || await context.RoomStays.AnyAsync());
+                room = await context.Rooms.FirstAsync(r => r.RoomNumber == "101");
+                Assert.Equal((RoomStatus.Vacant, 999m), (room.Status, room.CurrentRatePerDay));
+                Assert.Equal(1, await fyService.GetNextRegistrationNumberAsync());
+
+                // The factory reset brings the seeded masters back and keeps the users.
+                Assert.True((await devService.ResetAllMastersToDefaultsAsync("Dev@DALRONO#2026")).Success);
+                Assert.Equal(350m, (await context.Rooms.FirstAsync(r => r.RoomNumber == "101")).CurrentRatePerDay);
+                Assert.True(await context.AccountLedgers.AnyAsync(l => l.LedgerCode == "CASH_IN_HAND"));
+                Assert.Equal(4, await context.Users.CountAsync());
+            }
+            finally
+            {
+                SafeCleanup(context, dbPath);
+            }
+        }
+
+        [Fact]
         public void Test_Bilingual_Localization_Service()
         {
             // A new service instance is used, so language state from other tests does not leak in.
