@@ -40,6 +40,12 @@ namespace DALRONO.Tests
             return read(scope.ServiceProvider.GetRequiredService<DALRONODbContext>());
         }
 
+        public async Task DbAsync(Func<DALRONODbContext, Task> work)
+        {
+            using var scope = Services.CreateScope();
+            await work(scope.ServiceProvider.GetRequiredService<DALRONODbContext>());
+        }
+
         /// <summary>GETs a page and posts its form back with the antiforgery token and the given fields.</summary>
         public static async Task<HttpResponseMessage> PostForm(HttpClient client, string formPage, string action, Dictionary<string, string> fields)
         {
