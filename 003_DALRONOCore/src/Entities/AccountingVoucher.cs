@@ -47,6 +47,11 @@ public class AccountingVoucher
     /// </summary>
     public bool IsCancelled { get; set; }
     public string? CancellationReason { get; set; }
+
+    /// <summary>Set on a reverse voucher: the voucher it reverses.</summary>
+    public long? ReversalOfVoucherId { get; set; }
+    /// <summary>Set on a voucher cancelled with a reverse entry: that reverse voucher.</summary>
+    public long? ReversedByVoucherId { get; set; }
 }
 
 public class VoucherEntryLine
@@ -63,6 +68,10 @@ public class VoucherEntryLine
     /// </summary>
     public bool IsDebit { get; set; } // If true → Left (Dr), If false → Right (Cr)
     public decimal Amount { get; set; }
+
+    /// <summary>The ledger's name as it was at posting.</summary>
+    [MaxLength(120)]
+    public string? LedgerName { get; set; }
 
     [MaxLength(200)]
     public string? LineNarration { get; set; }
