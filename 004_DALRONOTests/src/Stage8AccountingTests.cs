@@ -113,10 +113,13 @@ namespace DALRONO.Tests
                 var voucher = await acctService.CreateSimplePaymentVoucherAsync(
                     partyName: "AVVNL Electricity Board",
                     expenseLedgerId: elecExpenseLedger.Id,
-                    totalAmount: 3500.00m,
-                    cashBankLedgerId: cashLedger.Id,
-                    referenceNumber: "ELEC-APR-2026",
-                    narration: "Ground floor electricity bill payment"
+                    amount: 3500.00m,
+                    paymentModeLedgerId: cashLedger.Id,
+                    refDocNo: "ELEC-APR-2026",
+                    scannedDocPath: null,
+                    narration: "Ground floor electricity bill payment",
+                    createdByUserId: 1,
+                    shiftId: null
                 );
 
                 Assert.NotNull(voucher);
@@ -177,10 +180,14 @@ namespace DALRONO.Tests
                 {
                     await acctService.CreateDoubleEntryVoucherAsync(
                         type: VoucherType.Payment,
-                        partyName: "Staff Salary",
-                        date: DateTime.Now,
+                        partyOrParticulars: "Staff Salary",
+                        voucherDate: DateTime.Now,
+                        refDocNo: null,
+                        scannedDocPath: null,
                         narration: "Invalid unbalanced entry",
-                        entryLines: invalidLines
+                        lines: invalidLines,
+                        createdByUserId: 1,
+                        shiftId: null
                     );
                 });
             }
@@ -211,18 +218,26 @@ namespace DALRONO.Tests
                 await acctService.CreateSimpleReceiptVoucherAsync(
                     partyName: "Harish Kapoor",
                     incomeLedgerId: donation.Id,
-                    totalAmount: 10000.00m,
-                    cashBankLedgerId: cash.Id,
-                    narration: "Temple renovation donation"
+                    amount: 10000.00m,
+                    depositToLedgerId: cash.Id,
+                    refDocNo: null,
+                    scannedDocPath: null,
+                    narration: "Temple renovation donation",
+                    createdByUserId: 1,
+                    shiftId: null
                 );
 
                 // 2. Generate some regular single-entry Payment (Repair charges of ₹2,500)
                 await acctService.CreateSimplePaymentVoucherAsync(
                     partyName: "Citywide Plumbers",
                     expenseLedgerId: repair.Id,
-                    totalAmount: 2500.00m,
-                    cashBankLedgerId: cash.Id,
-                    narration: "Pipe repair"
+                    amount: 2500.00m,
+                    paymentModeLedgerId: cash.Id,
+                    refDocNo: null,
+                    scannedDocPath: null,
+                    narration: "Pipe repair",
+                    createdByUserId: 1,
+                    shiftId: null
                 );
 
                 // 3. Compile Statements for today's date range
@@ -282,10 +297,13 @@ namespace DALRONO.Tests
                 await acctService.CreateSimplePaymentVoucherAsync(
                     partyName: "Corner General Store",
                     expenseLedgerId: cleaningExpense.Id,
-                    totalAmount: 750.00m,
-                    cashBankLedgerId: cash.Id,
-                    referenceNumber: "BILL-101",
-                    narration: "Cleaning soap"
+                    amount: 750.00m,
+                    paymentModeLedgerId: cash.Id,
+                    refDocNo: "BILL-101",
+                    scannedDocPath: null,
+                    narration: "Cleaning soap",
+                    createdByUserId: 1,
+                    shiftId: null
                 );
 
                 var fromDate = DateTime.Today.AddDays(-1);
