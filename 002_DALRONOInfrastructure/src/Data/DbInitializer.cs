@@ -80,7 +80,7 @@ public static class DbInitializer
             {
                 MachineFingerprint = fingerprintService.GetMachineFingerprint(),
                 MachineName = Environment.MachineName,
-                RegisteredOrganization = "Shri Soltemex Dharamshala Trust",
+                RegisteredOrganization = "SAMPLE GUEST HOUSE",
                 Status = LicenseStatus.Active,
                 ExpiryDate = DateTime.Now.AddYears(1),
                 HardwareDetailsJson = fingerprintService.GetHardwareSummaryJson()
