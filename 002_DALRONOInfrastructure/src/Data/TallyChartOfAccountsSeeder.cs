@@ -411,7 +411,7 @@ public static class TallyChartOfAccountsSeeder
                     // Balance rebuild reads debit-minus-credit for Asset and expense types, and
                     // credit-minus-debit for every other type. Example: an income ledger with
                     // opening 1000, credits 500 and debits 200 ends at 1000 + 300 = 1300.
-                    if (ledger.GroupType == AccountGroupType.Asset || 
+                    if (ledger.GroupType == AccountGroupType.Asset || ledger.GroupType == AccountGroupType.FixedAsset ||
                         ledger.GroupType == AccountGroupType.Expense || 
                         ledger.GroupType == AccountGroupType.Direct_Expenses ||
                         ledger.GroupType == AccountGroupType.Indirect_Expenses)
