@@ -15,7 +15,14 @@ namespace DALRONO.Tests
     public class WebTestHost : WebApplicationFactory<Program>
     {
         private readonly Action<IServiceCollection>? _services;
-        public WebTestHost(Action<IServiceCollection>? services = null) => _services = services;
+        private readonly bool _programDatabase;
+
+        /// <param name="programDatabase">Keep the program's own database file (DatabaseConfig), which backups read.</param>
+        public WebTestHost(Action<IServiceCollection>? services = null, bool programDatabase = false)
+        {
+            _services = services;
+            _programDatabase = programDatabase;
+        }
 
         public string DbPath { get; } = Path.Combine(Path.GetTempPath(), "DALRONO_Web_" + Guid.NewGuid().ToString("N"), "web.db");
 
@@ -23,7 +30,7 @@ namespace DALRONO.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DbPath)!);
             builder.UseSetting("OpenWindow", "false");
-            builder.ConfigureServices(s => s.AddDbContext<DALRONODbContext>(o => o.UseSqlite($"Data Source={DbPath};Password=WebTest#1;")));
+            if (!_programDatabase) builder.ConfigureServices(s => s.AddDbContext<DALRONODbContext>(o => o.UseSqlite($"Data Source={DbPath};Password=WebTest#1;")));
             if (_services != null) builder.ConfigureServices(_services);
         }
 

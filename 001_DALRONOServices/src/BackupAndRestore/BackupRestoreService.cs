@@ -57,8 +57,10 @@ namespace DALRONO.Services.BackupAndRestore
                 string orgName = sysConfig?.GroupName ?? "Sample Guest House";
                 string groupCode = sysConfig?.GroupCode ?? "DALRONO";
 
-                // 2. Persist pending changes before copying the database file
+                // 2. Persist pending changes before copying the database file, and move what the
+                // write-ahead log holds into it (EF creates the database in WAL mode)
                 await _dbContext.SaveChangesAsync();
+                await _dbContext.Database.ExecuteSqlRawAsync("PRAGMA wal_checkpoint(TRUNCATE);");
 
                 // 3. Read DB file bytes via stream sharing (in case SQLite has open read locks)
                 byte[] dbBytes;
