@@ -476,6 +476,7 @@ namespace DALRONO.Services.ReservationManagement
                 .Include(r => r.PreferredRoomType)
                 .Include(r => r.RoomAllocations)
                 .ThenInclude(a => a.Room)
+                .ThenInclude(rm => rm.RoomType)
                 .FirstOrDefaultAsync(r => r.Id == id);
         }
 
