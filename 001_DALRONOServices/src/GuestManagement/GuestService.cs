@@ -60,6 +60,7 @@ namespace DALRONO.Services.GuestManagement
         {
             return await _dbContext.GuestRegistrations
                 .Include(r => r.FinancialYear)
+                .Include(r => r.AccompanyingMembers)
                 .Where(r => r.GuestProfileId == profileId)
                 .OrderByDescending(r => r.Id)
                 .FirstOrDefaultAsync();
