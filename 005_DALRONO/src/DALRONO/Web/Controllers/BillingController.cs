@@ -386,7 +386,7 @@ public class BillingController : Controller
     public IActionResult CollectGuestDeposit(long? stayId = null)
     {
         // Redirect to the in-house guest management screen (RoomStay > ExtendStay)
-        return RedirectToAction("ExtendStay", "RoomStay", new { stayId = stayId, returnTo = "Billing" });
+        return RedirectToAction("ExtendStay", "RoomStay", new { stayId = stayId, source = "Billing" });
     }
 
     [HttpPost]
