@@ -95,10 +95,11 @@ namespace DALRONO.Tests
                 var room = host.Db(db => db.Rooms.First(r => r.RoomNumber == "102").Id);
                 return await sp.GetRequiredService<IRoomStayService>().CheckInGuestAsync(room, reg.Id, 600m, 600m, 1, 1, null);
             });
-            await WebTestHost.PostForm(client, "/Billing/CreateReceipt", "/Billing/CollectGuestDeposit", new()
+            var posted = await WebTestHost.PostForm(client, "/Billing/CreateReceipt", "/Billing/CollectGuestDeposit", new()
             {
                 ["StayId"] = stay.Id.ToString(), ["DepositType"] = "RoomAdvance", ["DepositAmount"] = "1200", ["PaymentMode"] = "Cash", ["CollectDepositNow"] = "true"
             });
+            Assert.StartsWith("/Billing/ReceiptPrint/", posted.Headers.Location!.ToString());
             Assert.Equal(1800m, host.Db(db => db.RoomStays.Find(stay.Id)!.AdvancePaid));
         }
 
