@@ -233,7 +233,7 @@ public class MasterDataService : IMasterDataService
         // enough to force a soft delete.
         if (!hasHistory)
         {
-            hasHistory = await _dbContext.ReservationRoomAllocations.AnyAsync(a => a.RoomId == id);
+            hasHistory = await _dbContext.ReservationRoomAllocations.AnyAsync(a => a.RoomId == id) || await _dbContext.Halls.AnyAsync(h => h.RoomId == id);
         }
 
         // Rows with stays or reservation allocations are only marked inactive, so foreign keys
@@ -289,7 +289,7 @@ public class MasterDataService : IMasterDataService
             bool hasHistory = await _dbContext.RoomStays.AnyAsync(s => s.RoomId == room.Id);
             if (!hasHistory)
             {
-                hasHistory = await _dbContext.ReservationRoomAllocations.AnyAsync(a => a.RoomId == room.Id);
+                hasHistory = await _dbContext.ReservationRoomAllocations.AnyAsync(a => a.RoomId == room.Id) || await _dbContext.Halls.AnyAsync(h => h.RoomId == room.Id);
             }
 
             if (hasHistory)
