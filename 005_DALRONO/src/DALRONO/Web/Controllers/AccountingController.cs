@@ -165,13 +165,27 @@ namespace DALRONO.Web.Controllers
                 var userId = HttpContext.Session.GetInt32("UserId") ?? 1;
                 var shiftId = HttpContext.Session.GetInt32("ActiveShiftId") is int aId ? (long?)aId : null;
 
+                string? billUrl = null;
+                if (model.ScannedBillUpload != null && model.ScannedBillUpload.Length > 0)
+                {
+                    var uploadsFolder = Path.Combine(_env.WebRootPath, "uploads", "vouchers");
+                    Directory.CreateDirectory(uploadsFolder);
+                    var fileName = $"{Guid.NewGuid():N}_{Path.GetFileName(model.ScannedBillUpload.FileName)}";
+                    var filePath = Path.Combine(uploadsFolder, fileName);
+                    using (var fs = new FileStream(filePath, FileMode.Create))
+                    {
+                        await model.ScannedBillUpload.CopyToAsync(fs);
+                    }
+                    billUrl = "/uploads/vouchers/" + fileName;
+                }
+
                 var v = await _accountingService.CreateSimpleReceiptVoucherAsync(
                     model.PartyName,
                     model.PrimaryLedgerId,
                     model.Amount,
                     model.PaymentModeLedgerId,
                     model.ReferenceDocNo,
-                    null,
+                    billUrl,
                     model.Narration,
                     userId,
                     shiftId);
@@ -506,8 +520,8 @@ namespace DALRONO.Web.Controllers
         {
             try
             {
-                var (groupsCreated, ledgersCreated, ledgersUpdated) = await _accountingService.SyncTallyChartOfAccountsAsync(false);
-                TempData["SuccessMessage"] = $"Tally Chart of Accounts & Balances synced successfully! (Groups created: {groupsCreated}, Ledgers created: {ledgersCreated}, Ledgers updated: {ledgersUpdated})";
+                var (created, updated, duplicatesRemoved) = await _accountingService.SyncTallyChartOfAccountsAsync(false);
+                TempData["SuccessMessage"] = $"Tally Chart of Accounts & Balances synced successfully! (Groups and ledgers created: {created}, Ledgers updated: {updated}, Duplicates removed: {duplicatesRemoved})";
             }
             catch (Exception ex)
             {
@@ -540,7 +554,7 @@ namespace DALRONO.Web.Controllers
                 var shiftId = HttpContext.Session.GetInt32("ActiveShiftId") is int aId ? (long?)aId : null;
 
                 using var stream = excelFile.OpenReadStream();
-                var (processed, imported, skipped, errors) = await _accountingService.ImportVouchersFromExcelAsync(stream, userId, shiftId);
+                var (imported, failed, skipped, errors) = await _accountingService.ImportVouchersFromExcelAsync(stream, userId, shiftId);
 
                 if (imported == 0 && errors.Any())
                 {
@@ -548,7 +562,7 @@ namespace DALRONO.Web.Controllers
                     return RedirectToAction(nameof(Index));
                 }
 
-                var successMsg = $"Excel voucher import completed! Processed {processed} rows: {imported} vouchers posted, {skipped} duplicates skipped.";
+                var successMsg = $"Excel voucher import completed! Processed {imported + failed + skipped} rows: {imported} vouchers posted, {skipped} duplicates skipped, {failed} failed.";
                 if (errors.Any())
                 {
                     successMsg += $" Warnings ({errors.Count}): {string.Join("; ", errors.Take(5))}";
