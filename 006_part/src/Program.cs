@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 
@@ -279,6 +280,7 @@ static void ApplyUpdate(string zipPath, string targetDir, string newVersion)
         if (relativePath.StartsWith($"Updates{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase)) continue;
         if (relativePath.Equals("DALRONO.Agent.exe", StringComparison.OrdinalIgnoreCase)) continue;
         if (relativePath.Equals("DALRONO.Agent.dll", StringComparison.OrdinalIgnoreCase)) continue;
+        if (relativePath.Equals("DALRONO.Agent", StringComparison.OrdinalIgnoreCase)) continue; // the Agent's own executable on Linux (busy while it runs)
 
         string destPath = Path.GetFullPath(Path.Combine(targetDir, relativePath));
         if (!destPath.StartsWith(Path.GetFullPath(targetDir), StringComparison.OrdinalIgnoreCase)) continue;
