@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace DALRONO.Core.Entities;
 
@@ -66,4 +67,9 @@ public class Room
 
     public string? Remarks { get; set; }
     public DateTime UpdatedAt { get; set; } = DateTime.Now;
+
+    // Filled by the room board (RoomStay/Index) for display; not stored.
+    [NotMapped] public string? ActiveGuestPhoto { get; set; }
+    [NotMapped] public string? ActiveRegistrationNumber { get; set; }
+    [NotMapped] public string? RecurringAlert { get; set; }
 }

@@ -118,7 +118,7 @@ namespace DALRONO.Web.Controllers
                 SecurityDepositAmount = 0.00m,
                 DepositAmount = 0m,
                 PaymentMode = "Cash",
-                SourceContext = "RoomStay",
+                SourceContext = source,
                 ActiveInHouseStays = dtos
             };
 
@@ -262,9 +262,9 @@ namespace DALRONO.Web.Controllers
                     secToCollect,
                     model.PaymentMode ?? "Cash",
                     transRefCombined,
-                    receivedById: receivedById,
-                    shiftInstanceId: activeShiftId,
-                    reasonOrRemarks: model.ReasonOrRemarks);
+                    userId: receivedById,
+                    shiftId: activeShiftId,
+                    remarks: model.ReasonOrRemarks);
 
                 string successMsg = $"Stay for Room {model.RoomNumber} (Guest: {model.GuestName}) successfully updated! " +
                                     (model.AdditionalDays > 0 ? $"Extended by {model.AdditionalDays} day(s) until {updatedStay.ExpectedCheckOutTime:dd-MMM-yyyy hh:mm tt}. " : "") +

@@ -21,7 +21,7 @@ namespace DALRONO.Web.Controllers
             var targetDate = date ?? DateTime.Today;
 
             // 1. Fetch Today's New Arrivals (Pre-Rooming)
-            var pending = await _db.ReservationBookings
+            var pending = await _dbContext.Reservations
                 .Include(r => r.RoomAllocations).ThenInclude(ra => ra.Room)
                 .Include(r => r.PreferredRoomType)
                 .Where(r => r.CheckInDate.Date == targetDate.Date && 
@@ -88,7 +88,7 @@ namespace DALRONO.Web.Controllers
             }).ToList();
 
             // 2. Query Rooms
-            var roomsQuery = (await _db.Rooms.Include(r => r.RoomType).ToListAsync()).AsEnumerable();
+            var roomsQuery = (await _dbContext.Rooms.Include(r => r.RoomType).ToListAsync()).AsEnumerable();
             // An empty or unrecognised status string makes TryParse fail, and then no status
             // filter is applied. The same flag decides whether StatusFilter is sent back to the
             // view.
@@ -108,13 +108,13 @@ namespace DALRONO.Web.Controllers
             var occupiedRoomIds = allRooms.Where(r => r.Status == RoomStatus.Occupied).Select(r => r.Id).ToList();
             // Availability is always looked up for targetDate alone. The range dates below are
             // used only to decide whether to filter on that result.
-            var roomsForAvailabilityList = await _roomService.GetAllRoomsForAvailabilityAsync(targetDate);
+            var roomsForAvailabilityList = await _reservationService.CheckRoomsAvailabilityAsync(targetDate, targetDate.AddDays(1));
             // Rows with RoomId 0 or less are dropped, and when a room appears more than once the
             // first row wins, so ToDictionary cannot throw on a duplicate key.
-            var roomAvailabilityMap = roomsForAvailabilityList.Where(r => r.RoomId > 0)
-                                                             .GroupBy(r => r.RoomId)
+            var roomAvailabilityMap = roomsForAvailabilityList.Where(r => r.Room.Id > 0)
+                                                             .GroupBy(r => r.Room.Id)
                                                              .Select(g => g.First())
-                                                             .ToDictionary(r => r.RoomId, r => (r.IsAvailable, r.ConflictDetails));
+                                                             .ToDictionary(r => r.Room.Id, r => (r.IsAvailable, r.ConflictingBookingDetails));
 
             // The filter applies only when both range ends are given; supplying just one of them
             // has no effect. A room missing from the availability map is removed as well.
@@ -130,7 +130,7 @@ namespace DALRONO.Web.Controllers
             if (minRate.HasValue) allRooms = allRooms.Where(r => r.CurrentRatePerDay >= minRate.Value).ToList();
             if (maxRate.HasValue) allRooms = allRooms.Where(r => r.CurrentRatePerDay <= maxRate.Value).ToList();
 
-            var activeStays = (await _db.RoomStays.Include(rs => rs.Room).Include(rs => rs.GuestRegistration).ThenInclude(gr => gr.GuestProfile)
+            var activeStays = (await _dbContext.RoomStays.Include(rs => rs.Room).Include(rs => rs.GuestRegistration).ThenInclude(gr => gr.GuestProfile)
                                             .Where(rs => rs.Status == StayBillingStatus.Active && occupiedRoomIds.Contains(rs.RoomId)).ToListAsync())
                                             .GroupBy(s => s.RoomId).ToDictionary(g => g.Key, g => g.First());
 
@@ -138,13 +138,13 @@ namespace DALRONO.Web.Controllers
             // guest is read straight from that registration so the card still shows who is in the
             // room.
             var orphanRegIds = allRooms.Where(r => r.Status == RoomStatus.Occupied && !activeStays.ContainsKey(r.Id) && r.CurrentRegistrationId.HasValue).Select(r => r.CurrentRegistrationId!.Value).ToList();
-            var orphanRegs = orphanRegIds.Any() ? await _db.GuestRegistrations.Include(g => g.GuestProfile).Where(g => orphanRegIds.Contains(g.Id)).ToDictionaryAsync(g => g.Id, g => g) : new Dictionary<long, GuestRegistration>();
+            var orphanRegs = orphanRegIds.Any() ? await _dbContext.GuestRegistrations.Include(g => g.GuestProfile).Where(g => orphanRegIds.Contains(g.Id)).ToDictionaryAsync(g => g.Id, g => g) : new Dictionary<long, GuestRegistration>();
 
             // Permission check
-            var canUndoCheckOutPermission = await _permissionService.CheckPermissionAsync("CanUndoCheckOut");
+            var canUndoCheckOutPermission = await _userService.HasPermissionAsync(GetCurrentUserId(), "CheckOut", "Delete");
 
             // Fetch today's checked-out rooms (RoomStays checked out today in targetDate's calendar date)
-            var todayCheckOuts = await _db.RoomStays.Include(rs => rs.Room).ThenInclude(r => r.RoomType)
+            var todayCheckOuts = await _dbContext.RoomStays.Include(rs => rs.Room).ThenInclude(r => r.RoomType)
                                             .Include(rs => rs.GuestRegistration).ThenInclude(gr => gr.GuestProfile)
                                             .Where(rs => rs.Status == StayBillingStatus.CheckedOut &&
                                                          rs.ActualCheckOutTime.HasValue &&
@@ -271,9 +271,9 @@ namespace DALRONO.Web.Controllers
                 "reservedStatus" => roomCards.OrderBy(r => r.Status == RoomStatus.Reserved ? 0 : 1).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "acFirst" => roomCards.OrderByDescending(r => r.HasAC).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "floorAsc" => roomCards.OrderBy(r => r.Floor).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
-                "roomNumberAsc" => roomCards.OrderBy(r => GetRoomSortKey(r.RoomNumber).SortInt).ThenBy(r => GetRoomSortKey(r.RoomNumber).SortStr).ToList(),
-                "roomNumberDesc" => roomCards.OrderByDescending(r => GetRoomSortKey(r.RoomNumber).SortInt).ThenBy(r => GetRoomSortKey(r.RoomNumber).SortStr).ToList(),
-                _ => roomCards.OrderBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ThenBy(r => GetRoomSortKey(r.RoomNumber).SortInt).ToList()
+                "roomNumberAsc" => roomCards.OrderBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenBy(r => GetRoomSortKey(r.RoomNumber).Full).ToList(),
+                "roomNumberDesc" => roomCards.OrderByDescending(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenBy(r => GetRoomSortKey(r.RoomNumber).Full).ToList(),
+                _ => roomCards.OrderBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList()
             };
 
             // A pre-allocated Available room counts under Reserved, not Available, which matches
@@ -285,10 +285,10 @@ namespace DALRONO.Web.Controllers
             // A room with Reserved status that is also pre-allocated is counted only once.
             var reservedCount = allRooms.Count(r => r.Status == RoomStatus.Reserved || todayPreAllocatedMap.ContainsKey(r.Id));
 
-            var myWorkerName = _userContext.GetCurrentUser().WorkerName ?? "";
+            var currentUser = await _userService.GetUserByIdAsync(GetCurrentUserId());
+            var myWorkerName = currentUser?.FullName ?? "";
             bool isAdminUser =
-                _userContext.HasRole("Administrator") ||
-                _userContext.HasRole("DGM Administrator");
+                currentUser?.Role?.Name is "Admin" or "SuperAdmin";
 
             var vm = new TodayViewModel
             {
@@ -312,7 +312,7 @@ namespace DALRONO.Web.Controllers
                 ReservedCount = reservedCount,
                 IsAdmin = isAdminUser,
                 CurrentManagerName = myWorkerName,
-                RoomTypesFilterList = _availability.GetAvailableCategories(allRooms),
+                RoomTypesFilterList = allRooms.Where(r => r.RoomType != null).Select(r => r.RoomType!).DistinctBy(t => t.Id).Select(t => new SelectListItem(t.Name, t.Id.ToString())).ToList(),
                 FloorsFilterList = allRooms.Where(r => !string.IsNullOrWhiteSpace(r.Floor))
                                            .Select(r => r.Floor!)
                                            .Distinct()

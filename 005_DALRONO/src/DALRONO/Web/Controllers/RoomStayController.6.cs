@@ -47,11 +47,9 @@ public partial class RoomStayController : Controller
         // 2. Fetch upcoming or same-day check-ins
         var today = DateTime.Today;
         var activeReservations = await _reservationService.GetActiveReservationsForDateAsync(today);
-        // A reservation matches on the room number string or on its semicolon-separated id list,
-        // e.g. "3;12;" splits to "3","12" and matches room id 12 but not 1; only the first match
-        // is used.
-        var reservationBooking = activeReservations.FirstOrDefault(b => b.AssignedRoomNumbers == room.RoomNumber || 
-                                                                       b.AssignedRoomIds.Split(';', StringSplitOptions.RemoveEmptyEntries).Contains(room.Id.ToString()));
+        // A reservation matches when one of its room allocations is this room; only the first
+        // match is used.
+        var reservationBooking = activeReservations.FirstOrDefault(b => b.RoomAllocations.Any(a => a.RoomId == room.Id));
 
         // 3. Fetch today's checkouts
         var todaysCheckouts = await _roomStayService.GetTodayCheckedOutStaysAsync();

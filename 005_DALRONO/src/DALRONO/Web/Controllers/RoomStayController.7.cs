@@ -70,19 +70,15 @@ namespace DALRONO.Web.Controllers
             var unallocDemand = new Dictionary<int, int>(); // RoomTypeId -> NumRooms
             var todayReservationDtos = todayReservations.Select(r => new TodayReservationDto
             {
-                Id = r.Id,
-                BookingNumberFormatted = r.BookingNumberFormatted,
+                BookingId = r.Id,
+                BookingNumber = r.BookingNumberFormatted,
                 OrganizerName = r.OrganizerName,
-                OrganizerMobile = r.OrganizerMobile,
-                RoomCategories = r.RoomCategories,
-                NumRooms = r.NumRooms,
-                NumGuests = r.NumGuests,
-                Adults = r.Adults,
-                FromDate = r.FromDate,
-                ToDate = r.ToDate,
-                EventOrPurposeName = r.EventOrPurposeName,
-                Additional = r.Additional,
-                Status = r.Status
+                ContactNumber = r.ContactNumber,
+                PreferredRoomTypeName = r.PreferredRoomType?.Name,
+                ReservedRoomsCount = r.ReservedRoomsCount,
+                CheckInDate = r.CheckInDate,
+                CheckOutDate = r.CheckOutDate,
+                Purpose = r.EventOrPurposeName
             }).ToList();
 
             // Calculate Room Availability Logic for the requested Date Range
@@ -300,16 +296,12 @@ namespace DALRONO.Web.Controllers
                 RoomId = s.RoomId,
                 RoomNumber = s.Room?.RoomNumber ?? "-",
                 GuestName = s.GuestRegistration?.GuestProfile?.FullName ?? "Guest",
-                GuestMobile = s.GuestRegistration?.GuestProfile?.PrimaryMobile,
+                Mobile = s.GuestRegistration?.GuestProfile?.MobileNumber,
                 CheckInTime = s.ActualCheckInTime,
-                ExpectedCheckOutTime = s.ExpectedCheckOutTime,
-                ActualCheckOutTime = s.ActualCheckOutTime?.ToString("dd-MMM hh:mm tt") ?? "-",
-                TotalDays = s.TotalDays,
-                TotalAmount = s.TotalAmount,
-                StaysCount = s.GuestRegistration?.RoomStays?.Count ?? 0,
-                IsLateCheckOut = s.WasLateCheckout,
-                Status = s.Status,
-                RegistrationId = s.GuestRegistrationId,
+                CheckOutTime = s.ActualCheckOutTime ?? DateTime.Now,
+                DaysStayed = s.NumberOfDaysStayed,
+                TotalBill = s.NetTotalAmount,
+                RegNumber = s.GuestRegistration?.RegistrationNumberFormatted ?? "",
                 StayId = s.Id
             }).ToList();
 
@@ -336,9 +328,9 @@ namespace DALRONO.Web.Controllers
 
                 // Resolve guest details robustly
                 string? resolvedGuestName = r.CurrentGuestName;
-                string? resolvedGuestMobile = r.CurrentGuestMobile;
+                string? resolvedGuestMobile = null;
                 long? resolvedRegId = r.CurrentRegistrationId;
-                DateTime? resolvedChkIn = r.CheckInTime;
+                DateTime? resolvedChkIn = r.CurrentCheckInTime;
                 DateTime? resolvedChkOut = r.ExpectedCheckOutTime;
                 string? resolvedRemarks = r.Remarks;
 
@@ -350,7 +342,7 @@ namespace DALRONO.Web.Controllers
                     if (activeStaysMap.TryGetValue(r.Id, out var activeStay))
                     {
                         resolvedGuestName = activeStay.GuestRegistration?.GuestProfile?.FullName ?? resolvedGuestName;
-                        resolvedGuestMobile = activeStay.GuestRegistration?.GuestProfile?.PrimaryMobile ?? resolvedGuestMobile;
+                        resolvedGuestMobile = activeStay.GuestRegistration?.GuestProfile?.MobileNumber ?? resolvedGuestMobile;
                         resolvedRegId = activeStay.GuestRegistrationId;
                         resolvedChkIn = activeStay.ActualCheckInTime;
                         resolvedChkOut = activeStay.ExpectedCheckOutTime;
@@ -358,10 +350,10 @@ namespace DALRONO.Web.Controllers
                     else if (orphanRegs.TryGetValue(r.CurrentRegistrationId ?? 0, out var orphan))
                     {
                         resolvedGuestName = orphan.GuestProfile?.FullName ?? resolvedGuestName;
-                        resolvedGuestMobile = orphan.GuestProfile?.PrimaryMobile ?? resolvedGuestMobile;
+                        resolvedGuestMobile = orphan.GuestProfile?.MobileNumber ?? resolvedGuestMobile;
                         resolvedRegId = orphan.Id;
-                        resolvedChkIn = orphan.CheckInDate;
-                        resolvedChkOut = orphan.ExpectedCheckOutDate;
+                        resolvedChkIn = orphan.CheckInDateTime;
+                        resolvedChkOut = orphan.ExpectedCheckOutDateTime;
                     }
                     // Fallback for Legacy Migrated Tenants in Remarks
                     else if (!string.IsNullOrWhiteSpace(resolvedRemarks) && resolvedRemarks.Contains("Guest: "))
@@ -382,11 +374,11 @@ namespace DALRONO.Web.Controllers
                     RoomTypeName = r.RoomType?.Name ?? "Standard",
                     RoomTypeNameHindi = r.RoomType?.NameHindi ?? "मानक कमरा",
                     Status = resolvedStatus,
-                    CurrentGuestName = resolvedGuestName,
-                    CurrentGuestMobile = resolvedGuestMobile,
-                    CurrentRegistrationId = resolvedRegId,
+                    GuestName = resolvedGuestName,
+                    GuestMobile = resolvedGuestMobile,
+                    RegistrationId = resolvedRegId,
                     CheckInTime = resolvedChkIn,
-                    ExpectedCheckOutTime = resolvedChkOut,
+                    ExpectedCheckOut = resolvedChkOut,
                     Remarks = resolvedRemarks,
                     TodayAllocationInfo = res != null ? $"{res.OrganizerName} ({res.EventOrPurposeName})" : null,
                     TodayReservationId = res?.Id,
@@ -395,9 +387,8 @@ namespace DALRONO.Web.Controllers
                     IsSpecialRoom = r.RoomType?.Name?.Contains("VIP", StringComparison.OrdinalIgnoreCase) == true ||
                                     r.RoomType?.Name?.Contains("Deluxe", StringComparison.OrdinalIgnoreCase) == true ||
                                     r.RoomType?.Name?.Contains("Suite", StringComparison.OrdinalIgnoreCase) == true,
-                    IsAvailableInDate = availInfo.IsAvailable,
-                    VacancyReason = availInfo.Reason,
-                    LastTemplateRoomId = r.LastCheckoutRoomId,
+                    IsAvailableForDateRange = availInfo.IsAvailable,
+                    DateRangeConflictDetails = availInfo.Reason,
                     DisplayOrder = r.DisplayOrder
                 };
             }).ToList();
@@ -408,8 +399,8 @@ namespace DALRONO.Web.Controllers
             // the key. An unknown sortBy falls to the default ordering.
             roomCards = sortBy switch
             {
-                "RoomNoAsc" => roomCards.OrderBy(r => GetRoomSortKey(r.RoomNumber).prefix).ThenBy(r => GetRoomSortKey(r.RoomNumber).suffix).ToList(),
-                "RoomNoDesc" => roomCards.OrderByDescending(r => GetRoomSortKey(r.RoomNumber).prefix).ThenByDescending(r => GetRoomSortKey(r.RoomNumber).suffix).ToList(),
+                "RoomNoAsc" => roomCards.OrderBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenBy(r => GetRoomSortKey(r.RoomNumber).Full).ToList(),
+                "RoomNoDesc" => roomCards.OrderByDescending(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenByDescending(r => GetRoomSortKey(r.RoomNumber).Full).ToList(),
                 "RateAsc" => roomCards.OrderBy(r => r.BaseDailyRate).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "RateDesc" => roomCards.OrderByDescending(r => r.BaseDailyRate).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "BedsDesc" => roomCards.OrderByDescending(r => r.BedCapacity).ThenByDescending(r => r.BaseDailyRate).ToList(),
@@ -422,7 +413,7 @@ namespace DALRONO.Web.Controllers
                 "StatusReserved" => roomCards.OrderBy(r => r.Status == RoomStatus.Reserved ? 0 : 1).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "AmenityAcFirst" => roomCards.OrderByDescending(r => r.HasAC).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
                 "FloorAsc" => roomCards.OrderBy(r => r.Floor).ThenBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ToList(),
-                _ => roomCards.OrderBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ThenBy(r => GetRoomSortKey(r.RoomNumber).prefix).ToList()
+                _ => roomCards.OrderBy(r => r.DisplayOrder > 0 ? r.DisplayOrder : 999999).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList()
             };
 
             // Calculate Dashboard Counts based ON THE UNFILTERED LIST to keep KPI metrics stable

@@ -52,17 +52,17 @@ public partial class RoomStayController : Controller
         bool onlyAvailableInDates = false,
         string? sortBy = "IndexAsc")
     {
-        var roomTypes = await _masterDataService.GetAllRoomTypesAsync();
-        var amenities = await _masterDataService.GetAllHotelAmenitiesAsync();
+        var roomTypes = await _masterDataService.GetRoomTypesAsync();
+        var amenities = await _masterDataService.GetChargesAsync();
 
         var query = _dbContext.Rooms
             .Include(r => r.RoomType)
             .Where(r => r.IsActive);
 
         // 1. Floor Filter
-        if (!string.Equals(floor, "All", StringComparison.OrdinalIgnoreCase) && decimal.TryParse(floor, out var floorNum))
+        if (!string.Equals(floor, "All", StringComparison.OrdinalIgnoreCase))
         {
-            query = query.Where(r => r.Floor == floorNum);
+            query = query.Where(r => r.Floor == floor);
         }
 
         // 2. Room Type Category Filter
@@ -74,7 +74,7 @@ public partial class RoomStayController : Controller
         // 3. Custom Bed Capacity Filter
         if (beds.HasValue && beds.Value > 0)
         {
-            query = query.Where(r => r.RoomType != null && r.RoomType.DefaultCapacity == beds.Value);
+            query = query.Where(r => r.RoomType != null && r.RoomType.DefaultBedCapacity == beds.Value);
         }
 
         // 4. Search Room No Filter
@@ -83,17 +83,17 @@ public partial class RoomStayController : Controller
             var term = searchRoomNo.Trim().ToLowerInvariant();
             query = query.Where(r => r.RoomNumber.ToLower().Contains(term) ||
                                      (r.RoomType != null && r.RoomType.Name.ToLower().Contains(term)) ||
-                                     (r.Amenities != null && r.Amenities.ToLower().Contains(term)));
+                                     (r.Remarks != null && r.Remarks.ToLower().Contains(term)));
         }
 
         // 5. Free Text Amenity Filter
         if (!string.Equals(amenity, "All", StringComparison.OrdinalIgnoreCase))
         {
             var amenityTerm = amenity.Trim().ToLowerInvariant();
-            query = query.Where(r => (r.Amenities != null && r.Amenities.ToLower().Contains(amenityTerm)) ||
-                                     (r.AmenityAc && amenityTerm == "ac") ||
-                                     (r.AmenityGeyser && amenityTerm == "geyser") ||
-                                     (r.AmenityCooler && amenityTerm == "cooler"));
+            query = query.Where(r => (r.Remarks != null && r.Remarks.ToLower().Contains(amenityTerm)) ||
+                                     (r.RoomType != null && r.RoomType.Name.Contains("AC") && !r.RoomType.Name.Contains("Non-AC") && amenityTerm == "ac") ||
+                                     (r.RoomType != null && r.RoomType.Name.ToLower().Contains("geyser") && amenityTerm == "geyser") ||
+                                     (r.RoomType != null && r.RoomType.Name.ToLower().Contains("cooler") && amenityTerm == "cooler"));
         }
 
         // 6. Custom Room Status Filter
@@ -131,7 +131,7 @@ public partial class RoomStayController : Controller
                              ((st.Status == StayBillingStatus.CheckedOut || st.Status == StayBillingStatus.Settled ||
                                st.Status == StayBillingStatus.RefundPending || st.Status == StayBillingStatus.RefundCompleted)
                               && (st.ActualCheckOutTime == null || st.ActualCheckOutTime > DateTime.Now))) &&
-                            (startDate < st.ActualCheckInTime.Date.AddDays(Math.Max(1, st.EstimatedDays)).AddHours(12) &&
+                            (startDate < st.ActualCheckInTime.Date.AddDays(Math.Max(1, st.NumberOfDaysStayed)).AddHours(12) &&
                              endDate > st.ActualCheckInTime.Date.AddHours(12)))
                 .Select(st => st.RoomId)
                 .Distinct()
@@ -145,16 +145,16 @@ public partial class RoomStayController : Controller
         // 9. Sorting
         filteredRooms = sortBy switch
         {
-            "IndexDesc" => filteredRooms.OrderByDescending(r => r.IndexNumber).ToList(),
-            "RoomNoAsc" => filteredRooms.OrderBy(r => r.SortNumericValue).ThenBy(r => r.RoomNumber).ToList(),
-            "RoomNoDesc" => filteredRooms.OrderByDescending(r => r.SortNumericValue).ThenByDescending(r => r.RoomNumber).ToList(),
+            "IndexDesc" => filteredRooms.OrderByDescending(r => r.DisplayOrder).ToList(),
+            "RoomNoAsc" => filteredRooms.OrderBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenBy(r => r.RoomNumber).ToList(),
+            "RoomNoDesc" => filteredRooms.OrderByDescending(r => GetRoomSortKey(r.RoomNumber).Prefix).ThenByDescending(r => r.RoomNumber).ToList(),
             "RateAsc" => filteredRooms.OrderBy(r => r.CurrentRatePerDay).ToList(),
             "RateDesc" => filteredRooms.OrderByDescending(r => r.CurrentRatePerDay).ToList(),
-            "StatusAsc" => filteredRooms.OrderBy(r => r.Status).ThenBy(r => r.SortNumericValue).ToList(),
-            "StatusDesc" => filteredRooms.OrderByDescending(r => r.Status).ThenBy(r => r.SortNumericValue).ToList(),
-            "FloorAsc" => filteredRooms.OrderBy(r => r.Floor).ThenBy(r => r.SortNumericValue).ToList(),
-            "FloorDesc" => filteredRooms.OrderByDescending(r => r.Floor).ThenBy(r => r.SortNumericValue).ToList(),
-            _ => filteredRooms.OrderBy(r => r.IndexNumber).ToList() // Default: Index Asc (Room No)
+            "StatusAsc" => filteredRooms.OrderBy(r => r.Status).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList(),
+            "StatusDesc" => filteredRooms.OrderByDescending(r => r.Status).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList(),
+            "FloorAsc" => filteredRooms.OrderBy(r => r.Floor).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList(),
+            "FloorDesc" => filteredRooms.OrderByDescending(r => r.Floor).ThenBy(r => GetRoomSortKey(r.RoomNumber).Prefix).ToList(),
+            _ => filteredRooms.OrderBy(r => r.DisplayOrder).ToList() // Default: Index Asc (Room No)
         };
 
         // Populate Guest Summary Info for occupied/reserved rooms
@@ -166,8 +166,7 @@ public partial class RoomStayController : Controller
 
         var activeReservations = await _dbContext.Reservations
             .Where(r => r.Status == ReservationStatus.CheckedIn &&
-                        r.ActualCheckInDateTime == null &&
-                        r.CheckInDate.Date <= DateTime.Now.Date.AddDays(r.ExpectedNights > 0 ? r.ExpectedNights : 1))
+                        r.CheckInDate.Date <= DateTime.Now.Date.AddDays(r.TotalDays > 0 ? r.TotalDays : 1))
             .ToListAsync();
 
         var todayDateVal = DateTime.Now.Date;
@@ -176,12 +175,12 @@ public partial class RoomStayController : Controller
             var stay = activeStays.FirstOrDefault(s => s.RoomId == fr.Id);
             if (stay != null && stay.GuestRegistration != null && stay.GuestRegistration.GuestProfile != null)
             {
-                fr.ActiveGuestName = stay.GuestRegistration.GuestProfile.FullName;
+                fr.CurrentGuestName = stay.GuestRegistration.GuestProfile.FullName;
                 fr.ActiveGuestPhoto = stay.GuestRegistration.GuestProfile.PhotoBase64;
-                fr.ActiveCheckInTime = stay.ActualCheckInTime;
-                fr.ActiveExpectedOutDate = stay.ExpectedCheckOutDate;
+                fr.CurrentCheckInTime = stay.ActualCheckInTime;
+                fr.ExpectedCheckOutTime = stay.ExpectedCheckOutTime;
                 fr.ActiveRegistrationNumber = stay.GuestRegistration.RegistrationNumberFormatted;
-                fr.GuestRegId = stay.GuestRegistrationId;
+                fr.CurrentRegistrationId = stay.GuestRegistrationId;
 
                 // Check Occupancy / Deposit Due Status
                 bool hasRegAdvance = stay.AdvancePaid > 0;
@@ -206,13 +205,13 @@ public partial class RoomStayController : Controller
                 var resMatch = activeReservations.FirstOrDefault(r => r.PreferredRoomTypeId == fr.RoomTypeId);
                 if (resMatch != null)
                 {
-                    fr.ActiveGuestName = resMatch.OrganizerName;
-                    fr.ActiveCheckInTime = resMatch.CheckInDate;
-                    fr.ActiveExpectedOutDate = resMatch.CheckInDate.AddDays(Math.Max(1, resMatch.ExpectedNights));
+                    fr.CurrentGuestName = resMatch.OrganizerName;
+                    fr.CurrentCheckInTime = resMatch.CheckInDate;
+                    fr.ExpectedCheckOutTime = resMatch.CheckInDate.AddDays(Math.Max(1, resMatch.TotalDays));
                     fr.ActiveRegistrationNumber = resMatch.BookingNumberFormatted;
 
                     bool isDemoRoom = string.Equals(fr.RoomNumber, "Demo", StringComparison.OrdinalIgnoreCase);
-                    bool isOvertime = todayDateVal > resMatch.CheckInDate.AddDays(Math.Max(1, resMatch.ExpectedNights)).Date;
+                    bool isOvertime = todayDateVal > resMatch.CheckInDate.AddDays(Math.Max(1, resMatch.TotalDays)).Date;
                     bool needsDeposit = resMatch.AdvanceDepositPaid <= 0;
 
                     fr.RecurringAlert = (isOvertime || needsDeposit || isDemoRoom) ? "DEPOSIT DUE" : "NORMAL";
@@ -259,7 +258,7 @@ public partial class RoomStayController : Controller
 
     // GET: /RoomStay/CheckIn?roomId=5
     [HttpGet]
-    public async Task<IActionResult> CheckIn(int roomId, long? guestRegistrationId = null, long? reservationId = null)
+    public async Task<IActionResult> CheckIn(int roomId, long? guestRegistrationId = null, [FromQuery(Name = "bookingId")] long? reservationId = null)
     {
         var room = await _dbContext.Rooms
             .Include(r => r.RoomType)
@@ -431,6 +430,7 @@ public partial class RoomStayController : Controller
         return View(vm);
     }
 
+#if OLDER_CHECKIN_POST // the built CheckIn POST is the fuller one in RoomStayController.5.cs
     // POST: /RoomStay/CheckIn
     [HttpPost]
     [ValidateAntiForgeryToken]
@@ -500,6 +500,7 @@ public partial class RoomStayController : Controller
             return View(model);
         }
     }
+#endif
 
     // GET: /RoomStay/CheckOut?stayId=123
     [HttpGet]
@@ -650,8 +651,8 @@ public partial class RoomStayController : Controller
                 stayId: model.StayId,
                 damageItems: damageItems,
                 damageRemarks: model.DamageRemarks?.Trim(),
-                currentUserId: activeUserId,
-                currentShiftId: currentShiftId,
+                checkOutUserId: activeUserId,
+                shiftId: currentShiftId,
                 adjustmentItems: adjustmentItems,
                 adjustmentRemarks: model.AdjustmentRemarks,
                 paymentMode: model.PaymentMode,

@@ -7,7 +7,7 @@ namespace DALRONO.Web.Models;
 /// <summary>
 /// Check-in form. Amounts shown before posting come from the computed properties below.
 /// </summary>
-public class CheckInViewModel
+public partial class CheckInViewModel
 {
     public string RoomNumber { get; set; } = string.Empty;
     public string RoomTypeName { get; set; } = string.Empty;

@@ -186,15 +186,15 @@ namespace DALRONO.Web.Models
         public int UnallocatedCategoryReservedCount { get; set; }
         public string? CategoryReservationNotice { get; set; }
         /// <summary>
-        /// Uses long to match GuestRegistration ids; the stay and room ids are int.
+        /// Uses long to match GuestRegistration and RoomStay ids; room ids are int.
         /// </summary>
         public long? RegistrationId { get; set; }
-        public int? ActiveStayId { get; set; }
+        public long? ActiveStayId { get; set; }
         /// <summary>
         /// Nullable here even though the Today action always fills it from the room.
         /// </summary>
         public int? RoomTypeId { get; set; }
-        public int? TodayCheckedOutStayId { get; set; }
+        public long? TodayCheckedOutStayId { get; set; }
         public string? TodayCheckedOutGuestName { get; set; }
         public DateTime? TodayCheckedOutTime { get; set; }
         /// <summary>
@@ -202,6 +202,9 @@ namespace DALRONO.Web.Models
         /// that checked out today.
         /// </summary>
         public bool CanUndoCheckOut { get; set; }
+        public string? TodayAllocationInfo { get; set; }
+        public long? TodayReservationId { get; set; }
+        public bool IsSpecialRoom { get; set; }
     }
 
     // ============================================================
