@@ -137,13 +137,13 @@ namespace DALRONO.Core.Entities
         Active = 1,
         CheckedOut = 2,
         Cancelled = 3,
+        ExtendedOverstay = 4,
 
         // Other names the services, pages and tests use for an in-house and a settled stay.
         CheckedIn = Active,
         Ongoing = Active,
         InHouse = Active,
         Due = Active,
-        ExtendedOverstay = Active,
         Settled = CheckedOut,
         RefundPending = CheckedOut,
         RefundCompleted = CheckedOut

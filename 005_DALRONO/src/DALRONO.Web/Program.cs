@@ -80,10 +80,18 @@ if (app.Configuration.GetValue("OpenWindow", true))
     app.Lifetime.ApplicationStarted.Register(() =>
     {
         var url = app.Urls.First();
-        var window = Path.Combine(app.Environment.ContentRootPath, "../DALRONO.Desktop/bin/Debug/net48/DALRONO.Desktop.exe");
-        if (!File.Exists(window)) { DesktopLauncher.OpenBrowser(url); return; }
+        var window = new[] { AppContext.BaseDirectory, Path.Combine(app.Environment.ContentRootPath, "../DALRONO.Desktop/bin/Debug/net48") }
+            .Select(dir => Path.Combine(dir, "DALRONO.Desktop.exe")).FirstOrDefault(File.Exists);
         var args = $"\"{url}\" \"{app.Environment.WebRootPath}\"";
-        Process.Start(OperatingSystem.IsWindows() ? window : "mono", OperatingSystem.IsWindows() ? args : $"\"{window}\" {args}");
+        try
+        {
+            if (window == null) DesktopLauncher.OpenBrowser(url);
+            else Process.Start(OperatingSystem.IsWindows() ? window : "mono", OperatingSystem.IsWindows() ? args : $"\"{window}\" {args}");
+        }
+        catch (Exception ex)
+        {
+            app.Logger.LogWarning(ex, "Could not open a window; open {Url} in a browser.", url);
+        }
     });
 
 await app.RunAsync();
