@@ -72,6 +72,10 @@ namespace DALRONO.Tests
                 Assert.Equal(ShiftStatus.Abandoned, (await db.UserShifts.FindAsync(first.Id))!.Status);
                 Assert.Equal(second.Id, (await shifts.GetActiveShiftForUserAsync(3))!.Id);
                 await Assert.ThrowsAsync<InvalidOperationException>(() => shifts.RecordCollectionAsync(first.Id, "ShopRent", 100));
+                // A cash settlement receipt counts as a room settlement in the shift.
+                var billing = new DALRONO.Services.BillingManagement.BillingService(db, new DALRONO.Services.FinancialYearManagement.FinancialYearService(db), shifts);
+                await billing.IssueReceiptAsync("Guest", null, null, BillingHeadType.RoomRentSettlement, PaymentMode.Cash, null, new() { new ReceiptLineItem { Particulars = "Stay", Amount = 400 } }, 3, second.Id);
+                Assert.Equal(400m, (await db.UserShifts.FindAsync(second.Id))!.TotalRoomSettlementCollected);
 
                 var users = new UserService(db);
                 var op1 = await db.Users.SingleAsync(u => u.Username == "operator1");

@@ -92,7 +92,7 @@ namespace DALRONO.Services.ShiftManagement
             {
                 shift.TotalRoomAdvanceCollected += amount;
             }
-            else if (string.Equals(collectionType, "RoomSettlement", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(collectionType, "RoomSettlement", StringComparison.OrdinalIgnoreCase) || collectionType == nameof(BillingHeadType.RoomRentSettlement))
             {
                 shift.TotalRoomSettlementCollected += amount;
             }
