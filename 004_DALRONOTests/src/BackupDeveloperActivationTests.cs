@@ -72,6 +72,45 @@ namespace DALRONO.Tests
         }
 
         [Fact]
+        public async Task Developer_Telemetry_And_Profile_Sync_Reach_The_Stand_In_And_Rebind_Needs_The_Password()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var cloudDir = Directory.CreateTempSubdirectory("DALRONO_Cloud_").FullName;
+            var bin = AppContext.BaseDirectory.Replace("004_DALRONOTests", "stubs/CloudStandIn");
+            File.Copy(Path.Combine(bin, "../../../groups.json"), Path.Combine(cloudDir, "groups.json"));
+            using var cloud = System.Diagnostics.Process.Start("dotnet", $"{bin}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}");
+            try
+            {
+                using var host = new WebTestHost();
+                host.Db(db =>
+                {
+                    var config = db.DeveloperConfigs.Single();
+                    config.DeveloperServerUrl = url + "/api/app/control";
+                    config.GroupDetailsRemoteUrl = url + "/api/app/tenant/group-profile";
+                    config.GroupAddress = "";
+                    return db.SaveChanges();
+                });
+                var client = host.Browser();
+                await WebTestHost.PostForm(client, "/Developer/Login", "/Developer/Login", new() { ["Password"] = "Dev@DALRONO#2026" });
+                for (int i = 0; i < 50 && !(await client.GetStringAsync("/Developer/Index")).Contains("Status: Online"); i++)
+                {
+                    await Task.Delay(300);
+                    await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/TriggerTelemetrySync", new());
+                }
+                await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/SyncProfile", new());
+                Assert.Contains("synchronized successfully", await client.GetStringAsync("/Developer/Index"));
+                Assert.Equal("Station Road, Near Bus Stand, Example Town", host.Db(db => db.DeveloperConfigs.Single().GroupAddress));
+
+                await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/RebindHardware", new() { ["devPassword"] = "wrong" });
+                Assert.Contains("Authentication failed", await client.GetStringAsync("/Developer/Index"));
+            }
+            finally { cloud.Kill(); }
+        }
+
+        [Fact]
         public async Task Activation_Stays_Unauthorized_And_The_Strict_Gate_Sends_Every_Page_There()
         {
             using var host = new WebTestHost();
