@@ -59,7 +59,7 @@ namespace DALRONO.Tests
                 if (!(SecondExited = second.WaitForExit(5000))) second.Kill();
                 Thread.Sleep(2000);
                 AppliedWithBadSha = File.Exists(version);
-                agent.Kill();
+                agent.Kill(); agent.WaitForExit();
 
                 File.Delete(zipPath);
                 File.Copy("/bin/sleep", Root + "/DALRONO.Web");
@@ -68,14 +68,14 @@ namespace DALRONO.Tests
                 Until(() => File.Exists(zipPath));
                 Thread.Sleep(2000);
                 AppliedWhileWebRan = File.Exists(version);
-                agent.Kill(); web.Kill(); web.WaitForExit();
+                agent.Kill(); agent.WaitForExit(); web.Kill(); web.WaitForExit();
 
                 // The Agent waits for any DALRONO.Web on the machine, such as another developer's.
                 WebElsewhere = Process.GetProcessesByName("DALRONO.Web").Length > 0;
                 agent = Start(App + "DALRONO.Agent");
                 Until(() => File.Exists(version) || WebElsewhere && File.Exists(zipPath));
                 Thread.Sleep(WebElsewhere ? 2000 : 0);
-                agent.Kill();
+                agent.Kill(); agent.WaitForExit();
                 using (var db = Db()) After = db.MachineLicenses.AsNoTracking().First();
             }
 
