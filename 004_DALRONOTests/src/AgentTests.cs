@@ -70,10 +70,10 @@ namespace DALRONO.Tests
                 AppliedWhileWebRan = File.Exists(version);
                 agent.Kill(); agent.WaitForExit(); web.Kill(); web.WaitForExit();
 
-                // The Agent waits for any DALRONO.Web on the machine, such as another developer's.
+                // The Agent waits for any DALRONO.Web on the machine, such as another developer's, seen before or while it runs.
                 WebElsewhere = Process.GetProcessesByName("DALRONO.Web").Length > 0;
                 agent = Start(App + "DALRONO.Agent");
-                Until(() => File.Exists(version) || WebElsewhere && File.Exists(zipPath));
+                Until(() => File.Exists(version) || (WebElsewhere |= Process.GetProcessesByName("DALRONO.Web").Length > 0) && File.Exists(zipPath));
                 Thread.Sleep(WebElsewhere ? 2000 : 0);
                 agent.Kill(); agent.WaitForExit();
                 using (var db = Db()) After = db.MachineLicenses.AsNoTracking().First();
