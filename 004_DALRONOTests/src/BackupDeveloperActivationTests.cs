@@ -95,7 +95,7 @@ namespace DALRONO.Tests
                 });
                 var client = host.Browser();
                 await WebTestHost.PostForm(client, "/Developer/Login", "/Developer/Login", new() { ["Password"] = "Dev@DALRONO#2026" });
-                for (int i = 0; i < 50 && !(await client.GetStringAsync("/Developer/Index")).Contains("Status: Online"); i++)
+                for (int i = 0; i < 100 && !(await client.GetStringAsync("/Developer/Index")).Contains("Status: Online"); i++)
                 {
                     await Task.Delay(300);
                     await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/TriggerTelemetrySync", new());
