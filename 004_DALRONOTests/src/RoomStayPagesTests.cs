@@ -46,8 +46,10 @@ namespace DALRONO.Tests
                 + "&DamageItems[0].ItemName=Tap&DamageItems[0].PenaltyAmount=800&RoomCheckedBy=S&DamageRemarks=ok");
             Assert.Contains("guest</td><td class=\"text-end\">₹200.00", await c.GetStringAsync(r.Headers.Location));
             Assert.Equal(RoomStatus.Cleaning, host.Db(db => db.Rooms.Find(1)!.Status));
+            Assert.Contains("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
 
             await Post(c, "/RoomStay/UndoCheckOut", $"stayId={stay.Id}&reason=x");
+            Assert.DoesNotContain("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
             Assert.Equal(RoomStatus.Occupied, host.Db(db => db.Rooms.Find(1)!.Status));
             Assert.True(host.Db(db => db.Receipts.Single(x => x.PrimaryHeadType == BillingHeadType.RoomRentSettlement).IsCancelled));
 

@@ -753,6 +753,16 @@ public class RoomStayService : IRoomStayService
                     );
                 }
 
+                // Each damage row goes to the damage ledger. The settlement meets damages first, so
+                // the rows count as recovered up to the bill, in order.
+                decimal damageRecoverable = Math.Min(totalDamageFines, totalBillAmount);
+                foreach (var dmg in stay.DamageItems)
+                {
+                    decimal recovered = Math.Min(dmg.PenaltyAmount, damageRecoverable);
+                    damageRecoverable -= recovered;
+                    await _billingService.RecordDamageAssessmentAsync("RoomCheckout", roomNumber, guestName, guestMobile, dmg.ItemDamaged, dmg.PenaltyAmount, recovered, checkOutUserId, stay.Id, recoveryReceiptNo: settlementReceipt?.ReceiptNumberFormatted);
+                }
+
                 // A voucher is posted even when nothing is collected, as long as there is a bill,
                 // a deposit or an adjustment to clear. The deposit liabilities are always debited
                 // in full here.
@@ -1341,6 +1351,7 @@ public class RoomStayService : IRoomStayService
             // checkout assesses them afresh.
             _dbContext.StayDamageItems.RemoveRange(stay.DamageItems);
         }
+        _dbContext.DamagePenaltyLedgers.RemoveRange(await _dbContext.DamagePenaltyLedgers.Where(d => d.RoomStayId == stay.Id).ToListAsync());
         stay.DamagePenaltyTotal = 0m;
         stay.DamageInspectionRemarks = null;
         stay.DamageInspectedBy = null;
