@@ -48,7 +48,9 @@ namespace DALRONO.Tests
             Assert.Equal(RoomStatus.Cleaning, host.Db(db => db.Rooms.Find(1)!.Status));
             Assert.Contains("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
 
-            await Post(c, "/RoomStay/UndoCheckOut", $"stayId={stay.Id}&reason=x");
+            Assert.Matches("RoomRentSettlement</td>((?!</tr>)[\\s\\S])*action=\"/RoomStay/UndoCheckOut\"", await c.GetStringAsync("/Billing"));
+            r = await WebTestHost.PostForm(c, "/Billing", "/RoomStay/UndoCheckOut", Form($"stayId={stay.Id}&reason=x&returnUrl=/Billing"));
+            Assert.Equal("/Billing", r.Headers.Location!.OriginalString);
             Assert.DoesNotContain("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
             Assert.Equal(RoomStatus.Occupied, host.Db(db => db.Rooms.Find(1)!.Status));
             Assert.True(host.Db(db => db.Receipts.Single(x => x.PrimaryHeadType == BillingHeadType.RoomRentSettlement).IsCancelled));
@@ -75,13 +77,17 @@ namespace DALRONO.Tests
             var html = await c.GetStringAsync((await c.GetAsync($"/Reservation/MarkCheckedIn/{booking.Id}")).Headers.Location);
             Assert.Contains($"name=\"ReservationId\" value=\"{booking.Id}\"", html);
             Assert.Contains("name=\"AdvanceDeposit\" value=\"500\"", html);
+            Assert.Contains("name=\"SelectedGuestName\" value=\"Kailash\"", html);
 
+            Assert.Contains("name=\"CurrentAdvancePaid\" value=\"350", await c.GetStringAsync($"/RoomStay/ExtendStay?stayId={id}"));
             var extend = $"StayId={id}&RoomNumber=101&RoomTypeName=x&GuestName=x&RegNumber=x&AdditionalDays=2&RoomAdvanceDeposit=";
             Assert.Contains("Minimum Room Advance", await (await Post(c, "/RoomStay/ExtendStay", extend + "699")).Content.ReadAsStringAsync());
             var r = await Post(c, "/RoomStay/ExtendStay", extend + "700&SecurityDepositAmount=100");
             Assert.StartsWith("/Billing/ReceiptPrint/", r.Headers.Location!.OriginalString);
 
-            await Post(c, "/RoomStay/ShiftRoom", $"StayId={id}&CurrentRoomNumber=101&CurrentRoomTypeName=x&GuestName=x&RegNumber=x&TargetRoomId=4&ShiftingReason=Fan");
+            var shift = $"StayId={id}&CurrentRoomNumber=101&CurrentRoomTypeName=x&GuestName=x&RegNumber=x&ShiftingReason=Fan&TargetRoomId=";
+            Assert.Contains("<option value=\"4\">104", await (await Post(c, "/RoomStay/ShiftRoom", shift + "99")).Content.ReadAsStringAsync());
+            await Post(c, "/RoomStay/ShiftRoom", shift + "4");
             var moved = host.Db(db => db.RoomStays.Include(s => s.Room).Single());
             Assert.Equal(("104", 3, 1050m, 100m), (moved.Room.RoomNumber, moved.NumberOfDaysStayed, moved.AdvancePaid, moved.SecurityDepositAmount));
             Assert.Equal(RoomStatus.Cleaning, host.Db(db => db.Rooms.Find(1)!.Status));

@@ -183,7 +183,7 @@ public class BillingController : Controller
             SelectedShop = selectedShop,
             PendingOnly = pendingOnly,
             TotalInvoiced = invoices.Where(i => !i.IsCancelled).Sum(i => i.TotalBillAmount),
-            TotalOutstanding = invoices.Where(i => !i.IsCancelled).Sum(i => i.BalanceDue),
+            TotalOutstanding = selectedShop?.CurrentOutstandingBalance ?? shops.Sum(s => s.CurrentOutstandingBalance),
             SelectedShopLedgerDetails = selectedShopLedgerDetails
         };
 

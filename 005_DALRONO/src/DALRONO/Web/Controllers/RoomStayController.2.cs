@@ -298,7 +298,7 @@ public partial class RoomStayController : Controller
         catch (Exception ex)
         {
             ModelState.AddModelError(string.Empty, ex.Message);
-            return View(model);
+            return await ShiftRoom(model);
         }
     }
 }

@@ -388,6 +388,8 @@ public partial class RoomStayController : Controller
                     {
                         vm.GuestRegistrationId = linkedReg.Id;
                         vm.SelectedGuestSummary = $"{linkedReg.RegistrationNumberFormatted} - {linkedReg.GuestProfile?.FullName} (Ph: {linkedReg.GuestProfile?.MobileNumber})";
+                        vm.SelectedGuestName = linkedReg.GuestProfile?.FullName ?? "Unknown";
+                        vm.SelectedGuestMobile = linkedReg.GuestProfile?.MobileNumber ?? "-";
                         vm.VehicleType = "None";
                         vm.VehicleNumber = "";
                         vm.ParkingDailyRate = 0m;
