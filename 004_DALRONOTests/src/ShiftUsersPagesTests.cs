@@ -31,6 +31,17 @@ namespace DALRONO.Tests
         }
 
         [Fact]
+        public async Task Cash_Receipt_Counts_Into_The_Started_Shift()
+        {
+            using var host = new WebTestHost();
+            var client = host.Browser();
+            await WebTestHost.PostForm(client, "/Shift/Index", "/Shift/StartShift", new() { ["CounterName"] = "Counter 1", ["OpeningCashFloat"] = "200" });
+            await WebTestHost.PostForm(client, "/Billing/CreateReceipt?headType=ShopRent", "/Billing/CreateReceipt", new()
+            { ["PrimaryHeadType"] = "4", ["PayerName"] = "Shop 3", ["PaymentMode"] = "1", ["LineItems[0].Particulars"] = "Rent", ["LineItems[0].Amount"] = "2500" });
+            Assert.Equal(2700m, host.Db(db => db.UserShifts.Single().ExpectedCashInDrawer));
+        }
+
+        [Fact]
         public async Task Users_Add_Change_Password_Reset_Toggle_And_Rights()
         {
             using var host = new WebTestHost();

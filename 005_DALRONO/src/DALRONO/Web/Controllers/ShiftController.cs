@@ -43,6 +43,7 @@ namespace DALRONO.Web.Controllers
         {
             var currentUser = await GetEffectiveUserAsync();
             var activeShift = await _shiftService.GetActiveShiftForUserAsync(currentUser.Id);
+            if (activeShift != null) HttpContext.Session.SetInt32("ActiveShiftId", (int)activeShift.Id);
             var recentShifts = await _shiftService.GetRecentShiftsAsync();
             var users = await _userService.GetAllUsersAsync();
 
@@ -65,6 +66,7 @@ namespace DALRONO.Web.Controllers
         {
             var currentUser = await GetEffectiveUserAsync();
             var shift = await _shiftService.StartShiftAsync(currentUser.Id, model.CounterName, model.OpeningCashFloat);
+            HttpContext.Session.SetInt32("ActiveShiftId", (int)shift.Id);
             return RedirectToAction(nameof(Index), new { success = $"Shift started successfully on {shift.CounterName} with Opening Cash Float of ₹{shift.OpeningCashFloat:N2}." });
         }
 
@@ -106,6 +108,7 @@ namespace DALRONO.Web.Controllers
                 model.HandedOverToUserId,
                 model.WitnessName,
                 model.Remarks);
+            HttpContext.Session.Remove("ActiveShiftId");
 
             return RedirectToAction(nameof(HandoverReceipt), new { id = closedShift.Id });
         }
