@@ -95,6 +95,20 @@ public class ReservationPagesTests
     }
 
     [Fact]
+    public async Task Checking_In_One_Room_Of_A_Booking_Leaves_The_Other_Free()
+    {
+        using var host = new WebTestHost();
+        var client = host.Browser();
+        using var scope = host.Services.CreateScope();
+        var reg = await scope.ServiceProvider.GetRequiredService<IGuestService>().RegisterGuestAsync(new GuestRegistration(), new GuestProfile { FullName = "Meera Sharma", MobileNumber = "9811122233", IdNumber = "VTR77" });
+        await Book(client, "AdvanceRoom", new() { ["SelectedRoomIds[0]"] = RoomId(host, "101"), ["SelectedRoomIds[1]"] = RoomId(host, "102") });
+        foreach (var no in new[] { "101", "102" })
+            await WebTestHost.PostForm(client, "/RoomStay", "/RoomStay/CheckIn", new()
+            { ["RoomId"] = RoomId(host, no), ["RoomNumber"] = no, ["RoomTypeName"] = "x", ["ReservationId"] = "1", ["GuestRegistrationId"] = $"{reg.Id}", ["AdvanceDeposit"] = "350" });
+        Assert.Equal(2, host.Db(db => db.RoomStays.Count()));
+    }
+
+    [Fact]
     public async Task Halls_Are_Added_And_Edited()
     {
         using var host = new WebTestHost();

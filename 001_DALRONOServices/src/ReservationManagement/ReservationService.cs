@@ -539,7 +539,7 @@ namespace DALRONO.Services.ReservationManagement
             }
 
             // Update associated rooms state
-            foreach (var alloc in res.RoomAllocations)
+            foreach (var alloc in res.RoomAllocations.Where(a => !allocatedRoomId.HasValue || a.RoomId == allocatedRoomId.Value))
             {
                 // Loaded allocations carry their Room, but a newly added one may not, so the room
                 // is fetched by Id as a fallback.
