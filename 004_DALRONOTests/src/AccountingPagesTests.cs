@@ -91,8 +91,13 @@ namespace DALRONO.Tests
             await c.SendAsync(map);
             Assert.Equal("Garden Upkeep", h.Db(db => db.AccountLedgers.Find(id)!.TallyLedgerName));
 
+            await Post(c, "SaveLedger", new()
+            { ["LedgerCode"] = "BANK_OD", ["LedgerName"] = "Overdraft", ["GroupType"] = "5", ["TallyGroupName"] = "Bank Accounts", ["OpeningBalance"] = "10000", ["IsDebitOpening"] = "false" }, "Ledgers");
+            await Post(c, "CreateReceipt", new()
+            { ["PrimaryLedgerId"] = S(h, "INC_DONATION"), ["PaymentModeLedgerId"] = S(h, "BANK_OD"), ["PartyName"] = "Hari", ["Amount"] = "3000" });
             await Post(c, "SyncTallyAccounts", new(), "Ledgers");
             Assert.Contains("Duplicates removed: 0", await Text(c, "Ledgers"));
+            Assert.Equal(-7000m, Bal(h, "BANK_OD")); // the credit opening stays on its side
             await Post(c, $"DeleteLedger/{id}", new(), "Ledgers");
             Assert.Null(h.Db(db => db.AccountLedgers.Find(id)));
 

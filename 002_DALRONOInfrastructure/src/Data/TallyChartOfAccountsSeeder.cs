@@ -410,7 +410,7 @@ public static class TallyChartOfAccountsSeeder
                     decimal netMovement;
                     // Balance rebuild reads debit-minus-credit for Asset and expense types, and
                     // credit-minus-debit for every other type. Example: an income ledger with
-                    // opening 1000, credits 500 and debits 200 ends at 1000 + 300 = 1300.
+                    // credit opening 1000, credits 500 and debits 200 ends at 1000 + 300 = 1300.
                     if (ledger.GroupType == AccountGroupType.Asset || ledger.GroupType == AccountGroupType.FixedAsset ||
                         ledger.GroupType == AccountGroupType.Expense || 
                         ledger.GroupType == AccountGroupType.Direct_Expenses ||
@@ -423,7 +423,8 @@ public static class TallyChartOfAccountsSeeder
                         netMovement = lines.Where(x => !x.IsDebit).Sum(x => x.Amount) - lines.Where(x => x.IsDebit).Sum(x => x.Amount);
                     }
 
-                    decimal computedBalance = ledger.OpeningBalance + netMovement;
+                    decimal computedBalance = (ledger.IsDebitOpening == (ledger.GroupType is AccountGroupType.Asset or AccountGroupType.FixedAsset
+                        or AccountGroupType.Expense or AccountGroupType.Indirect_Expenses) ? ledger.OpeningBalance : -ledger.OpeningBalance) + netMovement;
                     if (ledger.CurrentBalance != computedBalance)
                     {
                         ledger.CurrentBalance = computedBalance;

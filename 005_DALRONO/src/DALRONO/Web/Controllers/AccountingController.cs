@@ -119,7 +119,7 @@ namespace DALRONO.Web.Controllers
             catch (Exception ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
-                return View(model);
+                return await CreatePayment(model); // the model error sends it back with the lists refilled
             }
         }
 
@@ -196,7 +196,7 @@ namespace DALRONO.Web.Controllers
             catch (Exception ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
-                return View(model);
+                return await CreateReceipt(model); // the model error sends it back with the lists refilled
             }
         }
 
