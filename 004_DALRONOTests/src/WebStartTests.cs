@@ -1,4 +1,5 @@
 using System.Net;
+using DALRONO.Infrastructure.Logging;
 using DALRONO.Web.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -40,6 +41,31 @@ namespace DALRONO.Tests
             var html = await response.Content.ReadAsStringAsync();
             Assert.Contains("An error occurred while processing your request.", html);
             Assert.Equal(before + 1, host.Db(db => db.SystemErrorLogs.Count()));
+        }
+
+        [Fact]
+        public async Task Failed_Save_Is_Logged_And_Reported_Once()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var cloudDir = Directory.CreateTempSubdirectory("DALRONO_Cloud_").FullName;
+            using var cloud = System.Diagnostics.Process.Start("dotnet", $"{AppContext.BaseDirectory.Replace("004_DALRONOTests", "stubs/CloudStandIn")}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}");
+            try
+            {
+                using var http = new HttpClient();
+                for (int i = 0; i < 100 && !await http.GetAsync(url + "/api/app/updates/manifest").ContinueWith(t => t.IsCompletedSuccessfully); i++) await Task.Delay(300);
+                using var host = new WebTestHost();
+                host.Db(db => { db.DeveloperConfigs.Single().TelemetryCloudServerUrl = url + "/api/app/telemetry/errors"; return db.SaveChanges(); });
+                // The room type was deleted in another tab, so the room's INSERT fails.
+                var response = await WebTestHost.PostForm(host.Browser(), "/Masters/Index", "/Masters/SaveRoom", new() { ["RoomNumber"] = "901", ["RoomTypeId"] = "999" });
+                Assert.Contains("An error occurred while processing your request.", await response.Content.ReadAsStringAsync());
+                await host.DbAsync(db => new SystemErrorLogger(db).ReportPendingErrorsToTelemetryAsync()); // the next sync
+                Assert.True(host.Db(db => db.SystemErrorLogs.Single().IsReportedToTelemetry));
+                Assert.Single(File.ReadAllLines(Path.Combine(cloudDir, "telemetry-reports.jsonl")));
+            }
+            finally { cloud!.Kill(); }
         }
 
         [Fact]

@@ -36,6 +36,7 @@ namespace DALRONO.Infrastructure.Logging
                     IsReportedToTelemetry = false
                 };
 
+                _dbContext.ChangeTracker.Clear(); // saves this row only, not what a failed save left tracked
                 await _dbContext.SystemErrorLogs.AddAsync(errorEntry);
                 await _dbContext.SaveChangesAsync();
 
@@ -43,7 +44,7 @@ namespace DALRONO.Infrastructure.Logging
                 var devConfig = await _dbContext.DeveloperConfigs.FirstOrDefaultAsync();
                 if (devConfig != null && devConfig.IsErrorTelemetryAutoReport && !string.IsNullOrEmpty(devConfig.TelemetryCloudServerUrl))
                 {
-                    _ = ReportSingleErrorAsync(errorEntry, devConfig.TelemetryCloudServerUrl);
+                    await ReportSingleErrorAsync(errorEntry, devConfig.TelemetryCloudServerUrl);
                 }
             }
             catch

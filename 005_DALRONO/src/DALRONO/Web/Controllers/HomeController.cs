@@ -61,7 +61,7 @@ public class HomeController : Controller
         var pendingTelemetry = await _dbContext.SystemErrorLogs.CountAsync(e => !e.IsReportedToTelemetry);
 
         // Statistics Dashboard
-        var rooms = await _dbContext.Rooms.ToListAsync();
+        var rooms = await _dbContext.Rooms.Where(r => r.IsActive).ToListAsync();
         // Today and tomorrow bound a half-open window [00:00 today, 00:00 tomorrow), so times at
         // exactly midnight belong to the next day and are never counted twice.
         var today = DateTime.Today;
