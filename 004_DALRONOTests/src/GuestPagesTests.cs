@@ -52,6 +52,19 @@ namespace DALRONO.Tests
         }
 
         [Fact]
+        public async Task A_Foreign_National_Registered_On_The_Page_Is_On_The_Police_Register_By_Nationality()
+        {
+            using var host = new WebTestHost();
+            var client = host.Browser();
+            Assert.Matches("<input [^>]*type=\"text\"[^>]* name=\"Nationality\" value=\"Indian\"", await client.GetStringAsync("/Guest/Register"));
+            var form = Form("9779800001", "567812349012");
+            form["Nationality"] = "Nepali";
+            await Register(client, form);
+            Assert.Contains("Suresh Meena", await client.GetStringAsync("/Stock/PoliceRegister?nationality=Nepali"));
+            Assert.DoesNotContain("Suresh Meena", await client.GetStringAsync("/Stock/PoliceRegister?nationality=Indian"));
+        }
+
+        [Fact]
         public async Task Index_Searches_And_Edit_Hands_Back_To_ReturnUrl()
         {
             using var host = new WebTestHost();

@@ -33,6 +33,20 @@ public class KioskLibraryTests
         Assert.True(sec.VerifyPin("1234", s["SecuritySalt"], s["AdminPinHash"]));
     }
 
+    // Here rather than with the Guest page tests: the page's kiosk database follows XDG_CONFIG_HOME, set by InitAsync.
+    [Fact]
+    public async Task RegisterPage_ChangesAdminPin_WrongCurrentPinRefused()
+    {
+        var db = await InitAsync();
+        using var host = new WebTestHost();
+        var client = host.Browser();
+        async Task<string> Change(string current) => await (await WebTestHost.PostForm(client, "/Guest/Register", "/Guest/ChangeAdminPin", new() { ["currentPin"] = current, ["newPin"] = "4321" })).Content.ReadAsStringAsync();
+        Assert.Contains("\"success\":false", await Change("0000"));
+        Assert.Contains("\"success\":true", await Change("1234"));
+        var s = await db.GetSystemSettingsAsync();
+        Assert.True(new SecurityService().VerifyPin("4321", s["SecuritySalt"], s["AdminPinHash"]));
+    }
+
     [Fact]
     public void Pin_HashVerifies_WrongPinOrSaltRefused()
     {

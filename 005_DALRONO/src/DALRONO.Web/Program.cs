@@ -2,6 +2,7 @@ using DALRONO.Core.Interfaces;
 using DALRONO.Infrastructure.Data;
 using DALRONO.Infrastructure.Logging;
 using DALRONO.Infrastructure.Security;
+using DALRONO.Infrastructure.Services;
 using DALRONO.Services.AccountingManagement;
 using DALRONO.Services.BackupAndRestore;
 using DALRONO.Services.BillingManagement;
@@ -37,6 +38,8 @@ builder.Services.AddSingleton<IAppLifecycleManager, AppLifecycleManager>();
 // One language for the whole program: Home/SetLanguage switches every page.
 builder.Services.AddSingleton<ILocalizationService, LocalizationService>();
 builder.Services.AddSingleton<IScannerService, WiaScannerService>();
+builder.Services.AddSingleton<IDatabaseService, DatabaseService>();
+builder.Services.AddSingleton<ISecurityService, SecurityService>();
 builder.Services.AddScoped<IMachineFingerprintService, HardwareFingerprintService>();
 builder.Services.AddScoped<ISystemErrorLogger, SystemErrorLogger>();
 builder.Services.AddScoped<IMachineLicensingService, MachineLicensingService>();

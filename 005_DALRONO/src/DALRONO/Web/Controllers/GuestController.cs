@@ -750,4 +750,21 @@ public class GuestController : Controller
                 : "No external scanner application found on this workstation. You can scan using your device's software and paste (Ctrl+V) or pick the file."
         });
     }
+
+    /// <summary>
+    /// Changes the kiosk admin PIN from the page's settings panel once the current PIN is verified.
+    /// </summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    public async Task<IActionResult> ChangeAdminPin([FromServices] IDatabaseService kioskDatabase, [FromServices] ISecurityService security, string? currentPin, string? newPin)
+    {
+        await kioskDatabase.InitializeAsync();
+        var settings = await kioskDatabase.GetSystemSettingsAsync();
+        if (!security.VerifyPin(currentPin ?? "", settings["SecuritySalt"], settings["AdminPinHash"]))
+            return Json(new { success = false, message = "The current PIN is wrong." });
+        if (newPin?.Length != 4 || !newPin.All(char.IsAsciiDigit))
+            return Json(new { success = false, message = "The new PIN must be 4 digits." });
+        await kioskDatabase.SaveSystemSettingsAsync(new() { ["AdminPinHash"] = security.HashPinWithSalt(newPin, settings["SecuritySalt"]) });
+        return Json(new { success = true, message = "Master admin PIN updated." });
+    }
 }
