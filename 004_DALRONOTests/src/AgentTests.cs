@@ -20,7 +20,8 @@ namespace DALRONO.Tests
             public string Root = Path.Combine(Path.GetTempPath(), "DALRONO_Agent_" + Guid.NewGuid().ToString("N")), App;
             public System.Text.StringBuilder CloudLog = new();
             public MachineLicense Before, After;
-            public bool SecondExited, AppliedWithBadSha, AppliedWhileWebRan, WebElsewhere;
+            public bool SecondExited, AppliedWithBadSha, BadZipKept, AppliedWhileWebRan, WebElsewhere;
+            public string HeldRead = "";
             readonly Process Cloud;
 
             public Runs()
@@ -59,6 +60,7 @@ namespace DALRONO.Tests
                 if (!(SecondExited = second.WaitForExit(5000))) second.Kill();
                 Thread.Sleep(2000);
                 AppliedWithBadSha = File.Exists(version);
+                BadZipKept = File.Exists(zipPath);
                 agent.Kill(); agent.WaitForExit();
 
                 File.Delete(zipPath);
@@ -72,10 +74,14 @@ namespace DALRONO.Tests
 
                 // The Agent waits for any DALRONO.Web on the machine, such as another developer's, seen before or while it runs.
                 WebElsewhere = Process.GetProcessesByName("DALRONO.Web").Length > 0;
+                // A file held open through the update, as a running process holds the libraries it loaded.
+                File.WriteAllText(App + "DALRONO.Web.dll", "v1");
+                using var held = File.OpenRead(App + "DALRONO.Web.dll");
                 agent = Start(App + "DALRONO.Agent");
                 Until(() => File.Exists(version) || (WebElsewhere |= Process.GetProcessesByName("DALRONO.Web").Length > 0) && File.Exists(zipPath));
                 Thread.Sleep(WebElsewhere ? 2000 : 0);
                 agent.Kill(); agent.WaitForExit();
+                HeldRead = new StreamReader(held).ReadToEnd();
                 using (var db = Db()) After = db.MachineLicenses.AsNoTracking().First();
             }
 
@@ -133,9 +139,11 @@ namespace DALRONO.Tests
         public void Update_is_applied_only_with_valid_sha_and_no_web_running_and_keeps_excluded_paths()
         {
             Assert.False(r.AppliedWithBadSha);
+            Assert.False(r.BadZipKept);
             Assert.False(r.AppliedWhileWebRan);
             Assert.Equal(r.WebElsewhere ? null : "2.0.0", File.Exists(r.App + "Updates/current_version.txt") ? File.ReadAllText(r.App + "Updates/current_version.txt") : null);
-            Assert.Equal(!r.WebElsewhere, File.Exists(r.App + "DALRONO.Web.dll"));
+            Assert.Equal(r.WebElsewhere ? "v1" : "v2", File.ReadAllText(r.App + "DALRONO.Web.dll"));
+            Assert.Equal("v1", r.HeldRead);
             foreach (var kept in new[] { "Backups/b.bak", "Data/dalrono_dharamshala.db", "DALRONO.Agent.dll", "DALRONO.Agent", "../app-outside.txt" })
                 Assert.False(File.Exists(r.App + kept) && File.ReadAllText(r.App + kept) == "v2", kept);
         }

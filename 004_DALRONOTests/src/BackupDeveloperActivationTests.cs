@@ -54,11 +54,14 @@ namespace DALRONO.Tests
             Assert.Contains("Invalid Developer Master Password", await refused.Content.ReadAsStringAsync());
             await WebTestHost.PostForm(client, "/Developer/Login", "/Developer/Login", new() { ["Password"] = "Dev@DALRONO#2026" });
 
-            var save = new Dictionary<string, string> { ["GroupName"] = "Lakeview Trust", ["GroupCode"] = "LVT", ["CurrentDeveloperPassword"] = "wrong" };
+            // As the page posts it: optional boxes empty, and the API key box (a password box) always empty.
+            host.Db(db => { db.DeveloperConfigs.Single().AadhaarApiKey = "KEY-7"; return db.SaveChanges(); });
+            var save = new Dictionary<string, string> { ["GroupName"] = "Lakeview Trust", ["GroupCode"] = "LVT", ["AadhaarVerificationApiUrl"] = "", ["GstNumber"] = "", ["AadhaarApiKey"] = "", ["CurrentDeveloperPassword"] = "wrong" };
             Assert.Contains("incorrect", await (await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/Index", new(save))).Content.ReadAsStringAsync());
             save["CurrentDeveloperPassword"] = "Dev@DALRONO#2026";
             await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/Index", save);
-            Assert.Equal("Lakeview Trust", host.Db(db => db.DeveloperConfigs.Single().GroupName));
+            var saved = host.Db(db => db.DeveloperConfigs.Single());
+            Assert.Equal(("Lakeview Trust", "", "KEY-7"), (saved.GroupName, saved.AadhaarVerificationApiUrl, saved.AadhaarApiKey));
 
             await WebTestHost.PostForm(client, "/Developer/Index", "/Developer/FactoryResetAllMasters", new() { ["devPassword"] = "Dev@DALRONO#2026", ["confirmPhrase"] = "reset" });
             Assert.Contains("FACTORY-RESET", WebUtility.HtmlDecode(await client.GetStringAsync("/Developer/Index")));

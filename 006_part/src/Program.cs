@@ -204,8 +204,10 @@ while (true)
                                 await File.WriteAllBytesAsync(tempZip, fileBytes);
                             }
 
-                            // SHA256 integrity check — detects corrupted or tampered downloads
-                            if (IsSha256Valid(tempZip, sha256) && !IsAppRunning())
+                            // SHA256 integrity check — detects corrupted or tampered downloads; a zip that fails
+                            // it is deleted, so the next pass downloads it afresh
+                            if (!IsSha256Valid(tempZip, sha256)) File.Delete(tempZip);
+                            else if (!IsAppRunning())
                             {
                                 ApplyUpdate(tempZip, baseDir, remoteVersion);
                             }
@@ -286,7 +288,10 @@ static void ApplyUpdate(string zipPath, string targetDir, string newVersion)
         if (!destPath.StartsWith(Path.GetFullPath(targetDir), StringComparison.OrdinalIgnoreCase)) continue;
 
         Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
-        entry.ExtractToFile(destPath, overwrite: true);
+        // Extracted beside the target and moved over it: the new file replaces the old one, and a
+        // running process keeps the copy it loaded instead of seeing it rewritten in place.
+        entry.ExtractToFile(destPath + ".update", overwrite: true);
+        File.Move(destPath + ".update", destPath, overwrite: true);
     }
 
     File.WriteAllText(Path.Combine(targetDir, "Updates", "current_version.txt"), newVersion);

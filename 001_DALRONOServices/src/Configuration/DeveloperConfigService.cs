@@ -44,24 +44,25 @@ public class DeveloperConfigService : IDeveloperConfigService
         if (!await VerifyDeveloperPasswordAsync(developerPassword))
             return false;
 
-        // Every setting on the developer screen is copied; the password stays as it is.
+        // Every setting on the developer screen is copied, an empty box (null from the form) as empty text;
+        // the API key box never shows the key, so an empty one keeps the stored key. The password stays as it is.
         var config = await _dbContext.DeveloperConfigs.FirstAsync();
         config.IsAadhaarVerificationActive = updatedConfig.IsAadhaarVerificationActive;
-        config.AadhaarVerificationApiUrl = updatedConfig.AadhaarVerificationApiUrl;
-        config.AadhaarApiKey = updatedConfig.AadhaarApiKey;
-        config.IdVerificationProvider = updatedConfig.IdVerificationProvider;
-        config.DeveloperServerUrl = updatedConfig.DeveloperServerUrl;
-        config.LicenseCloudServerUrl = updatedConfig.LicenseCloudServerUrl;
-        config.TelemetryCloudServerUrl = updatedConfig.TelemetryCloudServerUrl;
-        config.GroupDetailsRemoteUrl = updatedConfig.GroupDetailsRemoteUrl;
-        config.GroupCode = updatedConfig.GroupCode;
-        config.GroupName = updatedConfig.GroupName;
-        config.GroupNameHindi = updatedConfig.GroupNameHindi;
-        config.GroupAddress = updatedConfig.GroupAddress;
-        config.GroupAddressHindi = updatedConfig.GroupAddressHindi;
-        config.ContactNumber = updatedConfig.ContactNumber;
-        config.RegistrationNumber = updatedConfig.RegistrationNumber;
-        config.GstNumber = updatedConfig.GstNumber;
+        config.AadhaarVerificationApiUrl = updatedConfig.AadhaarVerificationApiUrl ?? "";
+        config.AadhaarApiKey = string.IsNullOrEmpty(updatedConfig.AadhaarApiKey) ? config.AadhaarApiKey : updatedConfig.AadhaarApiKey;
+        config.IdVerificationProvider = updatedConfig.IdVerificationProvider ?? "";
+        config.DeveloperServerUrl = updatedConfig.DeveloperServerUrl ?? "";
+        config.LicenseCloudServerUrl = updatedConfig.LicenseCloudServerUrl ?? "";
+        config.TelemetryCloudServerUrl = updatedConfig.TelemetryCloudServerUrl ?? "";
+        config.GroupDetailsRemoteUrl = updatedConfig.GroupDetailsRemoteUrl ?? "";
+        config.GroupCode = updatedConfig.GroupCode ?? "";
+        config.GroupName = updatedConfig.GroupName ?? "";
+        config.GroupNameHindi = updatedConfig.GroupNameHindi ?? "";
+        config.GroupAddress = updatedConfig.GroupAddress ?? "";
+        config.GroupAddressHindi = updatedConfig.GroupAddressHindi ?? "";
+        config.ContactNumber = updatedConfig.ContactNumber ?? "";
+        config.RegistrationNumber = updatedConfig.RegistrationNumber ?? "";
+        config.GstNumber = updatedConfig.GstNumber ?? "";
         config.IsRemoteControlEnabled = updatedConfig.IsRemoteControlEnabled;
         config.IsErrorTelemetryAutoReport = updatedConfig.IsErrorTelemetryAutoReport;
         config.UpdatedAt = DateTime.Now;
