@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace DALRONO.Services.Localization
@@ -142,8 +143,8 @@ namespace DALRONO.Services.Localization
             if (StandardRemarksMap.TryGetValue(input, out var exact)) return exact;
 
             var result = input;
-            // Replace keys case-insensitively
-            foreach (var kvp in StandardRemarksMap)
+            // Replace keys case-insensitively, longest first
+            foreach (var kvp in StandardRemarksMap.OrderByDescending(k => k.Key.Length))
             {
                 if (result.Contains(kvp.Key, StringComparison.OrdinalIgnoreCase))
                 {
