@@ -49,11 +49,16 @@ namespace DALRONO.Tests
             Assert.Contains("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
 
             Assert.Matches("RoomRentSettlement</td>((?!</tr>)[\\s\\S])*action=\"/RoomStay/UndoCheckOut\"", await c.GetStringAsync("/Billing"));
+            // Another stay's settlement, whose id begins with this one's, is not undone with it.
+            int L(string code) => host.Db(db => db.AccountLedgers.Single(l => l.LedgerCode == code).Id);
+            var other = await S<IAccountingService>(host.Services.CreateScope().ServiceProvider).CreateSimpleReceiptVoucherAsync("x", L("INC_DONATION"), 10, L("CASH_IN_HAND"),
+                $"SETTLE-STAY-#{stay.Id}0", null, $"Checkout settlement for Room 102 (Stay #{stay.Id}0)", 1, null);
             r = await WebTestHost.PostForm(c, "/Billing", "/RoomStay/UndoCheckOut", Form($"stayId={stay.Id}&reason=x&returnUrl=/Billing"));
             Assert.Equal("/Billing", r.Headers.Location!.OriginalString);
             Assert.DoesNotContain("<td>Tap</td>", await c.GetStringAsync("/Billing/DamageLedger"));
             Assert.Equal(RoomStatus.Occupied, host.Db(db => db.Rooms.Find(1)!.Status));
             Assert.True(host.Db(db => db.Receipts.Single(x => x.PrimaryHeadType == BillingHeadType.RoomRentSettlement).IsCancelled));
+            Assert.False(host.Db(db => db.AccountingVouchers.Find(other.Id)!.IsCancelled));
 
             await Post(c, "/RoomStay/UpdateRoomStatus", "roomId=2&newStatus=5");
             Assert.Equal(RoomStatus.Maintenance, host.Db(db => db.Rooms.Find(2)!.Status));
@@ -87,9 +92,11 @@ namespace DALRONO.Tests
 
             var shift = $"StayId={id}&CurrentRoomNumber=101&CurrentRoomTypeName=x&GuestName=x&RegNumber=x&ShiftingReason=Fan&TargetRoomId=";
             Assert.Contains("<option value=\"4\">104", await (await Post(c, "/RoomStay/ShiftRoom", shift + "99")).Content.ReadAsStringAsync());
+            // A concession rate goes with the guest to the new room.
+            host.Db(db => { var s = db.RoomStays.Single(); (s.HasSpecialConcession, s.AgreedDailyRate) = (true, 200m); return db.SaveChanges(); });
             await Post(c, "/RoomStay/ShiftRoom", shift + "4");
             var moved = host.Db(db => db.RoomStays.Include(s => s.Room).Single());
-            Assert.Equal(("104", 3, 1050m, 100m), (moved.Room.RoomNumber, moved.NumberOfDaysStayed, moved.AdvancePaid, moved.SecurityDepositAmount));
+            Assert.Equal(("104", 3, 1050m, 100m, 200m), (moved.Room.RoomNumber, moved.NumberOfDaysStayed, moved.AdvancePaid, moved.SecurityDepositAmount, moved.AgreedDailyRate));
             Assert.Equal(RoomStatus.Cleaning, host.Db(db => db.Rooms.Find(1)!.Status));
         }
 

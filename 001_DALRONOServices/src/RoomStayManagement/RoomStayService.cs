@@ -332,7 +332,8 @@ public class RoomStayService : IRoomStayService
                 }
                 catch (Exception)
                 {
-                    // Suppress non-critical matching errors
+                    // Receipt or voucher failures are passed on to the caller
+                    throw;
                 }
             }
             else if (shiftId.HasValue)
@@ -482,7 +483,7 @@ public class RoomStayService : IRoomStayService
         }
 
         // The checkout is stored before any accounting runs. A later failure, which the catch
-        // below swallows, leaves the stay checked out without a receipt or voucher.
+        // below rethrows, leaves the stay checked out without a receipt or voucher.
         await _dbContext.SaveChangesAsync();
 
         // This is the default balance for the shift-only branch below. The accounting branch
@@ -690,7 +691,7 @@ public class RoomStayService : IRoomStayService
                 stay.SecurityDepositRefunded = securityRefundAmount;
 
                 // This saves the security split before any receipt or voucher is issued. An
-                // exception in the receipt or voucher steps is swallowed by the catch below, so
+                // exception in the receipt or voucher steps is rethrown by the catch below, but
                 // the split stays stored either way.
                 await _dbContext.SaveChangesAsync();
 
@@ -898,7 +899,8 @@ public class RoomStayService : IRoomStayService
             }
             catch (Exception)
             {
-                // Suppress non-critical matching errors
+                // Receipt or voucher failures are passed on to the caller
+                throw;
             }
         }
         else if (shiftId.HasValue)
@@ -974,8 +976,9 @@ public class RoomStayService : IRoomStayService
         stay.ShiftingReason = shiftingReason;
         stay.ShiftedAt = DateTime.Now;
 
-        // Reset daily tariff to the new room's current rate
-        stay.AgreedDailyRate = newRoom.CurrentRatePerDay;
+        // Reset daily tariff to the new room's current rate, unless the stay is complimentary or has a concession
+        if (!stay.IsFreeOfCost && !stay.HasSpecialConcession)
+            stay.AgreedDailyRate = newRoom.CurrentRatePerDay;
 
         await _dbContext.SaveChangesAsync();
         return stay;
@@ -1091,7 +1094,7 @@ public class RoomStayService : IRoomStayService
         decimal totalDepositCollected = advanceDeposit + securityDeposit;
 
         // The deposits are added to the stay before the receipt is attempted. They are saved at
-        // the end even if the receipt or voucher step fails.
+        // the end unless the receipt or voucher step fails.
         if (advanceDeposit > 0m)
         {
             stay.AdvancePaid += advanceDeposit;
@@ -1208,7 +1211,7 @@ public class RoomStayService : IRoomStayService
                     shiftId: shiftId
                 );
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         // The extension, the charge resizing and the deposit totals are all written in this single
@@ -1285,17 +1288,17 @@ public class RoomStayService : IRoomStayService
         }
 
         // A voucher is matched either by a reference prefix or receipt number, or by narration
-        // text that includes the stay id. The StartsWith prefix check also matches longer stay ids
-        // that begin with the same digits.
+        // text that includes the stay id. References and narration are matched on the exact stay
+        // id, so longer stay ids that begin with the same digits are not matched.
         var vouchers = await _dbContext.AccountingVouchers
             .Include(v => v.Entries!)
             .Where(v => !v.IsCancelled &&
                         ((v.ReferenceDocumentNo != null && (
-                            v.ReferenceDocumentNo!.StartsWith($"SETTLE-STAY-#{stay.Id}") ||
-                            v.ReferenceDocumentNo!.StartsWith($"REF-STAY-#{stay.Id}") ||
+                            v.ReferenceDocumentNo == $"SETTLE-STAY-#{stay.Id}" ||
+                            v.ReferenceDocumentNo == $"REF-STAY-#{stay.Id}" ||
                             cancelledReceiptNumbers.Contains(v.ReferenceDocumentNo!)
                         )) ||
-                        (v.Narration != null && v.Narration!.Contains($"Stay #{stay.Id}") && (
+                        (v.Narration != null && (v.Narration!.Contains($"Stay #{stay.Id},") || v.Narration!.Contains($"Stay #{stay.Id})")) && (
                             v.Narration!.Contains("Checkout settlement") ||
                             v.Narration!.Contains("checkout settlement") ||
                             v.Narration!.Contains("Checkout settlement with refund")
