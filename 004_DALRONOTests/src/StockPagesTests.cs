@@ -68,7 +68,10 @@ namespace DALRONO.Tests
                 var guests = scope.ServiceProvider.GetRequiredService<IGuestService>();
                 var reg = new GuestRegistration { ComingFrom = "Ajmer", GoingTo = "Pushkar", PurposeOfVisit = "Darshan", FemaleCount = 1 };
                 reg.AccompanyingMembers.Add(new AccompanyingMember { MemberName = "Kamla Verma", RelationToMainGuest = "Wife", Age = 48 });
-                await guests.RegisterGuestAsync(reg, new GuestProfile { FullName = "Ramprasad Verma", FatherOrHusbandName = "S", Nationality = "Indian", MobileNumber = "9812345670", IdNumber = "5555", PermanentAddress = "Ajmer" });
+                reg = await guests.RegisterGuestAsync(reg, new GuestProfile { FullName = "Ramprasad Verma", FatherOrHusbandName = "S", Nationality = "Indian", MobileNumber = "9812345670", IdNumber = "5555", PermanentAddress = "Ajmer" });
+                // The family takes two rooms; the register lists both.
+                foreach (var room in new[] { 1, 2 })
+                    await scope.ServiceProvider.GetRequiredService<IRoomStayService>().CheckInGuestAsync(room, reg.Id, 350, 0, 1, 1, null);
                 await guests.RegisterGuestAsync(new GuestRegistration { ComingFrom = "Kathmandu", GoingTo = "Haridwar", PurposeOfVisit = "Pilgrimage" },
                     new GuestProfile { FullName = "Bikash Thapa", FatherOrHusbandName = "Hari \"H\" Thapa", Nationality = "Nepali", MobileNumber = "9779800000", IdNumber = "NP12", PermanentAddress = "Pokhara" });
             }
@@ -87,6 +90,7 @@ namespace DALRONO.Tests
             var lines = (await csv.Content.ReadAsStringAsync()).Trim().Split('\n');
             Assert.Equal(3, lines.Length);
             Assert.StartsWith("1,", lines[1]);
+            Assert.Contains("\"101, 102\"", lines[1]);
             // Inner quotes doubled; no vehicle, room or checkout yet.
             Assert.Contains("\"Hari \"\"H\"\" Thapa\"", lines[2]);
             Assert.Contains("\"-\",1,\"\",\"Pending\"", lines[2]);

@@ -287,11 +287,14 @@ public class StockAndAuditService : IStockAndAuditService
         var stays = await _dbContext.RoomStays
             .Include(s => s.Room)
             .Where(s => regIds.Contains(s.GuestRegistrationId))
+            .OrderBy(s => s.ActualCheckInTime)
+            .ThenBy(s => s.Id)
             .ToListAsync();
 
-        // A registration can have several room stays; only the first one returned by the query is
-        // used, and that order is not fixed because the query has no ordering.
-        var stayMap = stays.GroupBy(s => s.GuestRegistrationId).ToDictionary(g => g.Key, g => g.First());
+        // A registration can have several room stays; they are kept in check-in order. The first
+        // stay gives the check-in time, the last checkout is used once every stay is checked out,
+        // and all rooms are listed.
+        var stayMap = stays.GroupBy(s => s.GuestRegistrationId).ToDictionary(g => g.Key, g => g.ToList());
 
         var entries = new List<PoliceRegisterEntry>();
         foreach (var r in regs)
@@ -310,7 +313,12 @@ public class StockAndAuditService : IStockAndAuditService
 
             // When no stay is found, activeStay stays null and the entry falls back to the
             // registration's own times and a placeholder room label.
-            stayMap.TryGetValue(r.Id, out var activeStay);
+            stayMap.TryGetValue(r.Id, out var regStays);
+            var activeStay = regStays?.FirstOrDefault();
+            var checkOutTime = regStays != null && regStays.Count > 0 && !regStays.Any(s => s.ActualCheckOutTime == null)
+                ? regStays.Max(s => s.ActualCheckOutTime)
+                : null;
+            var roomNumbers = regStays?.Where(s => s.Room != null).Select(s => s.Room!.RoomNumber).Distinct().ToList();
 
             var entry = new PoliceRegisterEntry
             {
@@ -335,8 +343,8 @@ public class StockAndAuditService : IStockAndAuditService
                 TotalMembers = r.TotalMembers,
                 LocalReference = r.LocalReferenceOrContact,
                 CheckInTime = activeStay?.ActualCheckInTime ?? r.CheckInDateTime ?? r.CreatedAt,
-                CheckOutTime = activeStay?.ActualCheckOutTime,
-                RoomNumber = activeStay?.Room?.RoomNumber ?? (r.CheckInDateTime != null ? "Allotted" : "Pending"),
+                CheckOutTime = checkOutTime,
+                RoomNumber = roomNumbers is { Count: > 0 } ? string.Join(", ", roomNumbers) : (r.CheckInDateTime != null ? "Allotted" : "Pending"),
                 PhotoBase64 = guest.PhotoBase64,
                 AccompanyingMembersSummary = r.AccompanyingMembers.Select(m => $"{m.MemberName} ({m.RelationToMainGuest}, Age: {m.Age})").ToList()
             };
