@@ -86,8 +86,8 @@ public class UserService : IUserService
             }
 
             user.Username = normalizedUsername;
-            // When no password is supplied, a new account gets a fixed default password.
-            var (hash, salt) = PasswordHasher.HashPassword(string.IsNullOrWhiteSpace(newPassword) ? "User@123" : newPassword);
+            // When no password is supplied, a new account gets a random password that must be reset before use.
+            var (hash, salt) = PasswordHasher.HashPassword(string.IsNullOrWhiteSpace(newPassword) ? Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)) : newPassword);
             user.PasswordHash = hash;
             user.PasswordSalt = salt;
             user.CreatedAt = DateTime.Now;
