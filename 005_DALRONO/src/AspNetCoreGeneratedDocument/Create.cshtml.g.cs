@@ -357,7 +357,7 @@ namespace AspNetCoreGeneratedDocument
                 "            }\r\n" +
                 "        }\r\n" +
                 "\r\n" +
-                "        function recalculateRoomTariff() {\r\n" +
+                "        function recalculateRoomTariffPerDay() {\r\n" +
                 "            let total = 0;\r\n" +
                 "            document.querySelectorAll('.room-checkbox:checked').forEach(cb => {\r\n" +
                 "                const r = parseFloat(cb.getAttribute('data-rate')) || 0;\r\n" +
