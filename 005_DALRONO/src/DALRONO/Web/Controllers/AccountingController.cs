@@ -22,6 +22,12 @@ namespace DALRONO.Web.Controllers
             _masterDataService = masterDataService!;
         }
 
+        private static bool IsAllowedUploadExtension(string fileName)
+        {
+            var ext = Path.GetExtension(fileName) ?? string.Empty;
+            return new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp", ".tif", ".tiff", ".pdf" }.Contains(ext, StringComparer.OrdinalIgnoreCase);
+        }
+
         public async Task<IActionResult> Index(VoucherType? type = null, DateTime? fromDate = null, DateTime? toDate = null)
         {
             var today = DateTime.Today;
@@ -73,6 +79,11 @@ namespace DALRONO.Web.Controllers
             if (model.Amount <= 0)
             {
                 ModelState.AddModelError("Amount", "Amount must be greater than zero.");
+            }
+
+            if (model.ScannedBillUpload != null && model.ScannedBillUpload.Length > 0 && !IsAllowedUploadExtension(model.ScannedBillUpload.FileName))
+            {
+                ModelState.AddModelError("ScannedBillUpload", "Only image or PDF files can be uploaded.");
             }
 
             if (!ModelState.IsValid)
@@ -152,6 +163,11 @@ namespace DALRONO.Web.Controllers
                 ModelState.AddModelError("Amount", "Amount must be greater than zero.");
             }
 
+            if (model.ScannedBillUpload != null && model.ScannedBillUpload.Length > 0 && !IsAllowedUploadExtension(model.ScannedBillUpload.FileName))
+            {
+                ModelState.AddModelError("ScannedBillUpload", "Only image or PDF files can be uploaded.");
+            }
+
             if (!ModelState.IsValid)
             {
                 var logicLedgers = await _accountingService.GetLedgersAsync();
@@ -226,6 +242,11 @@ namespace DALRONO.Web.Controllers
             if (model.Amount <= 0)
             {
                 ModelState.AddModelError("Amount", "Deposit amount must be greater than zero.");
+            }
+
+            if (model.DepositSlipUpload != null && model.DepositSlipUpload.Length > 0 && !IsAllowedUploadExtension(model.DepositSlipUpload.FileName))
+            {
+                ModelState.AddModelError("DepositSlipUpload", "Only image or PDF files can be uploaded.");
             }
 
             var logicLedgers = await _accountingService.GetLedgersAsync();
