@@ -146,6 +146,14 @@ public class DeveloperController : Controller
         };
 
         bool updated = await _devConfigService.UpdateDeveloperSettingsAsync(updatedConfig, model.CurrentDeveloperPassword);
+        if (!updated)
+        {
+            model.ErrorMessage = "Developer configuration could not be saved. No changes were applied.";
+            model.MachineFingerprint = _fingerprintService.GetMachineFingerprint();
+            model.HardwareSummaryJson = _fingerprintService.GetHardwareSummaryJson();
+            model.DataSummary = await _devConfigService.GetOperationalDataSummaryAsync();
+            return View(model);
+        }
 
         // Change Developer Password if new password is present
         if (!string.IsNullOrWhiteSpace(model.NewDeveloperPassword))
