@@ -110,10 +110,10 @@ public class FinancialStatementsReportViewModel
     public string ReportType { get; set; } = "Dashboard";
 
     /// <summary>
-    /// Defaults to 1 April of the current calendar year, so in January to March it falls after
-    /// ToDate (e.g. today 15 Feb 2025 gives From 1 Apr 2025 and To 15 Feb 2025).
+    /// Defaults to 1 April that starts the current financial year, so in January to March it
+    /// takes the previous calendar year (e.g. today 15 Feb 2025 gives From 1 Apr 2024 and To 15 Feb 2025).
     /// </summary>
-    public DateTime FromDate { get; set; } = new DateTime(DateTime.Today.Year, 4, 1);
+    public DateTime FromDate { get; set; } = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
     public DateTime ToDate { get; set; } = DateTime.Today;
 
     public FinancialDashboardStatement? Dashboard { get; set; }
@@ -212,9 +212,9 @@ public class AccountLedgersReportViewModel
     public string Mode { get; set; } = "all";
     public bool IncludeZeroAccounts { get; set; }
     /// <summary>
-    /// Same April 1 default as the statements report, with the same early-year inversion.
+    /// Same April 1 financial-year default as the statements report.
     /// </summary>
-    public DateTime FromDate { get; set; } = new DateTime(DateTime.Today.Year, 4, 1);
+    public DateTime FromDate { get; set; } = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
     public DateTime ToDate { get; set; } = DateTime.Today;
 
     public List<AccountLedger> AllAvailableLedgers { get; set; } = new();
