@@ -1093,8 +1093,8 @@ public class RoomStayService : IRoomStayService
         securityDeposit = Math.Max(0m, securityDeposit);
         decimal totalDepositCollected = advanceDeposit + securityDeposit;
 
-        // The deposits are added to the stay before the receipt is attempted. They are saved at
-        // the end unless the receipt or voucher step fails.
+        // The deposits are added to the stay before the receipt is attempted. They are saved with
+        // the receipt, or at the end; a failing receipt or voucher step is passed on to the caller.
         if (advanceDeposit > 0m)
         {
             stay.AdvancePaid += advanceDeposit;
