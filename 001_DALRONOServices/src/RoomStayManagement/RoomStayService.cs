@@ -878,7 +878,7 @@ public class RoomStayService : IRoomStayService
                     // Every branch of this narration contains "Stay #" followed by the id, plus
                     // "Checkout settlement" or "checkout settlement". Undo also matches vouchers
                     // on that text.
-                    string settleFontNarration = actualBalanceDue > 0m
+                    string settlementNarration = actualBalanceDue > 0m
                         ? $"Checkout settlement balance collected for Room {roomNumber} (Stay #{stay.Id}, Receipt: {settleRef})"
                         : (actualBalanceDue < 0m
                             ? $"Checkout settlement with refund (₹{Math.Abs(actualBalanceDue):N2}, Security refund: ₹{securityRefundAmount:N2}) for Room {roomNumber} (Stay #{stay.Id})"
@@ -890,7 +890,7 @@ public class RoomStayService : IRoomStayService
                         voucherDate: checkOutDateTime,
                         refDocNo: settleRef,
                         scannedDocPath: null,
-                        narration: settleFontNarration,
+                        narration: settlementNarration,
                         lines: voucherEntries,
                         createdByUserId: checkOutUserId,
                         shiftId: shiftId
