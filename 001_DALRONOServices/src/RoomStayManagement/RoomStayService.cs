@@ -638,13 +638,13 @@ public class RoomStayService : IRoomStayService
                 // ledger through totalManualAdj. Example: rent of 3,000 with a discount of 600
                 // credits 3,600 as rent and debits 600 as discount.
                 decimal totalGrossCharges = stay.RoomChargesTotal + discountAmount;
-                decimal totalExtraHashulCharges = stay.AdditionalChargesTotal;
+                decimal totalExtraCharges = stay.AdditionalChargesTotal;
                 decimal totalManualAdj = discountAmount + stay.SettlementAdjustmentTotal;
                 // The bill is floored at zero, so adjustments larger than all the charges never
                 // produce a negative bill. Example: gross 3,600 plus extras 400 plus damage 200,
                 // less adjustments of 900 (a 600 discount and 300 in settlement items), gives
                 // 3,300.
-                decimal totalBillAmount = Math.Max(0m, (totalGrossCharges + totalExtraHashulCharges + totalDamageFines) - totalManualAdj);
+                decimal totalBillAmount = Math.Max(0m, (totalGrossCharges + totalExtraCharges + totalDamageFines) - totalManualAdj);
 
                 decimal totalDepositsPaid = advancePaid + securityPaid;
                 // When the accounting branch runs, this figure replaces the value read from
@@ -717,9 +717,9 @@ public class RoomStayService : IRoomStayService
                         remainingBalanceToBreakdown -= fineMapped;
                     }
 
-                    if (totalExtraHashulCharges > 0m && remainingBalanceToBreakdown > 0m)
+                    if (totalExtraCharges > 0m && remainingBalanceToBreakdown > 0m)
                     {
-                        decimal chargesMapped = Math.Min(remainingBalanceToBreakdown, totalExtraHashulCharges);
+                        decimal chargesMapped = Math.Min(remainingBalanceToBreakdown, totalExtraCharges);
                         receiptLines.Add(new ReceiptLineItem
                         {
                             Particulars = $"Additional Amenities (Parking / Extra Bed) - Room {roomNumber}",
@@ -825,13 +825,13 @@ public class RoomStayService : IRoomStayService
                             isDebit: false,
                             lineNarration: $"Room rent income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"));
                     }
-                    if (totalExtraHashulCharges > 0m)
+                    if (totalExtraCharges > 0m)
                     {
                         voucherEntries.Add(new VoucherEntryLine
                         {
                             AccountLedgerId = revAmenityLedgerId,
                             IsDebit = false,
-                            Amount = totalExtraHashulCharges,
+                            Amount = totalExtraCharges,
                             LineNarration = $"Amenities and additional services income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"
                         });
                     }
