@@ -656,7 +656,7 @@ public class RoomStayService : IRoomStayService
                 actualBalanceDue = totalBillAmount - totalDepositsPaid;
 
                 // Calculate advance/security breakdown adjustment and refund at checkout
-                decimal adjustedAdvanceAmount = 0m;
+                decimal securityAdjustedAmount = 0m;
                 decimal securityRefundAmount = 0m;
 
                 // The advance is used up against the bill first. The security deposit only covers
@@ -672,22 +672,22 @@ public class RoomStayService : IRoomStayService
                 {
                     if (balanceBeforeClearance <= 0m)
                     {
-                        adjustedAdvanceAmount = 0m;
+                        securityAdjustedAmount = 0m;
                         securityRefundAmount = securityPaid;
                     }
                     else if (balanceBeforeClearance < securityPaid)
                     {
-                        adjustedAdvanceAmount = balanceBeforeClearance;
+                        securityAdjustedAmount = balanceBeforeClearance;
                         securityRefundAmount = securityPaid - balanceBeforeClearance;
                     }
                     else
                     {
-                        adjustedAdvanceAmount = securityPaid;
+                        securityAdjustedAmount = securityPaid;
                         securityRefundAmount = 0m;
                     }
                 }
 
-                stay.SecurityDepositAdjusted = adjustedAdvanceAmount;
+                stay.SecurityDepositAdjusted = securityAdjustedAmount;
                 stay.SecurityDepositRefunded = securityRefundAmount;
 
                 // This saves the security split before any receipt or voucher is issued. An
