@@ -327,10 +327,10 @@ namespace DALRONO.Services.ReservationManagement
                 }
 
                 // E) AUTO-CREATE ROOM ALLOCATION IF HALL IS LINKED TO A ROOM IN ROOMMASTER
-                var selectedHallCreation = await _dbContext.Halls.FindAsync(booking.HallId.Value);
-                if (selectedHallCreation != null && selectedHallCreation.RoomId.HasValue)
+                var selectedHall = await _dbContext.Halls.FindAsync(booking.HallId.Value);
+                if (selectedHall != null && selectedHall.RoomId.HasValue)
                 {
-                    var hallRoomId = selectedHallCreation.RoomId.Value;
+                    var hallRoomId = selectedHall.RoomId.Value;
                     var isRoomAlreadyAllocated = await _dbContext.ReservationRoomAllocations.AnyAsync(a =>
                         a.RoomId == hallRoomId &&
                         a.ReservationBooking != null &&
@@ -350,7 +350,7 @@ namespace DALRONO.Services.ReservationManagement
                         booking.RoomAllocations.Add(new ReservationRoomAllocation
                         {
                             RoomId = hallRoomId,
-                            AgreedDailyRent = selectedHallCreation.StandardRatePerDay,
+                            AgreedDailyRent = selectedHall.StandardRatePerDay,
                             FromDate = booking.CheckInDate,
                             ToDate = booking.CheckOutDate
                         });
