@@ -326,7 +326,7 @@ namespace DALRONO.Services.ReservationManagement
                     throw new InvalidOperationException("Selected Hall is already reserved for the chosen date range.");
                 }
 
-                // E) AUTO-CREATE ROOM ALLOCATION IF HALL IS LINKED TO A ROOM IN ROOMMASTER
+                // AUTO-CREATE ROOM ALLOCATION IF HALL IS LINKED TO A ROOM IN ROOMMASTER
                 var selectedHall = await _dbContext.Halls.FindAsync(booking.HallId.Value);
                 if (selectedHall != null && selectedHall.RoomId.HasValue)
                 {
