@@ -664,7 +664,7 @@ public class MasterDataService : IMasterDataService
                 remarks = row.Cell(7).GetString()?.Trim() ?? "";
             }
 
-            RoomType? newCat;
+            RoomType? resolvedCategory;
             if (!string.IsNullOrWhiteSpace(typeName))
             {
                 // Strict or partial match on name strings
@@ -674,7 +674,7 @@ public class MasterDataService : IMasterDataService
                 
                 if (match != null) 
                 {
-                    newCat = match;
+                    resolvedCategory = match;
                 }
                 else
                 {
@@ -687,12 +687,12 @@ public class MasterDataService : IMasterDataService
                     
                     if (partialMatch != null) 
                     {
-                        newCat = partialMatch;
+                        resolvedCategory = partialMatch;
                     }
                     else
                     {
                         // Automatically create a brand new room category from the Excel sheet!
-                        newCat = new RoomType
+                        resolvedCategory = new RoomType
                         {
                             Name = typeName,
                             NameHindi = typeName,
@@ -701,9 +701,9 @@ public class MasterDataService : IMasterDataService
                             IsActive = true,
                             Description = "Auto-created from Excel Room Import"
                         };
-                        await _dbContext.RoomTypes.AddAsync(newCat);
+                        await _dbContext.RoomTypes.AddAsync(resolvedCategory);
                         await _dbContext.SaveChangesAsync(); // Save immediately so new category is registered
-                        roomTypes.Add(newCat); // Add to list cache for subsequent rows
+                        roomTypes.Add(resolvedCategory); // Add to list cache for subsequent rows
                     }
                 }
             }
@@ -712,21 +712,21 @@ public class MasterDataService : IMasterDataService
                 // With no type name, the type is inferred from the row's rate and beds, then from
                 // the rate alone, then the default type. The last fallback is an unsaved in-memory
                 // type with base 250.
-                newCat = roomTypes.FirstOrDefault(rt => rt.BaseRatePerDay == rate && rt.DefaultBedCapacity == bedCapacity) ?? 
+                resolvedCategory = roomTypes.FirstOrDefault(rt => rt.BaseRatePerDay == rate && rt.DefaultBedCapacity == bedCapacity) ?? 
                          roomTypes.FirstOrDefault(rt => rt.BaseRatePerDay == rate) ?? 
                          defaultRoomType ?? new RoomType { Name = "Standard Non-AC", BaseRatePerDay = 250m };
             }
 
             // Finalize defaults for rate and bed capacity
-            if (rate <= 0) rate = newCat.BaseRatePerDay;
+            if (rate <= 0) rate = resolvedCategory.BaseRatePerDay;
             // Blank or zero rate and beds take the resolved category's defaults. Example: a blank
             // rate on a type with base 700 gives 700.
-            if (bedCapacity <= 0) bedCapacity = newCat.DefaultBedCapacity;
+            if (bedCapacity <= 0) bedCapacity = resolvedCategory.DefaultBedCapacity;
             if (string.IsNullOrWhiteSpace(floor)) floor = "Ground Floor";
             if (string.IsNullOrWhiteSpace(blockWing)) blockWing = "Main Block";
 
             // Detect Function Hall status based on keywords in Category or Remarks
-            var combinedText = $"{newCat.Name} {roomNumber} {remarks}".ToLowerInvariant();
+            var combinedText = $"{resolvedCategory.Name} {roomNumber} {remarks}".ToLowerInvariant();
             bool isFunctionHall = combinedText.Contains("hall") || 
                                   combinedText.Contains("हॉल") || 
                                   combinedText.Contains("parisar") || 
@@ -740,7 +740,7 @@ public class MasterDataService : IMasterDataService
             if (existing != null)
             {
                 // Update existing
-                existing.RoomTypeId = newCat.Id;
+                existing.RoomTypeId = resolvedCategory.Id;
                 if (roomIndex > 0) existing.DisplayOrder = roomIndex;
                 existing.Floor = floor;
                 existing.BlockWing = blockWing;
@@ -757,7 +757,7 @@ public class MasterDataService : IMasterDataService
                 var newRoom = new Room
                 {
                     RoomNumber = roomNumber,
-                    RoomTypeId = newCat.Id,
+                    RoomTypeId = resolvedCategory.Id,
                     DisplayOrder = roomIndex,
                     Floor = floor,
                     BlockWing = blockWing,
