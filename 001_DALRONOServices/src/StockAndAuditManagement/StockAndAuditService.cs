@@ -311,10 +311,10 @@ public class StockAndAuditService : IStockAndAuditService
                 continue;
             }
 
-            // When no stay is found, activeStay stays null and the entry falls back to the
+            // When no stay is found, firstStay stays null and the entry falls back to the
             // registration's own times and a placeholder room label.
             stayMap.TryGetValue(r.Id, out var regStays);
-            var activeStay = regStays?.FirstOrDefault();
+            var firstStay = regStays?.FirstOrDefault();
             var checkOutTime = regStays != null && regStays.Count > 0 && !regStays.Any(s => s.ActualCheckOutTime == null)
                 ? regStays.Max(s => s.ActualCheckOutTime)
                 : null;
@@ -342,7 +342,7 @@ public class StockAndAuditService : IStockAndAuditService
                 LuggageCount = r.LuggageCount.ToString(),
                 TotalMembers = r.TotalMembers,
                 LocalReference = r.LocalReferenceOrContact,
-                CheckInTime = activeStay?.ActualCheckInTime ?? r.CheckInDateTime ?? r.CreatedAt,
+                CheckInTime = firstStay?.ActualCheckInTime ?? r.CheckInDateTime ?? r.CreatedAt,
                 CheckOutTime = checkOutTime,
                 RoomNumber = roomNumbers is { Count: > 0 } ? string.Join(", ", roomNumbers) : (r.CheckInDateTime != null ? "Allotted" : "Pending"),
                 PhotoBase64 = guest.PhotoBase64,
