@@ -648,7 +648,7 @@ public class RoomStayService : IRoomStayService
 
                 decimal totalDepositsPaid = advancePaid + securityPaid;
                 // When the accounting branch runs, this figure replaces the value read from
-                // BalanceDueAtCheckout at line 450. It is the total bill minus both deposits, and
+                // BalanceDueAtCheckout above. It is the total bill minus both deposits, and
                 // the receipt lines, the voucher lines and the voucher type below all follow its
                 // sign. Example: a bill of 5,000 with an advance of 3,000 and security of 1,000
                 // gives 1,000 to collect. A bill of 3,500 with the same deposits gives -500, which
