@@ -638,17 +638,17 @@ public class RoomStayService : IRoomStayService
                 // ledger through totalManualAdj. Example: rent of 3,000 with a discount of 600
                 // credits 3,600 as rent and debits 600 as discount.
                 decimal totalGrossCharges = stay.RoomChargesTotal + discountAmount;
-                decimal totalExtraHashulCharges = stay.AdditionalChargesTotal;
+                decimal totalExtraCharges = stay.AdditionalChargesTotal;
                 decimal totalManualAdj = discountAmount + stay.SettlementAdjustmentTotal;
                 // The bill is floored at zero, so adjustments larger than all the charges never
                 // produce a negative bill. Example: gross 3,600 plus extras 400 plus damage 200,
                 // less adjustments of 900 (a 600 discount and 300 in settlement items), gives
                 // 3,300.
-                decimal totalBillAmount = Math.Max(0m, (totalGrossCharges + totalExtraHashulCharges + totalDamageFines) - totalManualAdj);
+                decimal totalBillAmount = Math.Max(0m, (totalGrossCharges + totalExtraCharges + totalDamageFines) - totalManualAdj);
 
                 decimal totalDepositsPaid = advancePaid + securityPaid;
                 // When the accounting branch runs, this figure replaces the value read from
-                // BalanceDueAtCheckout at line 450. It is the total bill minus both deposits, and
+                // BalanceDueAtCheckout above. It is the total bill minus both deposits, and
                 // the receipt lines, the voucher lines and the voucher type below all follow its
                 // sign. Example: a bill of 5,000 with an advance of 3,000 and security of 1,000
                 // gives 1,000 to collect. A bill of 3,500 with the same deposits gives -500, which
@@ -656,7 +656,7 @@ public class RoomStayService : IRoomStayService
                 actualBalanceDue = totalBillAmount - totalDepositsPaid;
 
                 // Calculate advance/security breakdown adjustment and refund at checkout
-                decimal adjustedAdvanceAmount = 0m;
+                decimal securityAdjustedAmount = 0m;
                 decimal securityRefundAmount = 0m;
 
                 // The advance is used up against the bill first. The security deposit only covers
@@ -672,22 +672,22 @@ public class RoomStayService : IRoomStayService
                 {
                     if (balanceBeforeClearance <= 0m)
                     {
-                        adjustedAdvanceAmount = 0m;
+                        securityAdjustedAmount = 0m;
                         securityRefundAmount = securityPaid;
                     }
                     else if (balanceBeforeClearance < securityPaid)
                     {
-                        adjustedAdvanceAmount = balanceBeforeClearance;
+                        securityAdjustedAmount = balanceBeforeClearance;
                         securityRefundAmount = securityPaid - balanceBeforeClearance;
                     }
                     else
                     {
-                        adjustedAdvanceAmount = securityPaid;
+                        securityAdjustedAmount = securityPaid;
                         securityRefundAmount = 0m;
                     }
                 }
 
-                stay.SecurityDepositAdjusted = adjustedAdvanceAmount;
+                stay.SecurityDepositAdjusted = securityAdjustedAmount;
                 stay.SecurityDepositRefunded = securityRefundAmount;
 
                 // This saves the security split before any receipt or voucher is issued. An
@@ -717,9 +717,9 @@ public class RoomStayService : IRoomStayService
                         remainingBalanceToBreakdown -= fineMapped;
                     }
 
-                    if (totalExtraHashulCharges > 0m && remainingBalanceToBreakdown > 0m)
+                    if (totalExtraCharges > 0m && remainingBalanceToBreakdown > 0m)
                     {
-                        decimal chargesMapped = Math.Min(remainingBalanceToBreakdown, totalExtraHashulCharges);
+                        decimal chargesMapped = Math.Min(remainingBalanceToBreakdown, totalExtraCharges);
                         receiptLines.Add(new ReceiptLineItem
                         {
                             Particulars = $"Additional Amenities (Parking / Extra Bed) - Room {roomNumber}",
@@ -825,13 +825,13 @@ public class RoomStayService : IRoomStayService
                             isDebit: false,
                             lineNarration: $"Room rent income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"));
                     }
-                    if (totalExtraHashulCharges > 0m)
+                    if (totalExtraCharges > 0m)
                     {
                         voucherEntries.Add(new VoucherEntryLine
                         {
                             AccountLedgerId = revAmenityLedgerId,
                             IsDebit = false,
-                            Amount = totalExtraHashulCharges,
+                            Amount = totalExtraCharges,
                             LineNarration = $"Amenities and additional services income for Room {roomNumber} ({stay.NumberOfDaysStayed} Day(s))"
                         });
                     }
@@ -878,7 +878,7 @@ public class RoomStayService : IRoomStayService
                     // Every branch of this narration contains "Stay #" followed by the id, plus
                     // "Checkout settlement" or "checkout settlement". Undo also matches vouchers
                     // on that text.
-                    string settleFontNarration = actualBalanceDue > 0m
+                    string settlementNarration = actualBalanceDue > 0m
                         ? $"Checkout settlement balance collected for Room {roomNumber} (Stay #{stay.Id}, Receipt: {settleRef})"
                         : (actualBalanceDue < 0m
                             ? $"Checkout settlement with refund (₹{Math.Abs(actualBalanceDue):N2}, Security refund: ₹{securityRefundAmount:N2}) for Room {roomNumber} (Stay #{stay.Id})"
@@ -890,7 +890,7 @@ public class RoomStayService : IRoomStayService
                         voucherDate: checkOutDateTime,
                         refDocNo: settleRef,
                         scannedDocPath: null,
-                        narration: settleFontNarration,
+                        narration: settlementNarration,
                         lines: voucherEntries,
                         createdByUserId: checkOutUserId,
                         shiftId: shiftId
