@@ -14,9 +14,9 @@ using DALRONO.Services.ShiftManagement;
 
 namespace DALRONO.Tests
 {
-    public class Stage7BillingTests
+    public class BillingServiceTests
     {
-        public Stage7BillingTests()
+        public BillingServiceTests()
         {
             // Initialize native SQLite binaries for in-memory/test contexts
             SQLitePCL.Batteries_V2.Init();

@@ -14,9 +14,9 @@ using DALRONO.Services.Configuration;
 
 namespace DALRONO.Tests
 {
-    public class Stage4GuestRegistrationTests
+    public class GuestServiceTests
     {
-        public Stage4GuestRegistrationTests()
+        public GuestServiceTests()
         {
             // xUnit runs this constructor before every test, so the SQLite provider is set up each
             // time.

@@ -16,9 +16,9 @@ using DALRONO.Services.ShiftManagement;
 
 namespace DALRONO.Tests
 {
-    public class Stage5RoomStayTests
+    public class RoomStayServiceTests
     {
-        public Stage5RoomStayTests()
+        public RoomStayServiceTests()
         {
             // SQLitePCLRaw must have its native provider registered before any SQLite connection
             // opens, so this runs in the constructor. xUnit builds a new instance for every test,

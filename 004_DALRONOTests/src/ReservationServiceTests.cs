@@ -19,9 +19,9 @@ namespace DALRONO.Tests
     /// Each test builds its own database file and service graph, so tests share no state and can
     /// run in any order or in parallel.
     /// </summary>
-    public class Stage6ReservationTests
+    public class ReservationServiceTests
     {
-        public Stage6ReservationTests()
+        public ReservationServiceTests()
         {
             // Registers the native SQLite provider before any connection opens; without it the
             // first UseSqlite connection fails to load the engine.

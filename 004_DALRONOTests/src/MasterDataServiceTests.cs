@@ -19,9 +19,9 @@ namespace DALRONO.Tests
     /// Covers financial-year numbering, master-data saves and bulk rate changes, each against a
     /// freshly seeded encrypted database.
     /// </summary>
-    public class Stage2MasterDataTests
+    public class MasterDataServiceTests
     {
-        public Stage2MasterDataTests()
+        public MasterDataServiceTests()
         {
             Batteries_V2.Init();
         }

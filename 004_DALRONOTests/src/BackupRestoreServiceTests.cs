@@ -12,9 +12,9 @@ using DALRONO.Services.BackupAndRestore;
 
 namespace DALRONO.Tests
 {
-    public class Stage11BackupRestoreTests
+    public class BackupRestoreServiceTests
     {
-        public Stage11BackupRestoreTests()
+        public BackupRestoreServiceTests()
         {
             // Initialises the SQLite native provider, which is needed before any encrypted
             // connection string can be opened.

@@ -12,13 +12,13 @@ using DALRONO.Services.ShiftManagement;
 
 namespace DALRONO.Tests
 {
-    public class Stage3ShiftAndSecurityTests
+    public class UserAndShiftServiceTests
     {
         /// <summary>
         /// xUnit builds a new instance of this class for every test, so the SQLite provider is set
         /// up before each test runs.
         /// </summary>
-        public Stage3ShiftAndSecurityTests()
+        public UserAndShiftServiceTests()
         {
             SQLitePCL.Batteries_V2.Init();
         }

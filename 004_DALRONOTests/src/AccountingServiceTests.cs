@@ -20,9 +20,9 @@ namespace DALRONO.Tests
     /// Each test builds its own throwaway SQLite database file, so tests share no state and can run
     /// in any order or in parallel.
     /// </summary>
-    public class Stage8AccountingTests
+    public class AccountingServiceTests
     {
-        public Stage8AccountingTests()
+        public AccountingServiceTests()
         {
             // The native SQLite provider has to be initialised before the first connection opens.
             // Calling Init again from every test instance is harmless.

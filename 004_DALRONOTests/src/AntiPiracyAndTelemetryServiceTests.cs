@@ -51,9 +51,9 @@ namespace DALRONO.Tests
         }
     }
 
-    public class Stage10TelemetryAndSecurityTests
+    public class AntiPiracyAndTelemetryServiceTests
     {
-        public Stage10TelemetryAndSecurityTests()
+        public AntiPiracyAndTelemetryServiceTests()
         {
             // Initialises the SQLite native provider before any context is built. Without it,
             // opening a connection with the Password keyword has no provider to bind to.

@@ -20,9 +20,9 @@ namespace DALRONO.Tests
     /// Each test uses its own isolated SQLite file, set up and torn down exactly as in the
     /// accounting tests.
     /// </summary>
-    public class Stage9StockAndAuditTests
+    public class StockAndAuditServiceTests
     {
-        public Stage9StockAndAuditTests()
+        public StockAndAuditServiceTests()
         {
             // The native SQLite provider has to be initialised before any connection is opened.
             SQLitePCL.Batteries_V2.Init();

@@ -21,13 +21,13 @@ namespace DALRONO.Tests
     /// Every test builds its own encrypted database file in a fresh temp folder, so tests share no
     /// state and can run in any order.
     /// </summary>
-    public class Stage1ArchitectureTests
+    public class CoreInfrastructureTests
     {
         /// <summary>
         /// xUnit creates a new instance per test, so this runs before each test. The SQLite native
         /// provider must be set up before any connection is opened.
         /// </summary>
-        public Stage1ArchitectureTests()
+        public CoreInfrastructureTests()
         {
             // Initialize SQLitePCL for unit testing
             SQLitePCL.Batteries_V2.Init();
