@@ -33,14 +33,14 @@ namespace DALRONO.Tests
         {
             // A fresh GUID folder per call keeps parallel tests from opening the same database
             // file.
-            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage8Tests_" + Guid.NewGuid().ToString("N"));
+            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_AccountingServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempDir);
-            string dbPath = Path.Combine(tempDir, "test_stage8.db");
+            string dbPath = Path.Combine(tempDir, "test_accounting.db");
 
             // The Password keyword only takes effect if the SQLitePCLRaw bundle in use supports
             // encryption. Without such support, opening the connection fails rather than ignoring
             // the key.
-            string connectionString = $"Data Source={dbPath};Password=SecureStage8Password_2026!;";
+            string connectionString = $"Data Source={dbPath};Password=SecureAccountingPassword_2026!;";
             
             var options = new DbContextOptionsBuilder<DALRONODbContext>()
                 .UseSqlite(connectionString)

@@ -67,11 +67,11 @@ namespace DALRONO.Tests
         /// </summary>
         private (DALRONODbContext context, string dbPath) CreateTestDbContext()
         {
-            string baseDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage10Tests_" + Guid.NewGuid().ToString("N"));
+            string baseDir = Path.Combine(Path.GetTempPath(), "DALRONO_AntiPiracyAndTelemetryServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(baseDir);
-            string dbPath = Path.Combine(baseDir, "test_stage10.db");
+            string dbPath = Path.Combine(baseDir, "test_antipiracy_telemetry.db");
 
-            string key = "SecureStage10Password_2026!";
+            string key = "SecureAntiPiracyTelemetryPassword_2026!";
             // The Password keyword makes the test database encrypted with this key. The test file
             // then exercises the same encrypted-open path as an encrypted deployment.
             string connectionString = $"Data Source={dbPath};Password={key};";

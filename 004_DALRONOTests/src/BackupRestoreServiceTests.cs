@@ -27,11 +27,11 @@ namespace DALRONO.Tests
         /// </summary>
         private (DALRONODbContext context, string dbPath, string workDir) CreateTestEnvironment()
         {
-            string workDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage11Tests_" + Guid.NewGuid().ToString("N"));
+            string workDir = Path.Combine(Path.GetTempPath(), "DALRONO_BackupRestoreServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workDir);
-            string dbPath = Path.Combine(workDir, "test_stage11.db");
+            string dbPath = Path.Combine(workDir, "test_backup_restore.db");
 
-            string key = "SecureStage11Password_2026!";
+            string key = "SecureBackupRestorePassword_2026!";
             string connectionString = $"Data Source={dbPath};Password={key};";
 
             var options = new DbContextOptionsBuilder<DALRONODbContext>()

@@ -26,9 +26,9 @@ namespace DALRONO.Tests
         {
             // A new GUID folder per test keeps every test on its own database file, so tests
             // running in parallel never share data or running numbers.
-            var testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DALRONO_Stage7Tests_" + Guid.NewGuid().ToString("N"));
+            var testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DALRONO_BillingServiceTests_" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(testDir);
-            var dbPath = System.IO.Path.Combine(testDir, "test_stage7.db");
+            var dbPath = System.IO.Path.Combine(testDir, "test_billing.db");
 
             var connectionString = $"Data Source={dbPath};Password=TEST_DB_PASSWORD_PLACEHOLDER;";
             var optionsBuilder = new DbContextOptionsBuilder<DALRONODbContext>();

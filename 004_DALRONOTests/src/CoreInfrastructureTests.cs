@@ -372,12 +372,12 @@ namespace DALRONO.Tests
                 var testEx = new InvalidOperationException("Simulation test runtime crash");
 
                 // Act: Log the exception
-                await logger.LogErrorAsync(testEx, "Stage1_UnitTest", "/api/test", "testuser");
+                await logger.LogErrorAsync(testEx, "CoreInfrastructure_UnitTest", "/api/test", "testuser");
 
                 // Assert: Error is recorded in the database
                 var errorLog = await context.SystemErrorLogs.FirstOrDefaultAsync();
                 Assert.NotNull(errorLog);
-                Assert.Equal("Stage1_UnitTest", errorLog.SourceModule);
+                Assert.Equal("CoreInfrastructure_UnitTest", errorLog.SourceModule);
                 Assert.Equal("Simulation test runtime crash", errorLog.Message);
                 // ErrorType holds the full type name, including the namespace.
                 Assert.Equal("System.InvalidOperationException", errorLog.ErrorType);

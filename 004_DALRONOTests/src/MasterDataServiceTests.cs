@@ -32,11 +32,11 @@ namespace DALRONO.Tests
         private (DALRONODbContext Context, string DbPath) CreateTestDbContext()
         {
             string testSuffix = Guid.NewGuid().ToString("N");
-            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage2Tests_" + testSuffix);
+            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_MasterDataServiceTests_" + testSuffix);
             Directory.CreateDirectory(tempDir);
 
-            string dbPath = Path.Combine(tempDir, "test_stage2.db");
-            string testPassword = "SecureStage2Password_2026!";
+            string dbPath = Path.Combine(tempDir, "test_master_data.db");
+            string testPassword = "SecureMasterDataPassword_2026!";
 
             string connectionString = $"Data Source={dbPath};Password={testPassword};";
 

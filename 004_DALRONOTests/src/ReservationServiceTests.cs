@@ -32,9 +32,9 @@ namespace DALRONO.Tests
         {
             // A fresh GUID-named folder per call keeps concurrent tests from opening the same
             // file, and each test starts with an empty database.
-            var dbDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage6Tests_" + Guid.NewGuid().ToString("N"));
+            var dbDir = Path.Combine(Path.GetTempPath(), "DALRONO_ReservationServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dbDir);
-            var dbPath = Path.Combine(dbDir, "test_stage6.db");
+            var dbPath = Path.Combine(dbDir, "test_reservation.db");
             // The Password keyword needs an encryption-capable SQLite build; a build without one
             // may reject or ignore it.
             var connectionString = $"Data Source={dbPath};Password=TEST_DB_PASSWORD_PLACEHOLDER;";

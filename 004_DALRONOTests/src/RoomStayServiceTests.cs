@@ -33,12 +33,12 @@ namespace DALRONO.Tests
         /// </summary>
         private (DALRONODbContext context, string tempDbPath) CreateTestDbContext()
         {
-            var tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage5Tests_" + Guid.NewGuid().ToString("N"));
+            var tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_RoomStayServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempDir);
-            var tempDbPath = Path.Combine(tempDir, "test_stage5.db");
+            var tempDbPath = Path.Combine(tempDir, "test_room_stay.db");
             // The connection string carries a password, which plain SQLite ignores; a SQLitePCLRaw
             // bundle with encryption support is needed for it to take effect.
-            var connectionString = $"Data Source={tempDbPath};Password=SecureStage5Password_2026!;";
+            var connectionString = $"Data Source={tempDbPath};Password=SecureRoomStayPassword_2026!;";
             
             var options = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<DALRONODbContext>()
                 .UseSqlite(connectionString)

@@ -32,13 +32,13 @@ namespace DALRONO.Tests
         {
             // Using a GUID folder keeps concurrently running test classes and methods from
             // colliding on the same file.
-            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage9Tests_" + Guid.NewGuid().ToString("N"));
+            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_StockAndAuditServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempDir);
-            string dbPath = Path.Combine(tempDir, "test_stage9.db");
+            string dbPath = Path.Combine(tempDir, "test_stock_audit.db");
 
             // The Password keyword is honoured only if the SQLite native bundle in use supports
             // encryption.
-            string connectionString = $"Data Source={dbPath};Password=SecureStage9Password_2026!;";
+            string connectionString = $"Data Source={dbPath};Password=SecureStockAuditPassword_2026!;";
             
             var options = new DbContextOptionsBuilder<DALRONODbContext>()
                 .UseSqlite(connectionString)

@@ -30,9 +30,9 @@ namespace DALRONO.Tests
         /// </summary>
         private (DALRONODbContext context, string dbPath) CreateTestDbContext()
         {
-            var tempFolder = Path.Combine(Path.GetTempPath(), "DALRONO_Stage3Tests_" + Guid.NewGuid().ToString("N"));
+            var tempFolder = Path.Combine(Path.GetTempPath(), "DALRONO_UserAndShiftServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempFolder);
-            var dbPath = Path.Combine(tempFolder, "test_stage3.db");
+            var dbPath = Path.Combine(tempFolder, "test_user_shift.db");
             var connectionString = $"Data Source={dbPath};Password=YOUR_TEST_DB_PASSWORD;";
 
             var optionsBuilder = new DbContextOptionsBuilder<DALRONODbContext>();
