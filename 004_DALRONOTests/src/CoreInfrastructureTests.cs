@@ -121,8 +121,8 @@ namespace DALRONO.Tests
                 // Verify an active Financial Year is seeded
                 var activeFY = await context.FinancialYears.FirstOrDefaultAsync(f => f.IsActive);
                 Assert.NotNull(activeFY);
-                // Seeded year codes must begin with "FY". Stage 2 creates new years in the same
-                // form.
+                // Seeded year codes must begin with "FY". The master-data tests create new years in
+                // the same form.
                 Assert.StartsWith("FY", activeFY.YearCode);
 
                 // Verify Developer Config is seeded

@@ -27,7 +27,7 @@ namespace DALRONO.Tests
         }
 
         /// <summary>
-        /// Same isolation pattern as Stage 1: a unique folder and file per test.
+        /// Same isolation pattern as the core infrastructure tests: a unique folder and file per test.
         /// </summary>
         private (DALRONODbContext Context, string DbPath) CreateTestDbContext()
         {
@@ -49,8 +49,8 @@ namespace DALRONO.Tests
         }
 
         /// <summary>
-        /// Same cleanup order as Stage 1: close, dispose, clear pools, finalize, then delete.
-        /// Failures are ignored.
+        /// Same cleanup order as the core infrastructure tests: close, dispose, clear pools,
+        /// finalize, then delete. Failures are ignored.
         /// </summary>
         private static void SafeCleanup(DALRONODbContext? context, string dbPath)
         {
