@@ -78,11 +78,11 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
+                var fingerprintService = new HardwareFingerprintService();
                 // The initializer must run before the services are built, because the tests rely
                 // on its seeded data: shop SHOP-01, the receipt heads, and whatever the billing
                 // service reads to number receipts.
-                await DbInitializer.InitializeAsync(context, hardware);
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -126,8 +126,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -210,8 +210,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -271,8 +271,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
