@@ -14,9 +14,9 @@ using DALRONO.Services.ShiftManagement;
 
 namespace DALRONO.Tests
 {
-    public class Stage7BillingTests
+    public class BillingServiceTests
     {
-        public Stage7BillingTests()
+        public BillingServiceTests()
         {
             // Initialize native SQLite binaries for in-memory/test contexts
             SQLitePCL.Batteries_V2.Init();
@@ -26,9 +26,9 @@ namespace DALRONO.Tests
         {
             // A new GUID folder per test keeps every test on its own database file, so tests
             // running in parallel never share data or running numbers.
-            var testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DALRONO_Stage7Tests_" + Guid.NewGuid().ToString("N"));
+            var testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DALRONO_BillingServiceTests_" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(testDir);
-            var dbPath = System.IO.Path.Combine(testDir, "test_stage7.db");
+            var dbPath = System.IO.Path.Combine(testDir, "test_billing.db");
 
             var connectionString = $"Data Source={dbPath};Password=TEST_DB_PASSWORD_PLACEHOLDER;";
             var optionsBuilder = new DbContextOptionsBuilder<DALRONODbContext>();
@@ -78,11 +78,11 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
+                var fingerprintService = new HardwareFingerprintService();
                 // The initializer must run before the services are built, because the tests rely
                 // on its seeded data: shop SHOP-01, the receipt heads, and whatever the billing
                 // service reads to number receipts.
-                await DbInitializer.InitializeAsync(context, hardware);
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -126,8 +126,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -210,8 +210,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);
@@ -271,8 +271,8 @@ namespace DALRONO.Tests
             var (context, dbPath) = CreateTestDbContext();
             try
             {
-                var hardware = new HardwareFingerprintService();
-                await DbInitializer.InitializeAsync(context, hardware);
+                var fingerprintService = new HardwareFingerprintService();
+                await DbInitializer.InitializeAsync(context, fingerprintService);
 
                 var fyService = new FinancialYearService(context);
                 var shiftService = new ShiftService(context);

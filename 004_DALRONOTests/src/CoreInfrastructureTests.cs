@@ -21,13 +21,13 @@ namespace DALRONO.Tests
     /// Every test builds its own encrypted database file in a fresh temp folder, so tests share no
     /// state and can run in any order.
     /// </summary>
-    public class Stage1ArchitectureTests
+    public class CoreInfrastructureTests
     {
         /// <summary>
         /// xUnit creates a new instance per test, so this runs before each test. The SQLite native
         /// provider must be set up before any connection is opened.
         /// </summary>
-        public Stage1ArchitectureTests()
+        public CoreInfrastructureTests()
         {
             // Initialize SQLitePCL for unit testing
             SQLitePCL.Batteries_V2.Init();
@@ -121,8 +121,8 @@ namespace DALRONO.Tests
                 // Verify an active Financial Year is seeded
                 var activeFY = await context.FinancialYears.FirstOrDefaultAsync(f => f.IsActive);
                 Assert.NotNull(activeFY);
-                // Seeded year codes must begin with "FY". Stage 2 creates new years in the same
-                // form.
+                // Seeded year codes must begin with "FY". The master-data tests create new years in
+                // the same form.
                 Assert.StartsWith("FY", activeFY.YearCode);
 
                 // Verify Developer Config is seeded
@@ -372,12 +372,12 @@ namespace DALRONO.Tests
                 var testEx = new InvalidOperationException("Simulation test runtime crash");
 
                 // Act: Log the exception
-                await logger.LogErrorAsync(testEx, "Stage1_UnitTest", "/api/test", "testuser");
+                await logger.LogErrorAsync(testEx, "CoreInfrastructure_UnitTest", "/api/test", "testuser");
 
                 // Assert: Error is recorded in the database
                 var errorLog = await context.SystemErrorLogs.FirstOrDefaultAsync();
                 Assert.NotNull(errorLog);
-                Assert.Equal("Stage1_UnitTest", errorLog.SourceModule);
+                Assert.Equal("CoreInfrastructure_UnitTest", errorLog.SourceModule);
                 Assert.Equal("Simulation test runtime crash", errorLog.Message);
                 // ErrorType holds the full type name, including the namespace.
                 Assert.Equal("System.InvalidOperationException", errorLog.ErrorType);

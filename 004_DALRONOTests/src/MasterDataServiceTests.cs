@@ -19,24 +19,24 @@ namespace DALRONO.Tests
     /// Covers financial-year numbering, master-data saves and bulk rate changes, each against a
     /// freshly seeded encrypted database.
     /// </summary>
-    public class Stage2MasterDataTests
+    public class MasterDataServiceTests
     {
-        public Stage2MasterDataTests()
+        public MasterDataServiceTests()
         {
             Batteries_V2.Init();
         }
 
         /// <summary>
-        /// Same isolation pattern as Stage 1: a unique folder and file per test.
+        /// Same isolation pattern as the core infrastructure tests: a unique folder and file per test.
         /// </summary>
         private (DALRONODbContext Context, string DbPath) CreateTestDbContext()
         {
             string testSuffix = Guid.NewGuid().ToString("N");
-            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_Stage2Tests_" + testSuffix);
+            string tempDir = Path.Combine(Path.GetTempPath(), "DALRONO_MasterDataServiceTests_" + testSuffix);
             Directory.CreateDirectory(tempDir);
 
-            string dbPath = Path.Combine(tempDir, "test_stage2.db");
-            string testPassword = "SecureStage2Password_2026!";
+            string dbPath = Path.Combine(tempDir, "test_master_data.db");
+            string testPassword = "SecureMasterDataPassword_2026!";
 
             string connectionString = $"Data Source={dbPath};Password={testPassword};";
 
@@ -49,8 +49,8 @@ namespace DALRONO.Tests
         }
 
         /// <summary>
-        /// Same cleanup order as Stage 1: close, dispose, clear pools, finalize, then delete.
-        /// Failures are ignored.
+        /// Same cleanup order as the core infrastructure tests: close, dispose, clear pools,
+        /// finalize, then delete. Failures are ignored.
         /// </summary>
         private static void SafeCleanup(DALRONODbContext? context, string dbPath)
         {
