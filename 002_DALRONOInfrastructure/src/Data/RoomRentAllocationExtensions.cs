@@ -29,7 +29,7 @@ public static class RoomRentAllocationExtensions
 
         // Look up the Indirect Incomes account group once.
         var indirectIncomeGroup = await context.AccountGroups
-            .FirstOrDefaultAsync(g => g.GroupName == "Indirect Incomes");
+            .FirstOrDefaultAsync(g => g.GroupName == RoomRentAllocationHelper.AllocationGroupName);
 
         var added = false;
         foreach (var head in RoomRentAllocationHelper.Heads)
@@ -44,7 +44,7 @@ public static class RoomRentAllocationExtensions
                 LedgerName     = head.LedgerName,
                 LedgerNameHindi = head.LedgerNameHindi,
                 TallyLedgerName = head.LedgerName,
-                TallyGroupName = "Indirect Incomes",
+                TallyGroupName = RoomRentAllocationHelper.AllocationGroupName,
                 GroupType      = AccountGroupType.Income,
                 AccountGroupId = indirectIncomeGroup?.Id,
                 OpeningBalance = 0,

@@ -352,7 +352,7 @@ public static class TallyChartOfAccountsSeeder
         // Step 4: Split legacy 'Room Rent Income' into the room rent head ledgers
         // and migrate all historical voucher lines.
         var roomHeadLedgers = await context.EnsureRoomRentHeadLedgersAsync();
-        var legacyRoomRentLedger = await context.AccountLedgers.FirstOrDefaultAsync(l => l.LedgerCode == "INC_ROOM_RENT");
+        var legacyRoomRentLedger = await context.AccountLedgers.FirstOrDefaultAsync(l => l.LedgerCode == DALRONO.Core.Helpers.RoomRentAllocationHelper.LegacyRoomRentLedgerCode);
         if (legacyRoomRentLedger != null)
         {
             var legacyLines = await context.VoucherEntryLines
