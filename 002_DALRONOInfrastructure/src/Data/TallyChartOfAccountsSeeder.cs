@@ -400,12 +400,12 @@ public static class TallyChartOfAccountsSeeder
 
         if (allLines.Count > 0)
         {
-            var ledgerAmounts = allLines.GroupBy(l => l.AccountLedgerId).ToDictionary(g => g.Key, g => g.ToList());
+            var linesByLedger = allLines.GroupBy(l => l.AccountLedgerId).ToDictionary(g => g.Key, g => g.ToList());
 
             bool recalculatedAny = false;
             foreach (var ledger in allLedgers)
             {
-                if (ledgerAmounts.TryGetValue(ledger.Id, out var lines))
+                if (linesByLedger.TryGetValue(ledger.Id, out var lines))
                 {
                     decimal netMovement;
                     // Balance rebuild reads debit-minus-credit for Asset and expense types, and
