@@ -174,8 +174,8 @@ public class DatabaseService : IDatabaseService
         // builds it, hashed with SHA-256 over UTF-8 and Base64 encoded (44 characters).
         string seedRaw = "1234" + saltKey; // PIN "1234"
         string staticSalt = "1a2b3c4d"; // Fixed deterministic salt for seed
-        string fullHash = seedRaw + staticSalt;
-        byte[] hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(fullHash));
+        string hashInput = seedRaw + staticSalt;
+        byte[] hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(hashInput));
         string hashedPin = Convert.ToBase64String(hash);
 
         // Any existing Admin row, whatever its PersonId, stops this seed.
