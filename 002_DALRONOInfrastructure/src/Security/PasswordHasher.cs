@@ -17,8 +17,7 @@ namespace DALRONO.Infrastructure.Security
             string salt = Convert.ToBase64String(saltBytes);
 
             // Combine password + salt + internal pepper and hash with SHA256
-            string combined = HashWithSalt(password, salt);
-            return (combined, salt);
+            return (HashWithSalt(password, salt), salt);
         }
 
         public static bool VerifyPassword(string password, string storedHash, string storedSalt)
