@@ -352,7 +352,7 @@ public static class TallyChartOfAccountsSeeder
         // Step 4: Split legacy 'Room Rent Income' into the room rent head ledgers
         // and migrate all historical voucher lines.
         var roomHeadLedgers = await context.EnsureRoomRentHeadLedgersAsync();
-        var legacyRoomRentLedger = await context.AccountLedgers.FirstOrDefaultAsync(l => l.LedgerCode == "INC_ROOM_RENT");
+        var legacyRoomRentLedger = await context.AccountLedgers.FirstOrDefaultAsync(l => l.LedgerCode == DALRONO.Core.Helpers.RoomRentAllocationHelper.LegacyRoomRentLedgerCode);
         if (legacyRoomRentLedger != null)
         {
             var legacyLines = await context.VoucherEntryLines
@@ -400,12 +400,12 @@ public static class TallyChartOfAccountsSeeder
 
         if (allLines.Count > 0)
         {
-            var ledgerAmounts = allLines.GroupBy(l => l.AccountLedgerId).ToDictionary(g => g.Key, g => g.ToList());
+            var linesByLedger = allLines.GroupBy(l => l.AccountLedgerId).ToDictionary(g => g.Key, g => g.ToList());
 
             bool recalculatedAny = false;
             foreach (var ledger in allLedgers)
             {
-                if (ledgerAmounts.TryGetValue(ledger.Id, out var lines))
+                if (linesByLedger.TryGetValue(ledger.Id, out var lines))
                 {
                     decimal netMovement;
                     // Balance rebuild reads debit-minus-credit for Asset and expense types, and
