@@ -432,7 +432,7 @@ public partial class RoomStayController : Controller
         return View(vm);
     }
 
-#if OLDER_CHECKIN_POST // the built CheckIn POST is the fuller one in RoomStayController.5.cs
+#if OLDER_CHECKIN_POST // the built CheckIn POST is the fuller one in RoomStayController.CheckInPost.cs
     // POST: /RoomStay/CheckIn
     [HttpPost]
     [ValidateAntiForgeryToken]

@@ -1,8 +1,0 @@
-using Microsoft.AspNetCore.Mvc;
-
-namespace DALRONO.Web.Controllers
-{
-    public partial class RoomStayController : Controller
-    {
-    }
-}
