@@ -38,7 +38,7 @@ public partial class CheckInViewModel
     public string? SanctionNumber { get; set; }
 
     /// <summary>
-    /// The page writes SanctionLetterImageBase64 (CheckInViewModel.2.cs), not these two slots.
+    /// The page writes SanctionLetterImageBase64 (CheckInViewModel.RatesAndCharges.cs), not these two slots.
     /// </summary>
     [Display(Name = "Sanction Letter Base64 (Recent Upload)")]
     public string? SanctionLetterBase64 { get; set; }
