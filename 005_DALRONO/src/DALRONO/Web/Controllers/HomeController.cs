@@ -97,7 +97,7 @@ public class HomeController : Controller
         // Only reservations with status value 1 and a check-in date from today onward count as
         // upcoming.
         var upcomingBookings = await _dbContext.Reservations
-            .CountAsync(b => b.CheckInDate >= today && (int)b.Status == 1);
+            .CountAsync(b => b.CheckInDate >= today && b.Status == ReservationStatus.Confirmed);
 
         // An item counts as low when its stock is at or below its alert level, so an item exactly
         // at the minimum is included.

@@ -101,8 +101,8 @@ namespace DALRONO.Web.Controllers
                 var conflictingAllocations = await _dbContext.ReservationRoomAllocations
                     .Include(a => a.ReservationBooking)
                     .Where(a => a.ReservationBooking != null &&
-                                (int)a.ReservationBooking.Status != 5 && // Exclude Cancelled
-                                (int)a.ReservationBooking.Status != 4 && // Exclude Completed
+                                a.ReservationBooking.Status != ReservationStatus.Cancelled && // Exclude Cancelled
+                                a.ReservationBooking.Status != ReservationStatus.Completed && // Exclude Completed
                                 a.FromDate < rangeEnd && a.ToDate > rangeStart)
                     .ToListAsync();
 
@@ -115,7 +115,7 @@ namespace DALRONO.Web.Controllers
                 // at range start, or starting exactly at range end, does not conflict.
                 var conflictingStays = await _dbContext.RoomStays
                     .Include(s => s.GuestRegistration).ThenInclude(g => g.GuestProfile)
-                    .Where(s => (int)s.Status == 1 && // Active/Running
+                    .Where(s => s.Status == StayBillingStatus.Active && // Active/Running
                                 s.ActualCheckInTime < rangeEnd && s.ExpectedCheckOutTime > rangeStart)
                     .ToListAsync();
 
@@ -265,7 +265,7 @@ namespace DALRONO.Web.Controllers
             // status override on the cards and the vacancy count.
             var activeStays = await _dbContext.RoomStays
                 .Include(s => s.GuestRegistration).ThenInclude(g => g.GuestProfile)
-                .Where(s => occupiedRoomIds.Contains(s.RoomId) && (int)s.Status == 1)
+                .Where(s => occupiedRoomIds.Contains(s.RoomId) && s.Status == StayBillingStatus.Active)
                 .ToListAsync();
             var activeStaysMap = activeStays.GroupBy(s => s.RoomId).ToDictionary(g => g.Key, g => g.First());
 
