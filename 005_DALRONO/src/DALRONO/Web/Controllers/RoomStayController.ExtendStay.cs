@@ -88,7 +88,7 @@ namespace DALRONO.Web.Controllers
             // days stayed so far. Only UnitRate is summed, so the result is a per-day figure.
             // Example: AC at 150 plus WATER at 20 gives 170 per day.
             var dailyAmenitiesRate = stay.ExtraCharges?.Where(c => dailyCodes.Contains(c.ChargeCode) || c.Quantity == stay.NumberOfDaysStayed).Sum(c => c.UnitRate) ?? 0m;
-            var activeAmeniList = stay.ExtraCharges?
+            var activeAmenitiesSummary = stay.ExtraCharges?
                 .Where(c => (dailyCodes.Contains(c.ChargeCode) || c.Quantity == stay.NumberOfDaysStayed) && c.UnitRate > 0)
                 .Select(c => $"{c.ChargeName} (₹{c.UnitRate:N0}/day)")
                 .ToList() ?? new List<string>();
@@ -101,7 +101,7 @@ namespace DALRONO.Web.Controllers
                 RoomTypeName = stay.Room?.RoomType?.Name ?? "Standard",
                 AgreedDailyRate = stay.AgreedDailyRate,
                 DailyAmenitiesRate = dailyAmenitiesRate,
-                ActiveAmenitiesSummary = activeAmeniList,
+                ActiveAmenitiesSummary = activeAmenitiesSummary,
                 GuestName = stay.GuestRegistration?.GuestProfile?.FullName ?? "Guest",
                 GuestMobile = stay.GuestRegistration?.GuestProfile?.MobileNumber,
                 RegNumber = stay.GuestRegistration?.RegistrationNumberFormatted ?? string.Empty,
@@ -233,9 +233,9 @@ namespace DALRONO.Web.Controllers
                 var sessionUserId = HttpContext.Session.GetInt32("UserId");
                 // Without a user id in session, the receipt is recorded against user 1.
                 var receivedById = sessionUserId.GetValueOrDefault(1);
-                var sessionShiftIdForm = HttpContext.Session.GetInt32("ActiveShiftId");
+                var sessionShiftId = HttpContext.Session.GetInt32("ActiveShiftId");
                 // A missing shift id in session is passed as null instead of defaulting.
-                var activeShiftId = sessionShiftIdForm.HasValue ? (long?)sessionShiftIdForm.Value : null;
+                var activeShiftId = sessionShiftId.HasValue ? (long?)sessionShiftId.Value : null;
                 string? transRefCombined = null;
                 // Reference details are kept only for non-cash modes. Empty parts are dropped, and
                 // the rest are joined with " | ", or the whole value is null if none remain.
