@@ -286,7 +286,7 @@ namespace DALRONO.Web.Controllers
             var reservedCount = allRooms.Count(r => r.Status == RoomStatus.Reserved || todayPreAllocatedMap.ContainsKey(r.Id));
 
             var currentUser = await _userService.GetUserByIdAsync(GetCurrentUserId());
-            var myWorkerName = currentUser?.FullName ?? "";
+            var currentUserName = currentUser?.FullName ?? "";
             bool isAdminUser =
                 currentUser?.Role?.Name is "Admin" or "SuperAdmin";
 
@@ -311,7 +311,7 @@ namespace DALRONO.Web.Controllers
                 MaintenanceCount = maintenanceCount,
                 ReservedCount = reservedCount,
                 IsAdmin = isAdminUser,
-                CurrentManagerName = myWorkerName,
+                CurrentManagerName = currentUserName,
                 RoomTypesFilterList = allRooms.Where(r => r.RoomType != null).Select(r => r.RoomType!).DistinctBy(t => t.Id).Select(t => new SelectListItem(t.Name, t.Id.ToString())).ToList(),
                 FloorsFilterList = allRooms.Where(r => !string.IsNullOrWhiteSpace(r.Floor))
                                            .Select(r => r.Floor!)
