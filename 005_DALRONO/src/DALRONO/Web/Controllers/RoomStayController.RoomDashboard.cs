@@ -109,7 +109,7 @@ namespace DALRONO.Web.Controllers
                 // A room can have several overlapping allocations. Only the first one found is
                 // kept, and it supplies the reason text, so which booking is shown is not defined
                 // when more than one overlaps.
-                var alAllocMap = conflictingAllocations.GroupBy(a => a.RoomId).ToDictionary(g => g.Key, g => g.First());
+                var allocationMap = conflictingAllocations.GroupBy(a => a.RoomId).ToDictionary(g => g.Key, g => g.First());
 
                 // Stay overlap uses the same half-open rule as allocations: a stay ending exactly
                 // at range start, or starting exactly at range end, does not conflict.
@@ -126,7 +126,7 @@ namespace DALRONO.Web.Controllers
                 // reservation.
                 foreach (var r in allRooms)
                 {
-                    if (alAllocMap.TryGetValue(r.Id, out var a))
+                    if (allocationMap.TryGetValue(r.Id, out var a))
                     {
                         var res = a.ReservationBooking;
                         string reason = $"Reserved: {res?.BookingNumberFormatted} ({res?.OrganizerName} - {res?.EventOrPurposeName})";
