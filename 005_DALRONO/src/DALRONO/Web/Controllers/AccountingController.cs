@@ -55,9 +55,9 @@ namespace DALRONO.Web.Controllers
         [HttpGet]
         public async Task<IActionResult> CreatePayment()
         {
-            var logicLedgers = await _accountingService.GetLedgersAsync();
-            var expensesIncomeLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.DirectExpense || l.GroupType == AccountGroupType.IndirectExpense || l.GroupType == AccountGroupType.Capital).ToList();
-            var availableCashBanks = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
+            var allLedgers = await _accountingService.GetLedgersAsync();
+            var expensesIncomeLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.DirectExpense || l.GroupType == AccountGroupType.IndirectExpense || l.GroupType == AccountGroupType.Capital).ToList();
+            var availableCashBanks = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
 
             var defaultCash = availableCashBanks.FirstOrDefault(c => c.LedgerCode == "CASH_IN_HAND");
 
@@ -88,9 +88,9 @@ namespace DALRONO.Web.Controllers
 
             if (!ModelState.IsValid)
             {
-                var logicLedgers = await _accountingService.GetLedgersAsync();
-                model.AvailableExpenseIncomeLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.DirectExpense || l.GroupType == AccountGroupType.IndirectExpense || l.GroupType == AccountGroupType.Capital).ToList();
-                model.AvailableCashBankLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
+                var allLedgers = await _accountingService.GetLedgersAsync();
+                model.AvailableExpenseIncomeLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.DirectExpense || l.GroupType == AccountGroupType.IndirectExpense || l.GroupType == AccountGroupType.Capital).ToList();
+                model.AvailableCashBankLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
                 return View(model);
             }
 
@@ -137,9 +137,9 @@ namespace DALRONO.Web.Controllers
         [HttpGet]
         public async Task<IActionResult> CreateReceipt()
         {
-            var logicLedgers = await _accountingService.GetLedgersAsync();
-            var expensesIncomeLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.DirectIncome || l.GroupType == AccountGroupType.IndirectIncome || l.GroupType == AccountGroupType.Liabilities).ToList();
-            var availableCashBanks = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
+            var allLedgers = await _accountingService.GetLedgersAsync();
+            var expensesIncomeLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.DirectIncome || l.GroupType == AccountGroupType.IndirectIncome || l.GroupType == AccountGroupType.Liabilities).ToList();
+            var availableCashBanks = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
 
             var defaultCash = availableCashBanks.FirstOrDefault(c => c.LedgerCode == "CASH_IN_HAND");
 
@@ -170,9 +170,9 @@ namespace DALRONO.Web.Controllers
 
             if (!ModelState.IsValid)
             {
-                var logicLedgers = await _accountingService.GetLedgersAsync();
-                model.AvailableExpenseIncomeLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.DirectIncome || l.GroupType == AccountGroupType.IndirectIncome || l.GroupType == AccountGroupType.Liabilities).ToList();
-                model.AvailableCashBankLedgers = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
+                var allLedgers = await _accountingService.GetLedgersAsync();
+                model.AvailableExpenseIncomeLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.DirectIncome || l.GroupType == AccountGroupType.IndirectIncome || l.GroupType == AccountGroupType.Liabilities).ToList();
+                model.AvailableCashBankLedgers = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && (l.LedgerCode == "CASH_IN_HAND" || l.LedgerCode.StartsWith("BANK_"))).ToList();
                 return View(model);
             }
 
@@ -219,9 +219,9 @@ namespace DALRONO.Web.Controllers
         [HttpGet]
         public async Task<IActionResult> BankDeposit()
         {
-            var logicLedgers = await _accountingService.GetLedgersAsync();
-            var cashInHand = logicLedgers.FirstOrDefault(l => l.LedgerCode == "CASH_IN_HAND");
-            var availableBankAccounts = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && l.LedgerCode.StartsWith("BANK_")).ToList();
+            var allLedgers = await _accountingService.GetLedgersAsync();
+            var cashInHand = allLedgers.FirstOrDefault(l => l.LedgerCode == "CASH_IN_HAND");
+            var availableBankAccounts = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && l.LedgerCode.StartsWith("BANK_")).ToList();
 
             var model = new BankDepositInputViewModel
             {
@@ -249,9 +249,9 @@ namespace DALRONO.Web.Controllers
                 ModelState.AddModelError("DepositSlipUpload", "Only image or PDF files can be uploaded.");
             }
 
-            var logicLedgers = await _accountingService.GetLedgersAsync();
-            var cashInHand = logicLedgers.FirstOrDefault(l => l.LedgerCode == "CASH_IN_HAND");
-            var availableBankAccounts = logicLedgers.Where(l => l.GroupType == AccountGroupType.Assets && l.LedgerCode.StartsWith("BANK_")).ToList();
+            var allLedgers = await _accountingService.GetLedgersAsync();
+            var cashInHand = allLedgers.FirstOrDefault(l => l.LedgerCode == "CASH_IN_HAND");
+            var availableBankAccounts = allLedgers.Where(l => l.GroupType == AccountGroupType.Assets && l.LedgerCode.StartsWith("BANK_")).ToList();
 
             model.AvailableCashInHand = cashInHand?.CurrentBalance ?? 0m;
             model.AvailableBankAccounts = availableBankAccounts;
