@@ -24,10 +24,10 @@ namespace DALRONO.Web.Controllers
 
         private async Task<User> GetEffectiveUserAsync()
         {
-            int? sessionId = HttpContext.Session.GetInt32(CurrentUserSessionKey);
-            if (sessionId.HasValue)
+            int? sessionUserId = HttpContext.Session.GetInt32(CurrentUserSessionKey);
+            if (sessionUserId.HasValue)
             {
-                User? u = await _userService.GetUserByIdAsync(sessionId.Value);
+                User? u = await _userService.GetUserByIdAsync(sessionUserId.Value);
                 if (u != null)
                 {
                     return u;
