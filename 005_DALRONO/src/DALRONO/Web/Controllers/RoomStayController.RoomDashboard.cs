@@ -101,21 +101,21 @@ namespace DALRONO.Web.Controllers
                 var conflictingAllocations = await _dbContext.ReservationRoomAllocations
                     .Include(a => a.ReservationBooking)
                     .Where(a => a.ReservationBooking != null &&
-                                (int)a.ReservationBooking.Status != 5 && // Exclude Cancelled
-                                (int)a.ReservationBooking.Status != 4 && // Exclude Completed
+                                a.ReservationBooking.Status != ReservationStatus.Cancelled && // Exclude Cancelled
+                                a.ReservationBooking.Status != ReservationStatus.Completed && // Exclude Completed
                                 a.FromDate < rangeEnd && a.ToDate > rangeStart)
                     .ToListAsync();
 
                 // A room can have several overlapping allocations. Only the first one found is
                 // kept, and it supplies the reason text, so which booking is shown is not defined
                 // when more than one overlaps.
-                var alAllocMap = conflictingAllocations.GroupBy(a => a.RoomId).ToDictionary(g => g.Key, g => g.First());
+                var allocationMap = conflictingAllocations.GroupBy(a => a.RoomId).ToDictionary(g => g.Key, g => g.First());
 
                 // Stay overlap uses the same half-open rule as allocations: a stay ending exactly
                 // at range start, or starting exactly at range end, does not conflict.
                 var conflictingStays = await _dbContext.RoomStays
                     .Include(s => s.GuestRegistration).ThenInclude(g => g.GuestProfile)
-                    .Where(s => (int)s.Status == 1 && // Active/Running
+                    .Where(s => s.Status == StayBillingStatus.Active && // Active/Running
                                 s.ActualCheckInTime < rangeEnd && s.ExpectedCheckOutTime > rangeStart)
                     .ToListAsync();
 
@@ -126,7 +126,7 @@ namespace DALRONO.Web.Controllers
                 // reservation.
                 foreach (var r in allRooms)
                 {
-                    if (alAllocMap.TryGetValue(r.Id, out var a))
+                    if (allocationMap.TryGetValue(r.Id, out var a))
                     {
                         var res = a.ReservationBooking;
                         string reason = $"Reserved: {res?.BookingNumberFormatted} ({res?.OrganizerName} - {res?.EventOrPurposeName})";
@@ -265,7 +265,7 @@ namespace DALRONO.Web.Controllers
             // status override on the cards and the vacancy count.
             var activeStays = await _dbContext.RoomStays
                 .Include(s => s.GuestRegistration).ThenInclude(g => g.GuestProfile)
-                .Where(s => occupiedRoomIds.Contains(s.RoomId) && (int)s.Status == 1)
+                .Where(s => occupiedRoomIds.Contains(s.RoomId) && s.Status == StayBillingStatus.Active)
                 .ToListAsync();
             var activeStaysMap = activeStays.GroupBy(s => s.RoomId).ToDictionary(g => g.Key, g => g.First());
 
