@@ -10,7 +10,7 @@ using Xunit;
 namespace DALRONO.Tests
 {
     /// <summary>
-    /// Runs the built Agent (006_part) as a process in a temp program folder against the cloud
+    /// Runs the built Agent (DALRONO.Agent) as a process in a temp program folder against the cloud
     /// stand-in, three times: with a corrupt download, while a DALRONO.Web process runs, and alone.
     /// </summary>
     public class AgentTests : IClassFixture<AgentTests.Runs>
@@ -27,7 +27,7 @@ namespace DALRONO.Tests
             public Runs()
             {
                 App = Path.Combine(Root, "app") + "/";
-                string bin = AppContext.BaseDirectory, agentBin = bin.Replace("004_DALRONOTests", "006_part"), cloudDir = Path.Combine(Root, "cloud");
+                string bin = AppContext.BaseDirectory, agentBin = bin.Replace("DALRONO.Tests", "DALRONO.Agent"), cloudDir = Path.Combine(Root, "cloud");
                 foreach (var f in Directory.GetFiles(agentBin, "*", SearchOption.AllDirectories))
                 {
                     string to = Path.Combine(App, Path.GetRelativePath(agentBin, f));
@@ -47,7 +47,7 @@ namespace DALRONO.Tests
                 }
                 Zip(cloudDir + "/updates/DALRONO_Update_2.0.0.zip", "v2");
 
-                Cloud = Process.Start(new ProcessStartInfo("dotnet", $"{bin.Replace("004_DALRONOTests", "stubs/CloudStandIn")}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}") { RedirectStandardOutput = true })!;
+                Cloud = Process.Start(new ProcessStartInfo("dotnet", $"{bin.Replace("DALRONO.Tests", "stubs/CloudStandIn")}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}") { RedirectStandardOutput = true })!;
                 Cloud.OutputDataReceived += (_, e) => { lock (CloudLog) CloudLog.AppendLine(e.Data); };
                 Cloud.BeginOutputReadLine();
                 Until(() => { lock (CloudLog) return CloudLog.ToString().Contains("Now listening"); });

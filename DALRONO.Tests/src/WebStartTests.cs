@@ -51,7 +51,7 @@ namespace DALRONO.Tests
             var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var cloudDir = Directory.CreateTempSubdirectory("DALRONO_Cloud_").FullName;
-            using var cloud = System.Diagnostics.Process.Start("dotnet", $"{AppContext.BaseDirectory.Replace("004_DALRONOTests", "stubs/CloudStandIn")}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}");
+            using var cloud = System.Diagnostics.Process.Start("dotnet", $"{AppContext.BaseDirectory.Replace("DALRONO.Tests", "stubs/CloudStandIn")}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}");
             try
             {
                 using var http = new HttpClient();

@@ -5,7 +5,7 @@
 cd "$(dirname "$0")/.." || exit 1
 out=$(mktemp -d)
 url=http://127.0.0.1:5123/Home
-if dotnet build 005_DALRONO/src/DALRONO.Desktop/DALRONO.Desktop.csproj -nologo -v q -o "$out" &&
+if dotnet build DALRONO.Desktop/DALRONO.Desktop.csproj -nologo -v q -o "$out" &&
   xvfb-run -a sh -c '
     mono "$1/DALRONO.Desktop.exe" "$2" "$1" > "$1/stdout" 2>&1 & pid=$!
     for i in $(seq 40); do

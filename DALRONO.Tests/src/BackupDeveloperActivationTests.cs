@@ -82,7 +82,7 @@ namespace DALRONO.Tests
             var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var cloudDir = Directory.CreateTempSubdirectory("DALRONO_Cloud_").FullName;
-            var bin = AppContext.BaseDirectory.Replace("004_DALRONOTests", "stubs/CloudStandIn");
+            var bin = AppContext.BaseDirectory.Replace("DALRONO.Tests", "stubs/CloudStandIn");
             File.Copy(Path.Combine(bin, "../../../groups.json"), Path.Combine(cloudDir, "groups.json"));
             using var cloud = System.Diagnostics.Process.Start("dotnet", $"{bin}CloudStandIn.dll --urls {url} --contentRoot {cloudDir}");
             try
