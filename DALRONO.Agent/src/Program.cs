@@ -43,6 +43,8 @@ Directory.CreateDirectory(updatesDir);
 // HTTP istemci
 using var httpClient = new HttpClient();
 httpClient.Timeout = TimeSpan.FromSeconds(15);
+// The update zip is downloaded with its own client: a large one takes longer than 15 s
+using var downloadClient = new HttpClient { Timeout = TimeSpan.FromHours(1) };
 
 while (true)
 {
@@ -194,13 +196,14 @@ while (true)
 
                         if (!string.IsNullOrWhiteSpace(remoteVersion)
                             && !string.Equals(remoteVersion, currentVersion, StringComparison.OrdinalIgnoreCase)
+                            && remoteVersion.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 // the zip stays inside Updates
                             && !string.IsNullOrWhiteSpace(downloadUrl))
                         {
                             string tempZip = Path.Combine(updatesDir, $"DALRONO_Update_{remoteVersion}.zip");
 
                             if (!File.Exists(tempZip))
                             {
-                                byte[] fileBytes = await httpClient.GetByteArrayAsync(downloadUrl);
+                                byte[] fileBytes = await downloadClient.GetByteArrayAsync(downloadUrl);
                                 await File.WriteAllBytesAsync(tempZip, fileBytes);
                             }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using DALRONO.Infrastructure.Data;
 using DALRONO.Infrastructure.Security;
@@ -11,7 +12,8 @@ namespace DALRONO.Tests
 {
     /// <summary>
     /// Runs the built Agent (DALRONO.Agent) as a process in a temp program folder against the cloud
-    /// stand-in, three times: with a corrupt download, while a DALRONO.Web process runs, and alone.
+    /// stand-in, three times: with a corrupt download, while a DALRONO.Web process runs, and alone;
+    /// then once more against an update server that takes longer than 15 s to send its zip.
     /// </summary>
     public class AgentTests : IClassFixture<AgentTests.Runs>
     {
@@ -20,7 +22,7 @@ namespace DALRONO.Tests
             public string Root = Path.Combine(Path.GetTempPath(), "DALRONO_Agent_" + Guid.NewGuid().ToString("N")), App;
             public System.Text.StringBuilder CloudLog = new();
             public MachineLicense Before, After;
-            public bool SecondExited, AppliedWithBadSha, BadZipKept, AppliedWhileWebRan, WebElsewhere;
+            public bool SecondExited, AppliedWithBadSha, BadZipKept, AppliedWhileWebRan, WebElsewhere, SlowZipDownloaded;
             public string HeldRead = "";
             readonly Process Cloud;
 
@@ -83,6 +85,29 @@ namespace DALRONO.Tests
                 agent.Kill(); agent.WaitForExit();
                 HeldRead = new StreamReader(held).ReadToEnd();
                 using (var db = Db()) After = db.MachineLicenses.AsNoTracking().First();
+
+                // A large update arrives slowly: the zip's last byte comes after 16 s.
+                Zip(Root + "/slow.zip", "v3");
+                byte[] slowZip = File.ReadAllBytes(Root + "/slow.zip");
+                l = new TcpListener(System.Net.IPAddress.Loopback, 0); l.Start();
+                string slowUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+                var slow = WebApplication.Create(new[] { "--urls", slowUrl });
+                slow.MapGet("/manifest", () => new { hasRelease = true, version = "3.0.0", downloadUrl = slowUrl + "/zip", sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(slowZip)) });
+                slow.MapGet("/zip", async (Microsoft.AspNetCore.Http.HttpContext h) =>
+                {
+                    h.Response.ContentLength = slowZip.Length;
+                    await h.Response.Body.WriteAsync(slowZip.AsMemory(0, slowZip.Length - 1));
+                    await h.Response.Body.FlushAsync();
+                    await Task.Delay(16000);
+                    await h.Response.Body.WriteAsync(slowZip.AsMemory(slowZip.Length - 1));
+                });
+                slow.StartAsync().Wait();
+                File.WriteAllText(App + "appsettings.json", File.ReadAllText(App + "appsettings.json").Replace(url + "/api/app/updates/manifest", slowUrl + "/manifest"));
+                web = Start(Root + "/DALRONO.Web", "60"); // only the download is looked at, not its install
+                agent = Start(App + "DALRONO.Agent");
+                Until(() => SlowZipDownloaded = File.Exists(App + "Updates/DALRONO_Update_3.0.0.zip"));
+                agent.Kill(); agent.WaitForExit(); web.Kill(); web.WaitForExit();
+                slow.StopAsync().Wait();
             }
 
             public DALRONODbContext Db() => new(new DbContextOptionsBuilder<DALRONODbContext>()
@@ -141,6 +166,7 @@ namespace DALRONO.Tests
             Assert.False(r.AppliedWithBadSha);
             Assert.False(r.BadZipKept);
             Assert.False(r.AppliedWhileWebRan);
+            Assert.True(r.SlowZipDownloaded);
             Assert.Equal(r.WebElsewhere ? null : "2.0.0", File.Exists(r.App + "Updates/current_version.txt") ? File.ReadAllText(r.App + "Updates/current_version.txt") : null);
             Assert.Equal(r.WebElsewhere ? "v1" : "v2", File.ReadAllText(r.App + "DALRONO.Web.dll"));
             Assert.Equal("v1", r.HeldRead);

@@ -79,7 +79,13 @@ namespace DALRONO.Tests
             var booking = await S<IReservationService>(sp).CreateReservationAsync(new ReservationBooking
             { OrganizerName = "Kailash", CheckInDate = DateTime.Today, CheckOutDate = DateTime.Today.AddDays(2), TotalDays = 2, AdvanceDepositPaid = 500 }, new() { 5 });
             Assert.Contains("Kailash", await c.GetStringAsync("/RoomStay/Today"));
-            var html = await c.GetStringAsync((await c.GetAsync($"/Reservation/MarkCheckedIn/{booking.Id}")).Headers.Location);
+            // A room booked later in the asked range is not offered as free for it.
+            await S<IReservationService>(sp).CreateReservationAsync(new ReservationBooking
+            { OrganizerName = "Ravi", CheckInDate = DateTime.Today.AddDays(2), CheckOutDate = DateTime.Today.AddDays(4), TotalDays = 2 }, new() { 6 });
+            var html = await c.GetStringAsync($"/RoomStay/Today?rangeStart={DateTime.Today:yyyy-MM-dd}&rangeEnd={DateTime.Today.AddDays(3):yyyy-MM-dd}");
+            Assert.Contains("<td>104</td>", html);
+            Assert.DoesNotContain("<td>202</td>", html);
+            html = await c.GetStringAsync((await c.GetAsync($"/Reservation/MarkCheckedIn/{booking.Id}")).Headers.Location);
             Assert.Contains($"name=\"ReservationId\" value=\"{booking.Id}\"", html);
             Assert.Contains("name=\"AdvanceDeposit\" value=\"500\"", html);
             Assert.Contains("name=\"SelectedGuestName\" value=\"Kailash\"", html);

@@ -106,9 +106,11 @@ namespace DALRONO.Web.Controllers
 
             // Fetch physical occupancy
             var occupiedRoomIds = allRooms.Where(r => r.Status == RoomStatus.Occupied).Select(r => r.Id).ToList();
-            // Availability is always looked up for targetDate alone. The range dates below are
-            // used only to decide whether to filter on that result.
-            var roomsForAvailabilityList = await _reservationService.CheckRoomsAvailabilityAsync(targetDate, targetDate.AddDays(1));
+            // Availability is looked up for the range when both its dates are given, else for
+            // targetDate alone.
+            var roomsForAvailabilityList = rangeStart.HasValue && rangeEnd.HasValue
+                ? await _reservationService.CheckRoomsAvailabilityAsync(rangeStart.Value, rangeEnd.Value)
+                : await _reservationService.CheckRoomsAvailabilityAsync(targetDate, targetDate.AddDays(1));
             // Rows with RoomId 0 or less are dropped, and when a room appears more than once the
             // first row wins, so ToDictionary cannot throw on a duplicate key.
             var roomAvailabilityMap = roomsForAvailabilityList.Where(r => r.Room.Id > 0)
